@@ -1,0 +1,7 @@
+using System.Threading.Tasks;
+
+namespace Sakura.Core.Common;
+public interface IHubHandler<T>
+{
+    Task Handle(T payload);
+}

@@ -1,0 +1,9 @@
+namespace Sakura.Core.Exceptions
+{
+	/// <summary>
+	/// Исключение: АСН на ремонте.
+	/// </summary>
+	public class AsnUnderRepairException : SakuraException
+	{
+	}
+}

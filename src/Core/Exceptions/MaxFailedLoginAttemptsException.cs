@@ -1,0 +1,9 @@
+namespace Sakura.Core.Exceptions
+{
+	/// <summary>
+	/// Исключение: превышено максимальное кол-во попыток входа в аккаунт.
+	/// </summary>
+	public class MaxFailedLoginAttemptsException : SakuraException
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Sakura.Core.Exceptions
+{
+	/// <summary>
+	/// Исключение: библиотека метролога не найдена.
+	/// </summary>
+	public class MetrologyLibraryNotFoundException : SakuraException
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Sakura.Core.Exceptions
+{
+	/// <summary>
+	/// Смена оператора не открыта.
+	/// </summary>
+	public class OperatorShiftNotOpenException : SakuraException
+	{
+	}
+}

@@ -1,0 +1,27 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Sakura.Core;
+using Sakura.Modules.Glossary.DocumentType;
+using Sakura.Modules.Glossary.DocumentType.Interfaces;
+using Sakura.Modules.Glossary.DocumentType.Models;
+using Sakura.Modules.Glossary.DocumentType.Repositories;
+using Sakura.Modules.Glossary.DocumentType.Services;
+using ApplicationContext = Sakura.Core.ApplicationContext;
+
+
+namespace Sakura.Modules.Glossary.DocumentType
+{
+    public class DocumentTypeModule : IModule
+    {
+        /// <summary>
+        /// Both registrations are scoped, so one service and one repository instance are shared
+        /// within a request.
+        /// </summary>
+        public void RegisterModule(IServiceCollection builder)
+        {
+            builder.AddScoped<IDocumentTypeService, DocumentTypeService>();
+            builder.AddScoped<IDocumentTypeRepository, DocumentTypeRepository>();
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Sakura.Modules.Glossary.FuelType.Interfaces;
+using Sakura.Modules.Glossary.FuelType.Repositories;
+using Sakura.Modules.Glossary.FuelType.Services;
+using Sakura.Modules.Glossary.FuelType.Models;
+
+namespace Sakura.Modules.Glossary.FuelType;
+
+public class FuelTypeModule : IModule
+{
+  public void RegisterModule(IServiceCollection builder)
+  {
+    // Scoped: one service and one repository per request.
+    builder.AddScoped<IFuelTypeService, FuelTypeService>();
+    builder.AddScoped<IFuelTypeRepository, FuelTypeRepository>();
+  }
+
+  public void SetupContext(ModelBuilder builder)
+  {
+    // Same layout as the other glossary modules: a table in the glossary schema, soft-deleted rows
+    // hidden, and Config as a json column.
+    builder.Entity<FuelTypeModel>().ToTable("FuelType", "glossary");
+    builder.Entity<FuelTypeModel>()
+      .HasQueryFilter(u => u.Deleted == null);
+    builder.Entity<FuelTypeModel>().Property(u => u.Config).HasColumnType("json");
+  }
+}

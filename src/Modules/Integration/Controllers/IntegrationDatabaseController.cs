@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Sakura.Modules.Integration.Interfaces;
+using Sakura.Modules.Integration.Models;
+
+namespace Sakura.Modules.Integration.Controllers
+{
+    [Route("api/integration/database")]
+    [ApiController]
+    public class IntegrationDatabaseController : ControllerBase
+    {
+        private readonly IIntegrationDatabaseService _integrationDatabaseService;
+
+        public IntegrationDatabaseController(IIntegrationDatabaseService integrationDatabaseService)
+        {
+            _integrationDatabaseService = integrationDatabaseService;
+        }
+
+        [HttpGet("list")]
+        [Authorize]
+        public async Task<List<string>> TestConnection([FromQuery] IntegrationDatabaseConnectionModel connection)
+        {
+            var result = await _integrationDatabaseService.GetDatabaseListAsync(connection);
+            return result;
+        }
+
+        [HttpGet("info")]
+        [Authorize]
+        public async Task<List<IntegrationDatabaseInfoModel>> GetDatabaseInfo([FromQuery] IntegrationDatabaseConnectionModel connection)
+        {
+            var result = await _integrationDatabaseService.GetDatabaseInfoAsync(connection);
+            return result;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Sakura.Modules.Integration.Enums
+{
+	public enum IntegrationDatabaseType
+	{
+		/// <summary>
+		/// Postgres is the only member, so it is also the default, zero.
+		/// </summary>
+		Postgres
+	}
+}

@@ -1,0 +1,44 @@
+using Microsoft.EntityFrameworkCore;
+using Sakura.Core;
+using Sakura.Modules.Shift.Interfaces;
+using Sakura.Modules.Shift.Modules;
+
+namespace Sakura.Modules.Shift.Repositories;
+
+public class ShiftRepository : IShiftRepository
+{
+    private ApplicationContext context;
+
+    public ShiftRepository(ApplicationContext context)
+    {
+        this.context = context;
+    }
+
+    public async Task<ShiftModel> OpenAsync(ShiftModel shift)
+    {
+        context.Set<ShiftModel>().Add(shift);
+        await context.SaveChangesAsync();
+        return shift;
+    }
+
+    public async Task<ShiftModel> CloseAsync(ShiftModel shift)
+    {
+        // Stamped with the server's local offset.
+        shift.EndTime = DateTimeOffset.Now;
+        // Update writes every column of the passed shift, not only EndTime.
+        context.Set<ShiftModel>().Update(shift);
+        await context.SaveChangesAsync();
+        return shift;
+    }
+
+    public async Task<List<ShiftModel>> GetOpenShift()
+    {
+        // A shift is open while EndTime is null; results carry their User.
+        return await GetAsQueryable().Where(u => u.EndTime == null).ToListAsync();
+    }
+
+    public IQueryable<ShiftModel> GetAsQueryable()
+    {
+        return context.Set<ShiftModel>().Include(u => u.User);
+    }
+}
