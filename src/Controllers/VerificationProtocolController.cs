@@ -8,12 +8,10 @@ using Sakura.Core.Domain.Models;
 using Sakura.Core.Domain.Repositories;
 using Sakura.Core.Domain.Services;
 using Sakura.Core.Exceptions;
-using Sakura.Core.Unit.API.Handlebars;
 using Sakura.Models;
 using Sakura.Modules.Glossary.TemplateReport.Interfaces;
 using Sakura.Modules.Glossary.TemplateReport.Models;
 using Sakura.Request;
-using Sakura.Utils.Constants;
 using Sakura.Utils.Extensions;
 
 namespace Sakura.Controllers;

@@ -18,7 +18,7 @@ namespace Sakura.Modules
             return builder;
         }
 
-        public static void SetupSakuraContext(ModelBuilder builder)
+        public static void SetupSakuraContext(this ModelBuilder builder)
         {
             var modules = GetModules();
 

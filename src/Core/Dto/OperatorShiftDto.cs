@@ -1,4 +1,3 @@
-using Sakura.Core.Entity.Enums;
 using Sakura.Modules.Glossary.User.Models;
 using Sakura.Modules.Document.Models;
 using Sakura.Modules.Operation.Models;

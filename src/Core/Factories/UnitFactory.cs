@@ -22,7 +22,7 @@ namespace Sakura.Core.Factories
         public static SourceUnit CreateSourceUnit(UnitModel unitModel, IEnumerable<EntityModel> entities, IServiceProvider serviceProvider) =>
             unitModel.Type switch
             {
-                UnitType.UniversalFilling => new UniversalFillingUnit(unitModel, entities, serviceProvider),
+                UnitType.UniversalFillingUnit => new UniversalFillingUnit(unitModel, entities, serviceProvider),
                 _ => null
             };
     }

@@ -19,7 +19,7 @@ public class AppModule : IModule
     public void RegisterModule(IServiceCollection builder)
     {
         builder.AddScoped<ILicenseService, LicenseService>();
-        builder.AddScoped<IMetrologyService, MetrologyService>();
+        builder.AddSingleton<IMetrologyService, MetrologyService>();
         builder.AddScoped<IBackupService, BackupService>();
         builder.AddScoped<IDbDumpRepository, DbDumpRepository>();
         builder.AddHostedService<AutoBackupBackgroundService>();

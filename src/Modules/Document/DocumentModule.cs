@@ -19,4 +19,21 @@ public class DocumentModule : IModule
 
         builder.AddScoped<IDocumentRepository, DocumentRepository>();
     }
+
+    /// <summary>
+    /// Documents and their links to operations live in the operation schema; Data is a json
+    /// column.
+    /// </summary>
+    public void SetupContext(ModelBuilder builder)
+    {
+        builder.Entity<DocumentModel>().ToTable("Document", "operation");
+        builder.Entity<DocumentModel>().Property(u => u.Data).HasColumnType("json");
+        builder.Entity<DocumentModel>()
+            .HasMany(u => u.Operations)
+            .WithMany(u => u.Documents)
+            .UsingEntity<DocumentOperationModel>(
+                r => r.HasOne(u => u.Operation).WithMany().HasForeignKey(u => u.OperationId),
+                l => l.HasOne(u => u.Document).WithMany().HasForeignKey(u => u.DocumentId),
+                j => j.ToTable("DocumentOperation", "operation").HasKey(u => new { u.DocumentId, u.OperationId }));
+    }
 }

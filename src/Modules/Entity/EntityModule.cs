@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.Extensions.DependencyInjection;
-using Sakura.Core.Framework.Interfaces;
 using Sakura.Modules.Entity.Models;
 using Sakura.Modules.Entity.Interfaces;
 using Sakura.Modules.Entity.Repositories;

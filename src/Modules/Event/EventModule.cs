@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Sakura.Core.Modularity;
 using Sakura.Modules.Event.Interfaces;
 using Sakura.Modules.Event.Managers;
 using Sakura.Modules.Event.Models;

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Sakura.Core.Interfaces;
 using Sakura.Modules.Maintenance.Interfaces;
 using Sakura.Modules.Maintenance.Services;
 

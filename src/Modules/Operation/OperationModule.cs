@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Sakura.Core;
 using Sakura.Core.Common;
-using Sakura.Core.Common.AppConfig;
 using Sakura.Core.Unit.Common.Models;
 using Sakura.Modules.Operation.Dto;
 using Sakura.Modules.Operation.Handlers;

@@ -1,8 +1,6 @@
 using Microsoft.EntityFrameworkCore;
-using Sakura.Common;
 using Sakura.Core.Common;
 using Sakura.Core.Dto;
-using Sakura.Core.Filters;
 using Sakura.Modules.Event.Models;
 using Sakura.Modules.Trend.Handlers;
 using Sakura.Modules.Trend.Interfaces;

@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Caching.Memory;
 using Sakura.Core.Dto;
-using Sakura.Core.Entity.Models;
 using Sakura.Modules.Entity.Models;
 using Sakura.Modules.Integration.Managers;
 using Sakura.Modules.Operation.Dto;

@@ -1,4 +1,3 @@
-using Sakura.Core.Common.Attributes;
 
 namespace Sakura.Core.Common.Models;
 

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Sakura.Core.Common.Extensions;
 using Sakura.Core.Common.TemplateEngine.DTO;
 using Sakura.Core.Common.TemplateEngine.Models;
 using Sakura.Core.Exceptions;

@@ -434,6 +434,11 @@ namespace Sakura.Core.Entity.Additive
             throw new TimeoutException();
         }
 
+        public Task<bool> RunCommand(string commandName, Dictionary<string, object> payload = null)
+        {
+            throw new NotSupportedException();
+        }
+
         public async Task WriteTag(TagModel tag)
         {
             WriteTagCommand command = new WriteTagCommand(tag, this.EntityModel.Meta, this._transport);

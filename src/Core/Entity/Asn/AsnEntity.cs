@@ -20,12 +20,11 @@ using Sakura.Core.Unit.Common.Models;
 using Sakura.Core.Unit.Common.Transport;
 using Sakura.Core.Unit.Common.Transport.Modbus;
 using Sakura.Core.Unit.UniversalFilling;
-using Sakura.Core.Unit.UniversalFilling.Utils;
-using Sakura.Core.Unit.UniversalFilling.Utils.ModbusUtil;
 using Sakura.Modules.Configuration.Models;
 using Sakura.Modules.Entity.Models;
 using Sakura.Modules.Event.Enums;
 using Sakura.Modules.Operation.Dto;
+using AsnState = Sakura.Core.Entity.Asn.Enums.AsnState;
 
 namespace Sakura.Core.Entity.Asn
 {
@@ -250,7 +249,7 @@ namespace Sakura.Core.Entity.Asn
                     HubManager.Emit(new AsnEndFillingDto((AsnModel)EntityModel, operationData));
 
                     // The end-of-filling report is emitted before the unit is told to confirm.
-                    _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (uint)AsnCommand.Confirm);
+                    _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AsnCommand.Confirm);
                     break;
                 }
                 case AsnState.Finish:
@@ -382,13 +381,13 @@ namespace Sakura.Core.Entity.Asn
             // and Additive is ignored.
             if ((type & TypeOfOperation.Upper) != 0)
             {
-                return (ushort)((type & TypeOfOperation.Additive) != 0 ? AsnCommand.UpperFillingWithAdditive : AsnCommand.UpperFilling);
+                return (ushort)((type & TypeOfOperation.Additive) != 0 ? AsnCommand.StartUpperAdditive : AsnCommand.StartUpper);
             } else if ((type & TypeOfOperation.Lower) != 0)
             {
-                return (ushort)((type & TypeOfOperation.Additive) != 0 ? AsnCommand.LowerFillingWithAdditive : AsnCommand.LowerFilling);
+                return (ushort)((type & TypeOfOperation.Additive) != 0 ? AsnCommand.StartLowerAdditive : AsnCommand.StartLower);
             }
 
-            return (ushort)AsnCommand.Fill;
+            return (ushort)AsnCommand.Start;
         }
 
         public async Task Stop()
@@ -398,7 +397,7 @@ namespace Sakura.Core.Entity.Asn
                 throw new AsnIsUnderExternalControlException();
             }
             
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (uint)AsnCommand.Stop);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AsnCommand.Stop);
             
             await WaitCommandWrite(_asnData.Info.State);
         }
@@ -410,7 +409,7 @@ namespace Sakura.Core.Entity.Asn
                 throw new AsnIsUnderExternalControlException();
             }
             
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (uint)AsnCommand.Pause);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AsnCommand.Pause);
             
             await WaitCommandWrite(_asnData.Info.State);
         }
@@ -422,7 +421,7 @@ namespace Sakura.Core.Entity.Asn
                 throw new AsnIsUnderExternalControlException();
             }
             
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (uint)AsnCommand.Continue);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AsnCommand.Resume);
             
             await WaitCommandWrite(_asnData.Info.State);
         }
@@ -434,14 +433,14 @@ namespace Sakura.Core.Entity.Asn
                 throw new AsnIsUnderExternalControlException();
             }
             
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (uint)AsnCommand.ClearError);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AsnCommand.ResetError);
             
             await WaitCommandWrite(_asnData.Info.State);
         }
 
         private void AutoContinue()
         {
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (uint)AsnCommand.AutoContinue);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AsnCommand.Resume);
         }
 
         private void ClearCommands()
@@ -453,6 +452,11 @@ namespace Sakura.Core.Entity.Asn
                 emptyBuffer[i] = 0;
             }
             _transport.WriteRegisters(_controlMappingTable.Offset, emptyBuffer);
+        }
+
+        public Task<bool> RunCommand(string commandName, Dictionary<string, object> payload = null)
+        {
+            throw new NotSupportedException();
         }
 
         public async Task WriteTag(TagModel tag)
@@ -517,7 +521,7 @@ namespace Sakura.Core.Entity.Asn
                 throw new AsnIsNotInAllowedStateException();
             }
 
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), SourceCommand.Request);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), (ushort)SourceControlCommand.Require);
             ChangeInterceptionState(AsnInterceptionState.InterceptionControl);
             await WaitChangedInterceptionState(_asnData.InterceptionState);
         }
@@ -539,12 +543,12 @@ namespace Sakura.Core.Entity.Asn
             // In any other interception state this method does nothing.
             if (_asnData.InterceptionState == AsnInterceptionState.ExternalRequestInterceptionControl) // Локальная конфирмация запроса извне
             {
-                _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), SourceCommand.Confirm);
+                _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), (ushort)SourceControlCommand.Confirm);
                 ChangeInterceptionState(AsnInterceptionState.ConfirmExternalRequestInterceptionControl);
                 await WaitChangedInterceptionState(_asnData.InterceptionState);
             } else if (_asnData.InterceptionState == AsnInterceptionState.Empty) // Освобождение управления
             {
-                _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), SourceCommand.Release);
+                _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), (ushort)SourceControlCommand.Release);
                 ChangeInterceptionState(AsnInterceptionState.ReleaseControl);
                 await WaitChangedInterceptionState(_asnData.InterceptionState);
             }
@@ -559,7 +563,7 @@ namespace Sakura.Core.Entity.Asn
 
             if (_asnData.InterceptionState == AsnInterceptionState.ExternalRequestInterceptionControl)
             {
-                _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), SourceCommand.Decline);
+                _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), (ushort)SourceControlCommand.Decline);
                 ChangeInterceptionState(AsnInterceptionState.DeclineExternalRequestInterceptionControl);
                 await WaitChangedInterceptionState(_asnData.InterceptionState);
             }
@@ -578,7 +582,7 @@ namespace Sakura.Core.Entity.Asn
                 // Если прошла 1 минута с момента последнего запроса и состояние не изменилось, то сбрасываем его
                 // Защита от случая, когда интерфейс перешел в состояние запроса управления, но команда не дошла до
                 // локального АСУН
-                _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), SourceCommand.None);
+                _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), (ushort)SourceControlCommand.NoCommand);
                 ChangeInterceptionState(AsnInterceptionState.Empty);
             }
             
@@ -587,7 +591,7 @@ namespace Sakura.Core.Entity.Asn
             {
                 if (_asnData.InterceptionState == AsnInterceptionState.DeclineExternalRequestInterceptionControl)
                 {
-                    _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), SourceCommand.None);
+                    _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), (ushort)SourceControlCommand.NoCommand);
                 }
                 if (_asnData.InterceptionState is not AsnInterceptionState.Empty
                     and not AsnInterceptionState.InterceptionControl
@@ -607,7 +611,7 @@ namespace Sakura.Core.Entity.Asn
             // Если локальный АСУН конфирмировал запрос удаления, то локальный сбрасывает команду запроса удаления
             else if (_asnData.SourceControlInfo.State == SourceControlState.Confirm)
             {
-                _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), SourceCommand.None);
+                _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand), (ushort)SourceControlCommand.NoCommand);
                 ChangeInterceptionState(AsnInterceptionState.Empty);
             }
         }

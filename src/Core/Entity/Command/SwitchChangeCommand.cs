@@ -1,4 +1,3 @@
-using Sakura.Core.Common.Command;
 using Sakura.Core.Entity.Simple;
 using Sakura.Core.Unit.Common.Transport.Modbus;
 

@@ -1,6 +1,5 @@
 using Modbus.Utility;
 using Newtonsoft.Json;
-using Sakura.Core.Common.Command;
 using Sakura.Core.Entity.Simple;
 using Sakura.Core.Unit.Common.Transport.Modbus;
 using Sakura.Modules.Configuration.Models;

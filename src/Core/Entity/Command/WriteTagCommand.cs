@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Sakura.Core.Common.Command;
 using Sakura.Core.Common.Models;
 using Sakura.Core.Entity.Simple;
 using Sakura.Core.Unit.Common.Transport.Modbus;

@@ -7,10 +7,8 @@ using Sakura.Core.Unit.Common.Helpers;
 using Sakura.Core.Unit.Common.Transport;
 using Sakura.Core.Unit.Common.Transport.Modbus;
 using Sakura.Core.Unit.UniversalFilling;
-using Sakura.Modules.Configuration.Common;
 using Sakura.Modules.Configuration.Models;
 using Sakura.Modules.Entity.Models;
-using Sakura.Modules.Integration.Common;
 
 namespace Sakura.Core.Entity.ModbusRegister
 {
@@ -193,6 +191,24 @@ namespace Sakura.Core.Entity.ModbusRegister
         /// This completes only once Read cycles execute the command. If Read stops being called,
         /// the await never ends.
         /// </summary>
+        /// <summary>
+        /// The entity has no settings blocks: there is nothing to push or read back.
+        /// </summary>
+        public Task<bool> UpdateSettings(EntityModel entityModel = null)
+        {
+            return Task.FromResult(false);
+        }
+
+        public Dictionary<string, object> ReadSettings()
+        {
+            return new Dictionary<string, object>();
+        }
+
+        public Task<bool> RunCommand(string commandName, Dictionary<string, object> payload = null)
+        {
+            throw new NotSupportedException();
+        }
+
         public async Task WriteTag(TagModel tag)
         {
             var command = new WriteTagCommand(tag, EntityModel.Meta, _transport);

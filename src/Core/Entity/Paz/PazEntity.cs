@@ -157,7 +157,7 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
             return;
         switch (_pazData.Info.State)
         {
-            case PazStateEnum.Close:
+            case PazStateEnum.Block:
                 break;
         }
     }
@@ -330,7 +330,7 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
             throw new AsnIsUnderExternalControlException();
 
         _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command),
-            (int)PazCommandEnum.ClearError);
+            (int)PazCommandEnum.ClearBlock);
         await WaitCommandWrite(_pazData.Info.State);
     }
 
@@ -400,7 +400,7 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
             return;
 
         _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand),
-            (ushort)CommandControlEnum.InterceptionRequest);
+            (ushort)SourceControlCommand.Require);
         // Setting the state right after the write starts both the wait below and the one-minute
         // timeout in ProcessInterceptionControl.
         ChangeInterceptionState(AsnInterceptionState.InterceptionControl);
@@ -423,7 +423,7 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
         if (_pazData.InterceptionState == AsnInterceptionState.ExternalRequestInterceptionControl)
         {
             _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand),
-                (ushort)CommandControlEnum.InterceptionConfirm);
+                (ushort)SourceControlCommand.Confirm);
             ChangeInterceptionState(AsnInterceptionState.ConfirmExternalRequestInterceptionControl);
             await WaitChangedInterceptionState(_pazData.InterceptionState);
             return;
@@ -434,7 +434,7 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
         if (_pazData.InterceptionState == AsnInterceptionState.Empty)
         {
             _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand),
-                (ushort)CommandControlEnum.Release);
+                (ushort)SourceControlCommand.Release);
             ChangeInterceptionState(AsnInterceptionState.ReleaseControl);
             await WaitChangedInterceptionState(_pazData.InterceptionState);
         }
@@ -452,7 +452,7 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
         if (_pazData.InterceptionState == AsnInterceptionState.ExternalRequestInterceptionControl)
         {
             _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand),
-                (ushort)CommandControlEnum.InterceptionDecline);
+                (ushort)SourceControlCommand.Decline);
             ChangeInterceptionState(AsnInterceptionState.DeclineExternalRequestInterceptionControl);
             await WaitChangedInterceptionState(_pazData.InterceptionState);
         }
@@ -471,7 +471,7 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
             DateTime.Now.Subtract(_pazData.ChangedInterceptionState.Value) > TimeSpan.FromMinutes(1))
         {
             _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand),
-                (ushort)CommandControlEnum.Wait);
+                (ushort)SourceControlCommand.NoCommand);
             ChangeInterceptionState(AsnInterceptionState.Empty);
         }
 
@@ -483,7 +483,7 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
             if (_pazData.InterceptionState == AsnInterceptionState.DeclineExternalRequestInterceptionControl)
                 _transport.WriteRegister(
                     (ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand),
-                    (ushort)CommandControlEnum.Wait);
+                    (ushort)SourceControlCommand.NoCommand);
 
             if (_pazData.InterceptionState is not AsnInterceptionState.Empty
                 and not AsnInterceptionState.InterceptionControl
@@ -504,7 +504,7 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
             // Confirm closes the exchange: the register goes back to Wait and the state is
             // cleared.
             _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.SourceCommand),
-                (ushort)CommandControlEnum.Wait);
+                (ushort)SourceControlCommand.NoCommand);
             ChangeInterceptionState(AsnInterceptionState.Empty);
         }
     }

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Sakura.Core.Common.TemplateEngine;
-using Sakura.Modules.Alarm.Enums;
 using Sakura.Modules.Alarm.Interfaces;
 using Sakura.Request;
 using Sakura.Utils.Extensions;

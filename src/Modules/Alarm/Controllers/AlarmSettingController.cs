@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using Sakura.Modules.Alarm.Models;
-using Sakura.Modules.Configuration.Controllers;
+using Newtonsoft.Json;
+using Sakura.Modules.Configuration.Models;
 using Sakura.Modules.Entity.Interfaces;
 using Sakura.Modules.Glossary.AlarmPriority.Interfaces;
 using Sakura.Modules.Glossary.Instruction.Interfaces;
@@ -31,48 +32,62 @@ public class AlarmSettingController : ControllerBase
     /// </summary>
     public async Task<ActionResult> GetAsync()
     {
-        var items = await _entityRepository.GetListAsync();
+        var items = await _entityRepository.GetAsync();
         var list = new List<AlarmSettingModel>();
-        var priorities = await _alarmPriorityRepository.GetListAsync();
-        var instructions = await _instructionRepository.GetListAsync();
+        var priorities = await _alarmPriorityRepository.GetAsync();
+        var instructions = await _instructionRepository.GetAsync();
         foreach (var item in items)
         {
-            // Entities without a payload, or owned by another module, are skipped.
-            if (item?.Meta?.Payload == null || item.Meta.ModuleId != ConfigurationController.ModuleId) continue;
-            foreach (var row in item.Meta.Payload.Values)
+            // Entities without a meta, or without attributes in it, are skipped.
+            var meta = item?.Meta == null ? null : JsonConvert.DeserializeObject<ConfigurationMetaModel>(item.Meta);
+            if (meta?.Attributes == null) continue;
+            foreach (var (group, row) in meta.Attributes)
             {
                 foreach (var column in row)
                 {
-                    foreach (var alarm in column.Alarms.LimitAlarms)
+                    foreach (var alarm in column.LimitAlarm ?? [])
                     {
                         // Limit alarms need an instruction and a nonzero priority. The fallback
-                        // text names each set threshold: Lower 5 and Upper 90 yield both phrases,
-                        // while an unset one leaves blank spaces.
+                        // text names the threshold.
                         if (alarm.Instruction != null && alarm.Priority != 0)
                         {
+                            var priority = priorities.Find(u => u.Priority == alarm.Priority);
+                            var instruction = instructions.Find(u => u.Code == alarm.Instruction);
                             list.Add(new AlarmSettingModel()
                             {
-                                Category = nameof(column.Category),
-                                Instruction = instructions.Find(u => u.Code == alarm.Instruction),
-                                Priority = priorities.Find(u => u.Priority == alarm.Priority),
-                                Description = alarm.Message ??
-                                              $"{column.Category} {item.Name} {(alarm.Lower != null ? $"extend to {alarm.Lower} threshold" : "")} {(alarm.Upper != null ? $"exceed to {alarm.Upper} threshold" : "")}",
+                                EntityId = item.Id,
+                                Tag = $"{group}.{column.Name}",
+                                Operator = alarm.Operator,
+                                Value = alarm.Value,
+                                AlarmPriorityId = priority?.Id,
+                                AlarmPriority = priority,
+                                InstructionId = instruction?.Id,
+                                Instruction = instruction,
+                                Description = alarm.Description ??
+                                              $"{column.Category} {item.Name} {alarm.Operator} {alarm.Value} threshold",
                             });
                         }
                     }
-                    foreach (var alarm in column.DataItems)
+                    foreach (var data in column.Data ?? [])
                     {
+                        var alarm = data.StateAlarm;
                         // A missing StateAlarm passes the priority test, since null differs from
                         // 0, and is then rejected by the instruction test.
-                        if (alarm.StateAlarm?.Priority != 0 && alarm.StateAlarm?.Instruction != null)
+                        if (alarm?.Priority != 0 && alarm?.Instruction != null)
                         {
+                            var priority = priorities.Find(u => u.Priority == alarm.Priority);
+                            var instruction = instructions.Find(u => u.Code == alarm.Instruction);
                             list.Add(new AlarmSettingModel()
                             {
-                                Category = nameof(column.Category),
-                                Instruction = instructions.Find(u => u.Code == alarm.StateAlarm.Instruction),
-                                Priority = priorities.Find(u => u.Priority == alarm.StateAlarm.Priority),
-                                Description = alarm.StateAlarm.Message ??
-                                              $"{column.Category} {item.Name} {nameof(column.DataItems)}/{alarm.Address}"
+                                EntityId = item.Id,
+                                Tag = $"{group}.{column.Name}[{data.Key}]",
+                                State = alarm.Value,
+                                AlarmPriorityId = priority?.Id,
+                                AlarmPriority = priority,
+                                InstructionId = instruction?.Id,
+                                Instruction = instruction,
+                                Description = alarm.Description ??
+                                              $"{column.Category} {item.Name} {nameof(column.Data)}/{data.Key}"
                             });
                         }
                     }

@@ -223,9 +223,7 @@ namespace Sakura.Modules.App.Controllers
 
         private async Task<System.Collections.Generic.IEnumerable<object>> GetUnits()
         {
-            // Units are not filtered by IsActual, unlike most lists here. In the entity
-            // projection, DataSymbol.Value is emitted under the name "Value". In a translated
-            // query, a missing DataSymbol yields null rather than throwing.
+            // Units are not filtered by IsActual, unlike most lists here.
             var data = await this._unitRepository
             .GetAsQueryable()
             .Select(u =>
@@ -235,7 +233,7 @@ namespace Sakura.Modules.App.Controllers
                 u.Name,
                 u.Type,
                 u.State,
-                u.Script,
+                u.Config,
                 Entities = u
                 .Entities
                 .Select(r =>
@@ -244,10 +242,7 @@ namespace Sakura.Modules.App.Controllers
                     r.Id,
                     r.Name,
                     r.Type,
-                    r.DataSymbol.Value,
-                    r.AsnState,
-                    r.AsnMixState,
-                    r.AsnMixComment,
+                    r.Config,
                 })
                 .ToList(),
             })
@@ -296,7 +291,7 @@ namespace Sakura.Modules.App.Controllers
 
         private async Task<System.Collections.Generic.IEnumerable<object>> GetDashboards()
         {
-            // Only actual dashboards are sent, each with its Environment.
+            // Only actual dashboards are sent, each with its Config.
             var data = await this._dashboardRepository
             .GetAsQueryable()
             .Where(u => u.IsActual)
@@ -305,7 +300,7 @@ namespace Sakura.Modules.App.Controllers
             {
                 u.Id,
                 u.Name,
-                u.Environment,
+                u.Config,
             })
             .ToListAsync();
 
@@ -323,7 +318,7 @@ namespace Sakura.Modules.App.Controllers
                 u.Id,
                 u.Name,
                 u.Description,
-                u.Type,
+                u.Code,
             })
             .ToListAsync();
 
@@ -351,12 +346,12 @@ namespace Sakura.Modules.App.Controllers
             new
             {
                 u.Id,
-                u.InputId,
+                u.EntityId,
                 u.Name,
-                u.Eng,
-                u.Description,
-                u.DataType,
-                u.DecimalPlacesCount,
+                u.Tag,
+                u.Format,
+                u.Color,
+                u.Config,
             })
             .ToListAsync();
 
@@ -365,8 +360,7 @@ namespace Sakura.Modules.App.Controllers
 
         private async Task<System.Collections.Generic.IEnumerable<object>> GetGlossaryByMeta()
         {
-            // Each glossary meta entry carries its RootsBuilded list inline as a nested
-            // collection. There is no IsActual filter on either level.
+            // There is no IsActual filter.
             var data = await this._glossaryMetaRepository
             .GetAsQueryable()
             .Select(u =>
@@ -374,21 +368,9 @@ namespace Sakura.Modules.App.Controllers
             {
                 u.Id,
                 u.Name,
-                u.Script,
-                u.Env,
-                RootsBuilded = u
-                .RootsBuilded
-                .Select(p =>
-                new
-                {
-                    p.Id,
-                    p.Name,
-                    p.Description,
-                    p.EntityType,
-                    p.Attributes,
-                    p.Buttons,
-                })
-                .ToList(),
+                u.Description,
+                u.Attributes,
+                u.Config,
             })
             .ToListAsync();
 

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Sakura.Core.Common.TemplateEngine;
-using Sakura.Exceptions.Common;
 using Sakura.Models;
 using Sakura.Modules.Document.Interfaces;
 using Sakura.Modules.Document.Models;

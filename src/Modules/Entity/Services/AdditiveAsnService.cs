@@ -1,10 +1,7 @@
 using System;
 using System.Threading.Tasks;
-using Sakura.Core.Additive.Controllers;
-using Sakura.Core.Additive.Interfaces;
 using Sakura.Core.Domain.Repositories;
 using Sakura.Core.Exceptions;
-using Sakura.Core.Framework.Extensions;
 using Sakura.Modules.Entity.Models;
 using Sakura.Modules.Entity.Interfaces;
 using Sakura.Modules.Event.Enums;

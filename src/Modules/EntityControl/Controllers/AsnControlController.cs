@@ -6,7 +6,6 @@ using Sakura.Modules.Operation.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
-using Sakura.Core.Asn.Models;
 
 namespace Sakura.Modules.EntityControl.Controllers;
 

@@ -257,7 +257,7 @@ public class AsnControlService : IAsnControlService
         var (asn, asnControl) = await GetAsnControl(asnId);
         // A true result is logged as service mode enabled, false as disabled.
         var state = asnControl.ToggleServiceMode();
-        var evAction = state ? EventAction.ModeServiceEnable : EventAction.ModeServiceDisable;
+        var evAction = state ? EventAction.SetAsnServiceMode : EventAction.ResetAsnServiceMode;
         eventService.Add(evAction, new { asn.Id, asn.Name });
     }
 

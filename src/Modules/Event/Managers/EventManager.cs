@@ -50,9 +50,10 @@ public class EventManager
         };
     }
     /// <summary>
-    /// The payload is serialized now, so later changes to the object are not recorded.
+    /// The payload is serialized now, so later changes to the object are not recorded. An
+    /// integration's events name it in their payload; integrationId is not stored apart.
     /// </summary>
-    public void Add(EventAction action, object payload, int? userId = null, long? entityId = null)
+    public void Add(EventAction action, object payload, int? userId = null, long? entityId = null, int? integrationId = null)
     {
         var modelEvent = new EventModel()
         {

@@ -23,5 +23,16 @@ namespace Sakura.Modules.Glossary.DocumentType
             builder.AddScoped<IDocumentTypeService, DocumentTypeService>();
             builder.AddScoped<IDocumentTypeRepository, DocumentTypeRepository>();
         }
+
+        /// <summary>
+        /// Like the other glossaries: soft-deleted rows hidden, Layout and Attributes as json.
+        /// </summary>
+        public void SetupContext(ModelBuilder builder)
+        {
+            builder.Entity<DocumentTypeModel>().ToTable("DocumentType", "glossary");
+            builder.Entity<DocumentTypeModel>().HasQueryFilter(u => u.Deleted == null);
+            builder.Entity<DocumentTypeModel>().Property(u => u.Layout).HasColumnType("json");
+            builder.Entity<DocumentTypeModel>().Property(u => u.Attributes).HasColumnType("json");
+        }
     }
 }

@@ -34,8 +34,8 @@ namespace Sakura.Modules.Glossary.User
       // Roles are stored as a PostgreSQL array of enum member names. Renaming a UserRole member
       // makes existing rows fail to parse on read.
       builder.Entity<UserModel>()
-        .Property(p => p.Roles)
-        .HasPostgresArrayConversion(v => v.ToString(), v => (UserRole)Enum.Parse(typeof(UserRole), v));
+        .PrimitiveCollection(p => p.Roles)
+        .ElementType().HasConversion<string>();
     }
   }
 }

@@ -13,6 +13,9 @@ namespace Sakura.Modules.GlossaryMeta.Interfaces
     Task<GlossaryMetaModel> CreateAsync(GlossaryMetaModel data);
     Task<List<GlossaryMetaModel>> ImportAsync(List<GlossaryMetaModel> items);
     Task<GlossaryMetaModel> UpdateAsync(int id, GlossaryMetaModel data);
+    /// <summary>
+    /// Unlike IGlossaryService, DeleteAsync here has no force option.
+    /// </summary>
     Task<GlossaryMetaModel> DeleteAsync(int id);
   }
 }

@@ -207,7 +207,7 @@ namespace Sakura.Modules.Integration.BackgroundServices
                 // names.
                 var query = queryBuilder
                     .Query(group.TableName)
-                    .Select(group.ResourceColumnMapping.Select(u => $"{u.Value} as {u.Key}"))
+                    .Select(group.ResourceColumnMapping.Select(u => $"{u.Value} as {u.Key}").ToArray())
                     .Select($"{group.PrimaryColumn} as {PrimaryColumnName}", 
                         $"{group.UpdatedColumn} as {UpdatedColumnName}");
 

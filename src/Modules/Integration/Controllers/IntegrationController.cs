@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using Sakura.Core;
-using Sakura.Core.Application;
 using Sakura.Modules.Integration.Dto;
 using Sakura.Modules.Integration.Interfaces;
 

@@ -5,6 +5,6 @@ namespace Sakura.Modules.Integration.Enums
 		/// <summary>
 		/// Postgres is the only member, so it is also the default, zero.
 		/// </summary>
-		Postgres
+		PostgreSql
 	}
 }

@@ -12,5 +12,5 @@ public enum IntegrationModbusType
     [Description("Rtu (через COM порт)")]
     Rtu,
     [Description("Ascii (через COM порт)")]
-    RtuAscii
+    Ascii
 }

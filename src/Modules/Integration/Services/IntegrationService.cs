@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Sakura.Core.Enums;
 using Sakura.Core.Exceptions;
 using Sakura.Modules.Auth.Services;
 using Sakura.Modules.Event.Enums;

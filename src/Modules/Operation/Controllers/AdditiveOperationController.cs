@@ -4,13 +4,10 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using Sakura.Core.Common.TemplateEngine;
 using Sakura.Models;
-using Sakura.Modules.Analyzer;
-using Sakura.Modules.Autoklave.Models;
 using Sakura.Modules.Operation.Interfaces;
 using Sakura.Modules.Operation.Models;
 using Sakura.Request;
 using Sakura.Utils.Extensions;
-using Sakura.Utils.Helpers;
 
 namespace Sakura.Modules.Operation.Controllers;
 

@@ -6,7 +6,6 @@ using Sakura.Core.Common.TemplateEngine;
 using Sakura.Modules.Trend.Interfaces;
 using Sakura.Modules.Trend.Models;
 using Sakura.Request;
-using Sakura.Response;
 using Sakura.Utils.Extensions;
 
 namespace Sakura.Modules.Trend.Controllers;
@@ -52,8 +51,8 @@ public class TrendController: ControllerBase
             .ToListAsync();
 
         // The template receives Time and the parsed values per row.
-        var result = await _reportGenerator.Build(templateId, items);
+        var result = await _reportGenerator.Generate(templateId, items);
         
-        return new XlsxFileResponse(result, result.FileName);
+        return Results.File(result.Content, result.ContentType, "Trend");
     }
 }

@@ -2,7 +2,6 @@ using Sakura.Core.Entity.Asn.Enums;
 using Sakura.Core.Entity.Common;
 using Sakura.Core.Unit.Common.Helpers;
 using Sakura.Core.Unit.Common.Models;
-using Sakura.Core.Unit.Models;
 
 namespace Sakura.Core.Entity.Asn.MappingTable
 {

@@ -3,7 +3,6 @@ using Sakura.Core.Entity.Common;
 using Sakura.Core.Unit;
 using Sakura.Core.Unit.Common.Helpers;
 using Sakura.Core.Unit.Common.Models;
-using Sakura.Core.Unit.Models;
 using System;
 
 namespace Sakura.Core.Entity.Asn.MappingTable

@@ -1,6 +1,5 @@
 using Sakura.Core.Entity.Asn.Enums;
 using Sakura.Core.Unit.Common.Models;
-using Sakura.Core.Unit.Models;
 using System;
 using System.Linq;
 using System.Text;

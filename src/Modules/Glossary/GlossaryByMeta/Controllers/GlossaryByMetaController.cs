@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Sakura.Core.Domain.Repositories;
-using Sakura.Core.Extensions;
 using Sakura.Modules.Glossary.GlossaryByMeta.Interfaces;
 using Sakura.Modules.Glossary.GlossaryByMeta.Models;
 

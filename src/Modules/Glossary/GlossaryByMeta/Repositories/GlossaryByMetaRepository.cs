@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Sakura.Core;
 using Sakura.Core.Domain.Repositories;
-using Sakura.Core.Extensions;
 using Sakura.Modules.Glossary.GlossaryByMeta.Interfaces;
 using Sakura.Modules.Glossary.GlossaryByMeta.Models;
 

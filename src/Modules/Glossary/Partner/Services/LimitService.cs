@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Sakura.Core.Exceptions;
-using Sakura.Core.Infrastructure.Attributes;
 using Sakura.Modules.Glossary.Partner.Interfaces;
 using Sakura.Modules.Glossary.Partner.Models;
 using Sakura.Modules.Event.Enums;

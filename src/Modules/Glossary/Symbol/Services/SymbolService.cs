@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Sakura.Core.Components;
 using Sakura.Modules.Event.Enums;
 using Sakura.Modules.Glossary.Symbol.Interfaces;
 using Sakura.Modules.Glossary.Symbol.Models;

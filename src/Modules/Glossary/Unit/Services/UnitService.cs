@@ -1,4 +1,3 @@
-using Sakura.Core.Domain.Errors;
 using Sakura.Core.Exceptions;
 using Sakura.Modules.Entity.Interfaces;
 using Sakura.Modules.EntityControl.Interfaces;
@@ -61,6 +60,18 @@ namespace Sakura.Modules.Glossary.Unit.Services
             await _eventService.AddAsync(EventAction.AddUnit, item.Id, item);
 
             return item;
+        }
+
+        public async Task<List<UnitModel>> ImportAsync(List<UnitModel> data)
+        {
+            var createdItems = new List<UnitModel>();
+
+            foreach (var item in data)
+            {
+                createdItems.Add(await CreateAsync(item));
+            }
+
+            return createdItems;
         }
 
         public async Task<UnitModel> UpdateAsync(int id, UnitModel data)

@@ -1,5 +1,3 @@
-using Sakura.Modules.Glossary.UserNotification.Models;
-using Sakura.Modules.Glossary.UserPackage.Models;
 
 namespace Sakura.Modules.Glossary.User.Models
 {

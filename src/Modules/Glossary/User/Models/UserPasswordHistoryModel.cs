@@ -1,4 +1,3 @@
-using Sakura.Modules.Glossary.UserPackage.Models;
 
 namespace Sakura.Modules.Glossary.User.Models
 {

@@ -3,7 +3,6 @@ using Sakura.Core;
 using Sakura.Core.Domain.Repositories;
 using Sakura.Modules.Glossary.User.Interfaces;
 using Sakura.Modules.Glossary.User.Models;
-using Sakura.Modules.Integrations.Vtrans.Models;
 
 namespace Sakura.Modules.Glossary.User.Repositories
 {

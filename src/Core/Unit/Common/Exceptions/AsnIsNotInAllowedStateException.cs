@@ -1,0 +1,6 @@
+namespace Sakura.Core.Unit.Common.Exceptions
+{
+    public class AsnIsNotInAllowedStateException : SakuraUnitException
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Sakura.Core.Domain.Repositories;
+using Sakura.Modules.App.Models;
+
+namespace Sakura.Modules.App.Interfaces
+{
+	public interface IDbDumpRepository : IAsyncRepository<DbDumpModel>
+	{
+	}
+}

@@ -1,0 +1,9 @@
+using Sakura.Core.Domain.Repositories;
+using Sakura.Modules.Entity.Models;
+
+namespace Sakura.Modules.Entity.Interfaces
+{
+    public interface IAdditiveAsnRepository : IAsyncRepository<AdditiveAsnModel>
+    {
+    }
+}

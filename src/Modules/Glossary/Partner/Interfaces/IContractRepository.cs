@@ -1,0 +1,9 @@
+using Sakura.Core.Domain.Repositories;
+using Sakura.Modules.Glossary.Partner.Models;
+
+namespace Sakura.Modules.Glossary.Partner.Interfaces
+{
+    public interface IContractRepository : IAsyncRepository<ContractModel>
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Sakura.Core.Domain.Repositories;
+using Sakura.Modules.Glossary.User.Models;
+
+namespace Sakura.Modules.Glossary.User.Interfaces
+{
+    public interface IUserRepository : IAsyncRepository<UserModel>
+    {
+    }
+}

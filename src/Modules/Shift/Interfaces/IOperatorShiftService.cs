@@ -1,0 +1,6 @@
+namespace Sakura.Modules.Shift.Interfaces
+{
+    public interface IOperatorShiftService : IShiftService
+    {
+    }
+}

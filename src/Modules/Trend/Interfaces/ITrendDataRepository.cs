@@ -1,0 +1,9 @@
+using Sakura.Core.Domain.Repositories;
+using Sakura.Modules.Trend.Models;
+
+namespace Sakura.Modules.Trend.Interfaces
+{
+    public interface ITrendDataRepository : IAsyncRepository<TrendDataModel>
+    {
+    }
+}
