@@ -56,6 +56,7 @@ namespace Sakura.Core.Domain.Repositories
         public virtual async Task<TModel> CreateAsync(TModel entity)
         {
             context.Set<TModel>().Add(entity);
+            KeepStoredRelated(entity);
             await context.SaveChangesAsync();
             context.ChangeTracker.Clear();
             return entity;
@@ -65,6 +66,7 @@ namespace Sakura.Core.Domain.Repositories
         {
             var list = entities.ToList();
             context.Set<TModel>().AddRange(list);
+            list.ForEach(u => KeepStoredRelated(u));
             await context.SaveChangesAsync();
             context.ChangeTracker.Clear();
             return list;
@@ -73,9 +75,27 @@ namespace Sakura.Core.Domain.Repositories
         public virtual async Task<TModel> UpdateAsync(TModel entity)
         {
             context.Entry(entity).State = EntityState.Modified;
+            KeepStoredRelated(entity);
             await context.SaveChangesAsync();
             context.ChangeTracker.Clear();
             return entity;
+        }
+
+        /// <summary>
+        /// Related objects that already have a stored key (loaded rows hung on a navigation) are
+        /// left as they are: only new related objects are inserted with the entity.
+        /// </summary>
+        private void KeepStoredRelated(TModel entity)
+        {
+            context.ChangeTracker.DetectChanges();
+            foreach (var entry in context.ChangeTracker.Entries().ToList())
+            {
+                if (entry.Entity != entity && entry.State == EntityState.Added && entry.IsKeySet &&
+                    entry.Metadata.FindPrimaryKey()!.Properties.All(u => u.ValueGenerated == Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.OnAdd))
+                {
+                    entry.State = EntityState.Unchanged;
+                }
+            }
         }
 
         public virtual async Task<TModel> DeleteAsync(int id)
