@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Sakura.Core;
 using Sakura.Core.Common;
 using Sakura.Modules.App.Models.Settings;
+using Sakura.Modules.Event.Enums;
 using Sakura.Modules.Glossary.User.Models;
 using Sakura.Modules.Glossary.User.Services;
 using Sakura.Tests.Infrastructure;
@@ -58,29 +59,48 @@ public class AuthTests : IClassFixture<NormalModeFixture>
 
     /// <summary>
     /// Failed logins are events, and EventManager stores its batch ten seconds after the batch's
-    /// first event: the lock takes hold once the failures are stored, and a right password is
-    /// refused too while it holds.
+    /// first event: failures count once they are stored. They count from the last successful
+    /// login, and while the lock holds a right password is refused too.
     /// </summary>
     [Fact]
-    public async Task LoginIsLockedOnceTheConfiguredFailedAttemptsAreStored()
+    public async Task LoginIsLockedOnceTheConfiguredFailedAttemptsSinceTheLastLoginAreStored()
     {
         await _factory.CreateUserClientAsync("locked-user", "secret1", UserRole.Operator);
         var client = _factory.CreateClient();
-        for (var i = 0; i < 5; i++)
+        async Task Fail(int times)
         {
-            Assert.Equal(HttpStatusCode.NotFound, (await Login(client, new { name = "locked-user", password = "wrong" })).StatusCode);
+            for (var i = 0; i < times; i++)
+            {
+                Assert.Equal(HttpStatusCode.NotFound, (await Login(client, new { name = "locked-user", password = "wrong" })).StatusCode);
+            }
         }
 
+        await Fail(4);
+        Assert.Equal(HttpStatusCode.OK, (await Login(client, new { name = "locked-user", password = "secret1" })).StatusCode);
+        await Fail(4);
         var until = DateTime.Now.AddSeconds(20);
+        while (await StoredFailures("locked-user") < 8 && DateTime.Now < until)
+        {
+            await Task.Delay(500);
+        }
+        await Fail(1);
+
         HttpResponseMessage response;
         do
         {
             await Task.Delay(500);
             response = await Login(client, new { name = "locked-user", password = "wrong" });
-        } while (response.StatusCode == HttpStatusCode.NotFound && DateTime.Now < until);
+        } while (response.StatusCode == HttpStatusCode.NotFound && DateTime.Now < until.AddSeconds(20));
 
         Assert.Equal("MaxFailedLoginAttemptsException", await ErrorTitle(response));
         Assert.Equal("MaxFailedLoginAttemptsException", await ErrorTitle(await Login(client, new { name = "locked-user", password = "secret1" })));
+    }
+
+    private async Task<int> StoredFailures(string name)
+    {
+        using var scope = _factory.Services.CreateScope();
+        var context = scope.ServiceProvider.GetRequiredService<ApplicationContext>();
+        return await context.Events.CountAsync(e => e.Action == EventAction.FailedLogin && context.Users.Any(u => u.Id == e.UserId && u.Name == name));
     }
 
     [Fact]
