@@ -135,7 +135,7 @@ public class VerificationProtocolController : ControllerBase
         if (document == null || templateReport == null)
             return NotFound();
 
-        var template = HandlebarsDotNet.Handlebars.Compile(templateReport.TemplateContent.ToString());
+        var template = HandlebarsDotNet.Handlebars.Compile(System.Text.Encoding.UTF8.GetString(templateReport.TemplateContent));
 
         return template(document);
     }

@@ -117,6 +117,12 @@ public class ReportGenerator
 
         foreach (PropertyInfo property in properties)
         {
+            // An indexer (Chars, Item) has no value of its own.
+            if (property.GetIndexParameters().Length > 0)
+            {
+                continue;
+            }
+
             var val = property.GetValue(data);
 
             // Null values, including empty nullable value types, are kept as explicit null
@@ -136,7 +142,7 @@ public class ReportGenerator
             {
                 result.Add(property.Name, dateTimeOffset.ToString("HH:mm:ss dd.MM.yyyy"));
             }
-            else if (property.PropertyType.IsValueType || property.PropertyType == typeof(string))
+            else if (val.GetType().IsValueType || val is string)
             {
                 result.Add(property.Name, val);
             }
@@ -157,7 +163,8 @@ public class ReportGenerator
                 var idx = 0;
                 foreach (var v2 in enumerable)
                 {
-                    var innerFlat = TransformDataToFlatDictionary(v2);
+                    // A dictionary item (a row of the free report) gives its entries, one level deep.
+                    var innerFlat = v2 is IDictionary<string, object> row ? row : TransformDataToFlatDictionary(v2);
                     foreach (var (name, value) in innerFlat)
                     {
                         // Indexes are zero-based. Dictionary.Add throws if two paths produce the

@@ -80,16 +80,16 @@ public class ShiftReportGenerator
         var events = (await _eventRepository.GetAsMinimalQueryable()
             .Where(u => u.Time >= shift.StartTime && u.Time <= shift.EndTime && u.UserId == shift.UserId)
             .ToListAsync())
-            .Select(u => new { u.Id, u.EntityId, u.Time, u.Action, ActionString = EventActionLocale.ToString(u.Action), u.Payload, Description = EventActionLocale.FormatDescription(u.Action, u.Payload) });
+            .Select(u => new { u.Id, u.EntityId, u.Time, u.Action, FormatAction = EventActionLocale.ToString(u.Action), u.Payload, FormatPayload = EventActionLocale.FormatDescription(u.Action, u.Payload) });
 
-        // Volume and Mass are sums over the listed operations and are 0 when there are none.
+        // TotalVolume and TotalMass are sums over the listed operations and are 0 when there are none.
         return new
         {
             User = new UserDto(userManagerService.Current),
             Shift = new ShiftDto(shift),
             Operations = operations,
-            Volume = operations.Sum(u => u.Volume),
-            Mass = operations.Sum(u => u.Mass),
+            TotalVolume = operations.Sum(u => u.Volume),
+            TotalMass = operations.Sum(u => u.Mass),
             Documents = documents,
             Events = events,
         };

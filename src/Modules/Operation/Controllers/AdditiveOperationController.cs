@@ -80,8 +80,8 @@ public class AdditiveOperationController : ControllerBase
             new
             {
                 Operations = operations,
-                Volume = operations.Sum(u => u.Volume),
-                Mass = operations.Sum(u => u.Mass),
+                TotalVolume = operations.Sum(u => u.Volume),
+                TotalMass = operations.Sum(u => u.Mass),
             });
 
         // "AdditiveOperation" is the download name sent to the client.

@@ -76,8 +76,8 @@ public class OperationController : ControllerBase
             new
             {
                 Operations = operations,
-                Volume = operations.Sum(u => u.Volume),
-                Mass = operations.Sum(u => u.Mass),
+                TotalVolume = operations.Sum(u => u.Volume),
+                TotalMass = operations.Sum(u => u.Mass),
             });
 
         return Results.File(result.Content, result.ContentType, "Operation");

@@ -96,7 +96,7 @@ namespace Sakura.Modules.Shift.Controllers
 
             // The template is compiled on every call, so an edited stored template takes effect on
             // the next request.
-            var template = Handlebars.Compile(templateReport.TemplateContent.ToString());
+            var template = Handlebars.Compile(System.Text.Encoding.UTF8.GetString(templateReport.TemplateContent));
             return template(new { shift, operations });
         }
 
@@ -113,7 +113,7 @@ namespace Sakura.Modules.Shift.Controllers
             if (shift is null || templateReport is null)
                 return NotFound();
 
-            var template = Handlebars.Compile(templateReport.TemplateContent.ToString());
+            var template = Handlebars.Compile(System.Text.Encoding.UTF8.GetString(templateReport.TemplateContent));
             // Stored templates refer to the names shift, operations and verificationProtocols, so
             // renaming these properties breaks them.
             return template(

@@ -23,7 +23,7 @@ public class UserDto
     {
         AccessCardId = user.AccessCardId;
         Name = user.Name;
-        LastName = user.Name;
+        LastName = user.LastName;
         FirstName = user.FirstName;
         SecondName = user.SecondName;
         Position = user.Position;
