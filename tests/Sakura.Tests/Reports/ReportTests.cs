@@ -86,7 +86,6 @@ public class ReportTests : IClassFixture<ReportFixture>
             .GroupBy(u => (int)u["resource"]).ToDictionary(g => g.Key, g => g.Min(u => (int)u["id"]));
         int Seeded(ResourceTypeNumber resource) => seeded[(int)resource];
 
-        int shiftId;
         using (var scope = _fixture.Factory.Services.CreateScope())
         {
             var services = scope.ServiceProvider;
@@ -99,7 +98,7 @@ public class ReportTests : IClassFixture<ReportFixture>
             await services.GetRequiredService<IEntitySignalRepository>().CreateAsync(new EntitySignalModel { EntityId = _fixture.AsnId, TimeOn = DateTimeOffset.Now, Type = AlarmType.Error, Tag = "door", Message = "Door open" });
             await services.GetRequiredService<ITrendDataRepository>().CreateAsync(new TrendDataModel { Time = DateTimeOffset.Now, Data = "{\"1\": 12.5, \"2\": 7}" });
         }
-        shiftId = (int)(await Ok(_fixture.Admin.GetAsync("/api/shift?page=0&size=10&orderBy=Id")))["content"].Single(u => (string)u["userName"] == "Ivan")["id"];
+        var shiftId = (int)(await Ok(_fixture.Admin.GetAsync("/api/shift?page=0&size=10&orderBy=Id")))["content"].Single(u => (string)u["userName"] == "Ivan")["id"];
 
         var cases = new (HttpClient Client, string Url, string[] Expected)[]
         {
@@ -200,7 +199,8 @@ public class ReportTests : IClassFixture<ReportFixture>
                 AsnId = _fixture.AsnId, Operation = _fixture.Operations[1], CreatedAt = DateTime.Now,
                 OperatorShiftId = shifts.OperatorShift.Id, WitnessShiftId = shifts.WitnessShift.Id
             });
-            // Made as VerificationProtocolService.Create makes it, with a document type of its own.
+            // As VerificationProtocolService.Create makes it, but with a document type: Create leaves
+            // DocumentTypeId 0, which the foreign key refuses (the verification issue's part).
             id = (await scope.ServiceProvider.GetRequiredService<IVerificationProtocolRepository>().CreateAsync(new VerificationProtocolModel
             {
                 AsnId = _fixture.AsnId,
