@@ -74,7 +74,7 @@ public class DatabaseCleanerInitializer : IAsyncInitializer
 
                     if (trendsCountRow > 0)
                     {
-                        _eventManager.Add(EventAction.CleanerTrends, new { Count = trendsCountRow });
+                        _eventManager.Add(EventAction.CleanerTrends, new { DeletedRow = trendsCountRow });
                     }
                 }
 
@@ -87,7 +87,7 @@ public class DatabaseCleanerInitializer : IAsyncInitializer
 
                     if (eventsCountRow > 0)
                     {
-                        _eventManager.Add(EventAction.CleanerEvents, new { Count = eventsCountRow });
+                        _eventManager.Add(EventAction.CleanerEvents, new { DeletedRow = eventsCountRow });
                     }
                 }
 
@@ -100,7 +100,7 @@ public class DatabaseCleanerInitializer : IAsyncInitializer
 
                     if (alarmCountRow > 0)
                     {
-                        _eventManager.Add(EventAction.CleanerEntitySignals, new { Count = alarmCountRow });
+                        _eventManager.Add(EventAction.CleanerEntitySignals, new { DeletedRow = alarmCountRow });
                     }
                 }
 
@@ -113,7 +113,7 @@ public class DatabaseCleanerInitializer : IAsyncInitializer
 
                     if (alarmCountRow > 0)
                     {
-                        _eventManager.Add(EventAction.CleanerAlarms, new { Count = alarmCountRow });
+                        _eventManager.Add(EventAction.CleanerAlarms, new { DeletedRow = alarmCountRow });
                     }
                 }
 

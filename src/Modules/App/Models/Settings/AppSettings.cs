@@ -1,3 +1,5 @@
+using Sakura.Modules.Maintenance.Models;
+
 namespace Sakura.Modules.App.Models.Settings
 {
 	/// <summary>
@@ -23,6 +25,8 @@ namespace Sakura.Modules.App.Models.Settings
 		public MetrologySettings MetrologySettings { get; set; } = new();
 
 		public BackupSettings BackupSettings { get; set; } = new();
+
+		public MaintenanceSettingsModel MaintenanceSettings { get; set; } = new();
 
 		public void SetDatabaseConnectionString(string connectionString)
 		{
