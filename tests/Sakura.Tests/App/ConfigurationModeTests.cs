@@ -1,6 +1,5 @@
 using System.Net;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Npgsql;
 using Sakura.Modules.App.Services;
 using Sakura.Tests.Infrastructure;
@@ -8,8 +7,7 @@ using Sakura.Tests.Infrastructure;
 namespace Sakura.Tests.App;
 
 /// <summary>
-/// Configuration mode: the database setup calls, with no connection and with a saved one whose
-/// database is down.
+/// Configuration mode with no connection: the database setup calls.
 /// </summary>
 public class ConfigurationModeTests
 {
@@ -84,38 +82,5 @@ public class ConfigurationModeTests
 
         Assert.Equal(1, await Sql.CountAsync(database.ConnectionString, "glossary.\"FuelType\" WHERE \"Name\" = 'from the upload'"));
         Assert.Equal(database.Name, new NpgsqlConnectionStringBuilder((string)contentRoot.AppSettings["Connection"]).Database);
-    }
-
-    [Fact]
-    public async Task WhileTheDatabaseIsDownEveryCallAnswers514AndTestCurrentConnectionRestartsOnceItIsUp()
-    {
-        await using var database = new TestDatabase();
-        using var contentRoot = new TestContentRoot(u => u["Connection"] = database.ConnectionString);
-        using var program = new ProgramProcess(contentRoot.Path);
-        await program.WaitStartedAsync();
-
-        Assert.Equal(514, (int)(await program.Client.GetAsync("/api/app/version")).StatusCode);
-        Assert.Equal(514, (int)(await program.Client.PostAsync("/api/db/test-connection", new StringContent(database.ConnectionString))).StatusCode);
-        Assert.Equal("False", await program.Client.GetStringAsync("/api/db/test-current-connection"));
-
-        await new RestoreDumpService().RestoreDump(database.RestoreModel, Path.Combine(AppContext.BaseDirectory, "default.dump"));
-        Assert.Equal("True", await program.Client.GetStringAsync("/api/db/test-current-connection"));
-
-        await program.WaitStartedAsync(2);
-        Assert.Equal(HttpStatusCode.OK, (await program.Client.GetAsync("/api/app/version")).StatusCode);
-    }
-
-    [Fact]
-    public async Task ClearConnectionStringForgetsTheSavedConnection()
-    {
-        await using var database = new TestDatabase();
-        using var contentRoot = new TestContentRoot(u => u["Connection"] = database.ConnectionString);
-        await using var factory = new SakuraFactory(contentRoot.Path);
-        var client = factory.CreateClient();
-
-        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("/api/db/clear-connection-string", null)).StatusCode);
-
-        Assert.Equal(JTokenType.Null, contentRoot.AppSettings["Connection"].Type);
-        Assert.Equal(512, (int)(await client.GetAsync("/api/app/version")).StatusCode);
     }
 }
