@@ -21,7 +21,7 @@ public class DatabaseCleanerInitializer : IAsyncInitializer
     private readonly ILogger<DatabaseCleanerInitializer> _logger;
     private readonly Timer _timer;
 
-    public DatabaseCleanerInitializer(RepositoryContextFactory repositoryContextFactory, EventManager eventManager, IWritableOptions<AppSettings> options, ILogger<DatabaseCleanerInitializer> logger)
+    public DatabaseCleanerInitializer(RepositoryContextFactory repositoryContextFactory, EventManager eventManager, IWritableOptions<AppSettings> options, ILogger<DatabaseCleanerInitializer> logger, IHostApplicationLifetime lifetime)
     {
         _repositoryContextFactory = repositoryContextFactory;
         _eventManager = eventManager;
@@ -33,6 +33,8 @@ public class DatabaseCleanerInitializer : IAsyncInitializer
             AutoReset = true
         };
         _timer.Elapsed += OnTimeEvent;
+        // The daily clean-up ends with the host (a restart starts a new one).
+        lifetime.ApplicationStopping.Register(_timer.Stop);
     }
 
     public async Task InitializeAsync()

@@ -15,9 +15,10 @@ public class HubManager
     }
     public async void Emit<T>(T payload)
     {
-        using var scope = _serviceScopeFactory.CreateScope();
         try
         {
+            // Inside the try: an emit after the host has stopped must not end the process.
+            using var scope = _serviceScopeFactory.CreateScope();
             var handlers = scope.ServiceProvider.GetServices<IHubHandler<T>>().ToArray();
 
             foreach (var handler in handlers)
