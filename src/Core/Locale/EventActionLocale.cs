@@ -294,9 +294,9 @@ public class EventActionLocale
             EventAction.UpdateDriver => "Водитель: <b>" + Get(description, "name") + "</b>",
             EventAction.DeleteDriver => "Водитель: <b>" + Get(description, "name") + "</b>",
 
-            EventAction.AddCar => $"Машина: <b>{Get(description, "brand")} ({Get(description, "name")})</b>",
-            EventAction.UpdateCar => $"Машина: <b>{Get(description, "brand")} ({Get(description, "name")})</b>",
-            EventAction.DeleteCar => $"Машина: <b>{Get(description, "brand")} ({Get(description, "name")})</b>",
+            EventAction.AddCar => $"Машина: <b>{Get(description, "brand")} ({Get(description, "number")})</b>",
+            EventAction.UpdateCar => $"Машина: <b>{Get(description, "brand")} ({Get(description, "number")})</b>",
+            EventAction.DeleteCar => $"Машина: <b>{Get(description, "brand")} ({Get(description, "number")})</b>",
 
             EventAction.AddDashboard => "Окно: <b>" + Get(description, "name") + "</b>",
             EventAction.UpdateDashboard => "Окно: <b>" + Get(description, "name") + "</b>",
@@ -306,9 +306,9 @@ public class EventActionLocale
             EventAction.UpdateInstruction => "Инструкция: <b>" + Get(description, "code") + "</b>",
             EventAction.DeleteInstruction => "Инструкция: <b>" + Get(description, "code") + "</b>",
 
-            EventAction.AddAlarmPriority => "Приоритет события: <b>" + Get(description, "code") + "</b>",
-            EventAction.UpdateAlarmPriority => "Приоритет события: <b>" + Get(description, "code") + "</b>",
-            EventAction.DeleteAlarmPriority => "Приоритет события: <b>" + Get(description, "code") + "</b>",
+            EventAction.AddAlarmPriority => "Приоритет события: <b>" + Get(description, "name") + "</b>",
+            EventAction.UpdateAlarmPriority => "Приоритет события: <b>" + Get(description, "name") + "</b>",
+            EventAction.DeleteAlarmPriority => "Приоритет события: <b>" + Get(description, "name") + "</b>",
 
             EventAction.InterceptionEntity => "<b>" + Get(description, "entityName") + "</b>",
             EventAction.ReleaseControlEntity => "<b>" + Get(description, "entityName") + "</b>",

@@ -49,7 +49,7 @@ namespace Sakura.Modules.Glossary.Partner.Services
             contract = await contractRepository.CreateAsync(contract);
             eventService.Add(EventAction.AddContract, contract); 
 
-            return partner;
+            return await partnerRepository.GetAsync(id);
         }
 
 
