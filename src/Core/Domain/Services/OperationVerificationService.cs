@@ -56,6 +56,8 @@ namespace Sakura.Core.Domain.Services
 
             var operation = await operationVerificationRepository.CreateAsync(new()
             {
+                AsnId = filling.AsnId,
+                CreatedAt = DateTime.Now,
                 Operation = filling,
                 OperatorShiftId = _shiftManager.OperatorShift.Id,
                 WitnessShiftId = _shiftManager.WitnessShift.Id,

@@ -70,11 +70,12 @@ namespace Sakura.Core.Domain.Services
                 return protocol;
 
             // The document is tied to the current witness shift. DocumentAccessCheck later allows
-            // changes only from that same shift.
+            // changes only from that same shift. Its type is the first configured document type.
             protocol = new()
             {
                 Document = new()
                 {
+                    DocumentTypeId = options.Value.FillingSettings.DocumentTypeIds?.FirstOrDefault() ?? 0,
                     Number = "?",
                     CreatedAt = DateTimeOffset.Now,
                     ShiftId = _shiftManager.WitnessShift.Id
@@ -85,7 +86,7 @@ namespace Sakura.Core.Domain.Services
             protocol = await verificationProtocolRepository.CreateAsync(protocol);
 
             // The event is raised after saving, so the protocol already has its Id.
-            eventService.Add(EventAction.AddVP, protocol);
+            eventService.Add(EventAction.AddVP, protocol.Document);
            
             // Re-read by id so the result carries the Asn, Document.Shift.User and Operations
             // includes from GetAsQueryable.
@@ -113,7 +114,7 @@ namespace Sakura.Core.Domain.Services
 
             protocol = await verificationProtocolRepository.UpdateAsync(protocol);
 
-            eventService.Add(EventAction.UpdateVP, protocol);
+            eventService.Add(EventAction.UpdateVP, protocol.Document);
 
             return protocol;
         }
@@ -134,7 +135,7 @@ namespace Sakura.Core.Domain.Services
             // Only the Document row is saved; protocol fields are not.
             await documentRepository.UpdateAsync(document.Document);
 
-            eventService.Add(EventAction.CloseVP, document);
+            eventService.Add(EventAction.CloseVP, document.Document);
 
             return document;
         }

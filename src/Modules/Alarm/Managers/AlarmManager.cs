@@ -148,8 +148,8 @@ public class AlarmManager
                             else
                             {
                                 // The condition holds again for a cleared but unacknowledged
-                                // alarm, so it is reopened by removing TimeOff.
-                                var returnAlarms = alarms.Where(u => u.TimeOff.HasValue);
+                                // alarm of this limit, so it is reopened by removing TimeOff.
+                                var returnAlarms = alarms.Where(u => u.ValueLimit == itemValueLimit && u.TimeOff.HasValue);
 
                                 foreach (var returnAlarm in returnAlarms)
                                 {
@@ -163,14 +163,17 @@ public class AlarmManager
                         else
                         {
                             // Each still-active alarm of the tag is checked against its own stored
-                            // limit, since another limit of the tag may still hold.
+                            // limit, since another limit of the tag may still hold. The alarm of this
+                            // limit is checked against the limit value as sent, not as stored text.
                             var activeAlarms = alarms.Where(u => !u.TimeOff.HasValue);
                             
                             foreach (var alarm in activeAlarms)
                             {
                                 var valuesLimit = alarm.ValueLimit!.Split(' ');
 
-                                if(!IsTrueCondition(item.CurrentValue, valuesLimit[1], valuesLimit[0]))
+                                var limitValue = alarm.ValueLimit == itemValueLimit ? item.LimitValue : valuesLimit[1];
+
+                                if(!IsTrueCondition(item.CurrentValue, limitValue, valuesLimit[0]))
                                 {
                                     alarm.TimeOff = item.DateTime;
                                     repository.UpdateAsync(alarm).GetAwaiter().GetResult();

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Sakura.Core.Exceptions;
 using Sakura.Modules.Dashboard.Dto;
 using Sakura.Modules.Dashboard.Interfaces;
 
@@ -39,7 +40,7 @@ namespace Sakura.Modules.Dashboard.Controllers
         public async Task<DashboardModelView> Get(int id)
         {
             var result = await _dashboardRepository
-                .GetAsync(id);
+                .GetAsync(id) ?? throw new ObjectNotFoundException();
 
             return new DashboardModelView(result);
         }

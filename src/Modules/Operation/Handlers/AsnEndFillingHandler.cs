@@ -33,7 +33,7 @@ public class AsnEndFillingHandler : IHubHandler<AsnEndFillingDto>, IHubHandler<A
         eventManager.Add(EventAction.AsnEndFilling, new
         {
             asnId = payload.Asn.Id,
-            name = payload.Asn.Name,
+            asnName = payload.Asn.Name,
             volume = payload.Payload.Volume
         });
 
@@ -51,9 +51,9 @@ public class AsnEndFillingHandler : IHubHandler<AsnEndFillingDto>, IHubHandler<A
         eventManager.Add(EventAction.AsnSyncFilling, new
         {
             asnId = payload.Asn.Id,
-            name = payload.Asn.Name,
+            asnName = payload.Asn.Name,
             volume = payload.Payload.Volume,
-            number = payload.Payload.NumberOperation,
+            currentOperationNumber = payload.Payload.NumberOperation,
             sync = payload.LastOperationNumber
         });
 

@@ -79,7 +79,7 @@ public class AdditiveOperationService : IAdditiveOperationService
             Mass = operation.Mass,
             MeanDensity = operation.MeanDensity,
             LastDensity = operation.LastDensity,
-            MeanTemperature = operation.MeanDensity,
+            MeanTemperature = operation.MeanTemperature,
             LastTemperature = operation.LastTemperature,
             StartVolumeCounter = operation.StartSumVolume,
             StartMassCounter = operation.StartSumMass,

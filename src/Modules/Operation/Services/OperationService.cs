@@ -49,7 +49,8 @@ public class OperationService : IOperationService
 
     /// <summary>
     /// Records a completed filling reported by an ASN. The last external operation number is
-    /// advanced before linking, so it is recorded even when no additive operation matches.
+    /// advanced before linking, so it is recorded even when no additive operation matches. A
+    /// filling of an ASN in verification also gets its verification record.
     /// </summary>
     public async Task<OperationModel> SaveOperation(int asnId, BaseFillingModel baseFilling)
     {
@@ -63,6 +64,11 @@ public class OperationService : IOperationService
         await asnService.UpdateLastExternalNumberOperation(asnId, baseFilling.NumberOperation);
         
         await TryLinkWithAdditiveOperation(operation);
+
+        if (asn.State == AsnState.Verification)
+        {
+            await operationVerificationService.Create(operation);
+        }
 
         return operation;
     }

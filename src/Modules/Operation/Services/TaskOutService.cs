@@ -91,9 +91,10 @@ public class TaskOutService : ITaskOutService
         }
 
         openTaskOut.OperationId = operation.Id;
+        openTaskOut.Operation = operation;
         openTaskOut.ClosedAt = DateTime.Now;
 
-        // The limit is applied after OperationId and ClosedAt are set, and before the task is
+        // The limit is applied after the operation and ClosedAt are set, and before the task is
         // saved.
         if (openTaskOut.LimitId.HasValue)
         {

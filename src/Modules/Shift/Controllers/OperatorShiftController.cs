@@ -40,7 +40,8 @@ namespace Sakura.Modules.Shift.Controllers
         public async Task<ShiftDto?> CloseOperatorSession()
         {
             var shift = await operatorShiftService.Close();
-            return new ShiftDto(shift);
+            // No open shift: nothing was closed.
+            return shift is null ? null : new ShiftDto(shift);
         }
 
         [HttpGet("report/{idTemplate}")]

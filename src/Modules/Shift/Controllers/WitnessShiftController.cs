@@ -60,7 +60,8 @@ namespace Sakura.Modules.Shift.Controllers
         public async Task<ShiftDto?> CloseShift()
         {
             var shift = await witnessShiftService.Close();
-            return new ShiftDto(shift);
+            // No open shift: nothing was closed.
+            return shift is null ? null : new ShiftDto(shift);
         }
 
         [HttpPost("operation-written-off")]
