@@ -8,6 +8,7 @@ using Sakura.Modules.Document.Models;
 using Sakura.Modules.Entity.Models;
 using Sakura.Modules.Glossary.DocumentType.Models;
 using Sakura.Modules.Glossary.User.Models;
+using Sakura.Modules.Glossary.User.Services;
 using Sakura.Modules.Operation.Interfaces;
 using Sakura.Tests.Infrastructure;
 
@@ -125,5 +126,21 @@ public class ShiftTests : IClassFixture<NormalModeFixture>
         Assert.Equal(HttpStatusCode.OK, (await witness.PostAsync("/api/witness-shift/close", null)).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await witness.PostAsync("/api/witness-shift/close", null)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await op.PostAsync("/api/operator-shift/close", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task ClosingAShiftKeepsItsUsersLaterChanges()
+    {
+        var op = await _factory.CreateUserClientAsync("pw-op", "secret1", UserRole.Operator);
+        Assert.Equal(HttpStatusCode.OK, (await op.PostAsync("/api/operator-shift", null)).StatusCode);
+        using (var scope = _factory.Services.CreateScope())
+        {
+            var users = scope.ServiceProvider.GetRequiredService<UserManagerService>();
+            var user = (await users.FindAccountAsync("pw-op", "secret1"))!;
+            await users.UpdatePasswordAsync(user.Id, "secret2");
+        }
+
+        Assert.Equal(HttpStatusCode.OK, (await op.PostAsync("/api/operator-shift/close", null)).StatusCode);
+        await _factory.LoginAsync("pw-op", "secret2");
     }
 }

@@ -25,8 +25,9 @@ public class ShiftRepository : IShiftRepository
     {
         // Stamped with the server's local offset.
         shift.EndTime = DateTimeOffset.Now;
-        // Update writes every column of the passed shift, not only EndTime.
-        context.Set<ShiftModel>().Update(shift);
+        // Writes every column of the passed shift, not only EndTime; its User, cached since the
+        // opening, is left as it is now.
+        context.Entry(shift).State = EntityState.Modified;
         await context.SaveChangesAsync();
         return shift;
     }
