@@ -6,6 +6,8 @@ using Sakura.Core.Unit;
 using Sakura.Core.Unit.Common.Models;
 using Sakura.Modules.App.Models.Settings;
 using Sakura.Modules.Entity.Models;
+using Sakura.Modules.Event.Enums;
+using Sakura.Modules.Event.Managers;
 using Sakura.Modules.Glossary.DocumentType.Models;
 using Sakura.Modules.Glossary.User.Models;
 using Sakura.Modules.Operation.Interfaces;
@@ -84,5 +86,9 @@ public class VerificationTests : IClassFixture<NormalModeFixture>
         // A closed protocol takes no more changes.
         Assert.Equal(HttpStatusCode.NotAcceptable, (await witness.PutAsync($"/api/verification-protocol/{protocolId}", SakuraFactory.Json(new { calibrationPoint = "P2" }))).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await op.GetAsync("/api/verification-protocol/999")).StatusCode);
+
+        Seed.Elapse<EventManager>(_factory);
+        var events = await Seed.GetAsync(op, "/api/event?page=0&size=10&orderBy=Id&filters=" + Seed.Filter("Action", (int)EventAction.CloseVP));
+        Assert.Equal("Протокол поверки: <b>?</b>", (string)Assert.Single(events["content"]!)["formatPayload"]);
     }
 }
