@@ -15,9 +15,9 @@ public class HubManager
     }
     public async void Emit<T>(T payload)
     {
-        using var scope = _serviceScopeFactory.CreateScope();
         try
         {
+            using var scope = _serviceScopeFactory.CreateScope();
             var handlers = scope.ServiceProvider.GetServices<IHubHandler<T>>().ToArray();
 
             foreach (var handler in handlers)

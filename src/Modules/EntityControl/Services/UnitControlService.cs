@@ -23,7 +23,7 @@ namespace Sakura.Modules.EntityControl.Services;
 /// Keeps one running SourceUnit per unit id, together with the unit's entity list, which is used to
 /// find which unit owns a given entity id.
 /// </summary>
-public class UnitControlService : IUnitControlService
+public class UnitControlService : IUnitControlService, IDisposable
 {
     private readonly IServiceProvider _serviceProvider;
     /// <summary>
@@ -156,5 +156,14 @@ public class UnitControlService : IUnitControlService
         unit.Stop();
         units.Remove(unitId);
         return unit;
+    }
+
+    /// <summary>
+    /// The container disposes this singleton when the host stops, so the units stop with it.
+    /// </summary>
+    public void Dispose()
+    {
+        foreach (var unitId in units.Keys.ToList())
+            Remove(unitId);
     }
 }

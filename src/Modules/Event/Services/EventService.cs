@@ -48,7 +48,7 @@ namespace Sakura.Modules.Event.Services
             var item = new EventModel
             {
                 UserId = _userManagerService.Current?.Id, EntityId = entityId, Action = action,
-                Payload = JsonConvert.SerializeObject(payload), Time = DateTimeOffset.Now
+                Payload = JsonConvert.SerializeObject(payload, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }), Time = DateTimeOffset.Now
             };
             // If saving throws, the event is not queued and never gets emitted.
             await _eventRepository.CreateAsync(item);
