@@ -1,5 +1,6 @@
 using System.Net;
 using Newtonsoft.Json.Linq;
+using Sakura.Tests.Infrastructure;
 
 namespace Sakura.Tests.Field;
 
@@ -50,5 +51,44 @@ public class UnitTests : IClassFixture<FieldFixture>
         await Task.Delay(2500);
         Assert.Equal(counter, _field.Device.Read(0, 1)[0]);
         socket.Dispose();
+    }
+
+    [Fact]
+    public async Task UnitWhoseDeviceDoesNotAnswerBacksOffAndItsEntityIsDeletedOnceItStops()
+    {
+        var client = _field.Client;
+        var unit = JObject.Parse(await FieldFixture.OkAsync(client.PostAsync("/api/unit", SakuraFactory.Json(new
+        {
+            name = "Unit without device", pollingRate = 500, type = "UniversalFillingUnit", config = FieldConfig.Unit(DeadPort())
+        }))));
+        var unitId = (int)unit["id"];
+        Assert.Equal(412, (int)(await client.PutAsync($"/api/unit/{unitId}/state?state=ACTIVE", null)).StatusCode);
+
+        var entity = JObject.Parse(await FieldFixture.OkAsync(client.PostAsync("/api/Entity", SakuraFactory.Json(new
+        {
+            unitId, name = "Switch 2", type = "Switch",
+            meta = JObject.Parse(FieldConfig.InitJson(0))["entities"][4]["meta"].ToString()
+        }))));
+        await FieldFixture.OkAsync(client.PutAsync($"/api/unit/{unitId}/state?state=ACTIVE", null));
+
+        // The connection is refused: the unit pauses, and a resume tries again and pauses again.
+        await FieldFixture.WaitAsync(async () => await client.GetStringAsync($"/api/unit/{unitId}/status") == "6");
+        await FieldFixture.OkAsync(client.PostAsync($"/api/unit/{unitId}/resume-execution", null));
+        await FieldFixture.WaitAsync(async () => await client.GetStringAsync($"/api/unit/{unitId}/status") == "6");
+        Assert.Equal(412, (int)(await client.DeleteAsync($"/api/Entity/{entity["id"]}")).StatusCode);
+
+        await FieldFixture.OkAsync(client.PutAsync($"/api/unit/{unitId}/state?state=DEACTIVE", null));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/unit/{unitId}/status")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/Entity/{entity["id"]}")).StatusCode);
+        Assert.DoesNotContain("Switch 2", await client.GetStringAsync("/api/Entity"));
+    }
+
+    private static int DeadPort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 }

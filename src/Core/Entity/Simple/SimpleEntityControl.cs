@@ -269,7 +269,7 @@ namespace Sakura.Core.Entity.Simple
             EntityModel = entityModel;
             // A null setting makes Setup skip the settings command and UpdateSettings throw
             // InvalidOperationException.
-            _setting = JsonConvert.DeserializeObject<ConfigurationSetting>(EntityModel.Setting);
+            _setting = JsonConvert.DeserializeObject<ConfigurationSetting>(EntityModel.Setting ?? "null");
             _meta = JsonConvert.DeserializeObject<SimpleEntityMeta>(EntityModel.Meta);
         }
 
