@@ -30,7 +30,7 @@ public static class FieldConfig
           {"id": 1, "type": "Controller", "attributes": {"name": "Unit 1"},
            "setting": {{{Part(Unit(port), "setting")}}}, "meta": {{{Part(Unit(port), "meta")}}},
            "children": [{"id": 2}, {"id": 3}, {"id": 4}, {"id": 5}]},
-          {"id": 2, "type": "Tzk", "attributes": {"name": "{{{AsnName}}}", "serialNumber": "SN-1"},
+          {"id": 2, "type": "Tzk", "attributes": {"name": "{{{AsnName}}}", "serialNumber": "SN-1"}, "children": [{"id": 3, "as": "additive"}],
            "setting": {{{SettingsAt(400)}}},
            "meta": {"attributes": {"info": [{"name": "currentState", "type": "BitField", "storageType": "UInt2",
                 "data": [{"key": 6, "label": "Filling", "historyMode": {"category": "Info", "description": "Filling"}}]}]},

@@ -29,7 +29,7 @@ public class FieldFixture : IAsyncLifetime
 
     protected virtual string[] DeviceOptions => new[] { "--fill-seconds", "2", "--clock-offset", "-3600" };
 
-    public async Task InitializeAsync()
+    public virtual async Task InitializeAsync()
     {
         Device = new DeviceProcess(DeviceOptions);
         Database = await TestDatabase.CreateAsync();

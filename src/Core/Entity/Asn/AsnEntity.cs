@@ -173,7 +173,7 @@ namespace Sakura.Core.Entity.Asn
             // state-change event.
             if (state != _prevState)
             {
-                EventManager.Add(EventAction.AsnChangeState, new { EntityName = EntityModel.Name, State = _asnData.Info.State }, null, EntityModel.Id);
+                EventManager.Add(EventAction.AsnChangeState, new { AsnName = EntityModel.Name, State = _asnData.Info.State }, null, EntityModel.Id);
                 // Interrupt counts as an error only when it is not coming from EmBlockCanReset.
                 if (_asnData.Info.State is AsnState.EmBlock
                     || (_asnData.Info.State is AsnState.Interrupt && _prevState is not AsnState.EmBlockCanReset))
@@ -181,7 +181,7 @@ namespace Sakura.Core.Entity.Asn
                     // An unknown error code leaves errorString null, and the event is still
                     // raised.
                     _meta.ErrorCodes.TryGetValue(_asnData.Info.ErrorCode, out string errorString);
-                    EventManager.Add(EventAction.AsnChangeErrorCode, new { EntityName = EntityModel.Name, ErrorCode = _asnData.Info.ErrorCode, ErrorString = errorString }, null, EntityModel.Id);
+                    EventManager.Add(EventAction.AsnChangeErrorCode, new { AsnName = EntityModel.Name, ErrorCode = _asnData.Info.ErrorCode, ErrorString = errorString }, null, EntityModel.Id);
                 }
             }
             _prevState = _asnData.Info.State;

@@ -164,9 +164,9 @@ public class ProcessTagCommand : EntityCommand
                     EntityId = _entity.Id,
                     EntityName = _entity.Name,
                     TagName = item.Name,
-                    TagLabel = item.HistoryMode.Label,
-                    Old = oldValue,
-                    New = newValue
+                    Message = item.HistoryMode.Label,
+                    PrevValue = oldValue,
+                    CurrentValue = newValue
                 }, entityId: _entity.Id);
             }
 

@@ -126,9 +126,9 @@ public class UpdateSettingCommand : EntityCommand
         {
             EntityId = _entity.Id,
             EntityName = _entity.Name,
-            PackageId = string.Join(",", _hashByBlocks),
-            PackageHash = _expectedHash,
-            PackageHashController = _hashFromController
+            HashByBlocks = string.Join(",", _hashByBlocks),
+            ExpectedHash = _expectedHash,
+            ReceivedHash = _hashFromController
         }, entityId: _entity.Id);
     }
 

@@ -313,9 +313,9 @@ public class UniversalFillingUnit : SourceUnit
         // The old device time and the new server time are both logged as second counts.
         EventManager.Add(
             Modules.Event.Enums.EventAction.UnitSyncTime,
-            new { _unitModel.Id, _unitModel.Name,
-                OldDatetime = _unitData.Info.CurrentTimestamp,
-                NewDatetime = currentTimestamp 
+            new { _unitModel.Id, UnitName = _unitModel.Name,
+                UnitTimestamp = _unitData.Info.CurrentTimestamp,
+                PcTimestamp = currentTimestamp 
             },
             null,
             _unitModel.Id);
@@ -344,8 +344,8 @@ public class UniversalFillingUnit : SourceUnit
             
         EventManager.Add(
             Modules.Event.Enums.EventAction.UnitChangeState,
-            new { _unitModel.Id, _unitModel.Name,
-                OldState = _unitData.Diagnostic.State,
+            new { _unitModel.Id, UnitName = _unitModel.Name,
+                PrevState = _unitData.Diagnostic.State,
                 NewState = newState 
             },
             null,

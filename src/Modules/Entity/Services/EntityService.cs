@@ -130,7 +130,7 @@ public class EntityService : IEntityService
         entity.Updated = DateTimeOffset.Now;
         await _entityRepository.UpdateAsync(entity);
         await _eventService.AddAsync(EventAction.UpdateAsnConfig, entity.Id,
-            new { entity.Id, entity.Name, prevSetting, entity.Setting });
+            new { entity.Id, AsnName = entity.Name, prevSetting, entity.Setting });
 
         return entity;
     }
@@ -148,7 +148,7 @@ public class EntityService : IEntityService
         entity.Updated = DateTimeOffset.Now;
         await _entityRepository.UpdateAsync(entity);
         await _eventService.AddAsync(EventAction.UpdateEntityMeta, entity.Id,
-            new { entity.Id, entity.Name, prevMeta, entity.Meta });
+            new { entity.Id, EntityName = entity.Name, prevMeta, entity.Meta });
         
         // After the meta is saved, the running control instance, if there is one, receives the new
         // meta.

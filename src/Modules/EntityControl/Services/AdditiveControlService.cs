@@ -43,7 +43,7 @@ public class AdditiveControlService : IAdditiveControlService
 
         // The event is added only after the control call returns. If that call throws, nothing is
         // recorded.
-        _eventService.Add(EventAction.InterceptionEntity, new { Id = entity.Id, Name = entity.Name });
+        _eventService.Add(EventAction.InterceptionEntity, new { EntityId = entity.Id, EntityName = entity.Name });
     }
 
     public async Task ReleaseControl(int entityId)
@@ -51,7 +51,7 @@ public class AdditiveControlService : IAdditiveControlService
         var (entity, entityControl) = await GetEntityControl(entityId);
         await entityControl.ReleaseControl();
 
-        _eventService.Add(EventAction.ReleaseControlEntity, new { Id = entity.Id, Name = entity.Name });
+        _eventService.Add(EventAction.ReleaseControlEntity, new { EntityId = entity.Id, EntityName = entity.Name });
     }
 
     public async Task DeclineExternalRequestInterceptionControl(int entityId)
@@ -59,7 +59,7 @@ public class AdditiveControlService : IAdditiveControlService
         var (entity, entityControl) = await GetEntityControl(entityId);
         await entityControl.DeclineExternalRequestInterceptionControl();
 
-        _eventService.Add(EventAction.DeclineExternalInterceptionEntity, new { Id = entity.Id, Name = entity.Name });
+        _eventService.Add(EventAction.DeclineExternalInterceptionEntity, new { EntityId = entity.Id, EntityName = entity.Name });
     }
 
     /// <summary>

@@ -226,7 +226,7 @@ public class AsnControlService : IAsnControlService
         var (asn, asnControl) = await GetAsnControl(asnId);
         if (asn.State == AsnState.Repair) throw new AsnUnderRepairException();
         await asnControl.Stop();
-        eventService.Add(EventAction.StopAsn, new { asn.Id, asn.Name });
+        eventService.Add(EventAction.StopAsn, new { asn.Id, AsnName = asn.Name });
     }
 
     public async Task Pause(int asnId)
@@ -234,14 +234,14 @@ public class AsnControlService : IAsnControlService
         var (asn, asnControl) = await GetAsnControl(asnId);
         if (asn.State == AsnState.Repair) throw new AsnUnderRepairException();
         await asnControl.Pause();
-        eventService.Add(EventAction.PauseAsn, new { asn.Id, asn.Name });
+        eventService.Add(EventAction.PauseAsn, new { asn.Id, AsnName = asn.Name });
     }
 
     public async Task Continue(int asnId)
     {
         var (asn, asnControl) = await GetAsnControl(asnId);
         await asnControl.Continue();
-        eventService.Add(EventAction.ContinueAsn, new { asn.Id, asn.Name });
+        eventService.Add(EventAction.ContinueAsn, new { asn.Id, AsnName = asn.Name });
     }
 
     public async Task ClearError(int asnId)
@@ -249,7 +249,7 @@ public class AsnControlService : IAsnControlService
         var (asn, asnControl) = await GetAsnControl(asnId);
         if (asn.State == AsnState.Repair) throw new AsnUnderRepairException();
         await asnControl.ClearError();
-        eventService.Add(EventAction.ClearErrorAsn, new { asn.Id, asn.Name });
+        eventService.Add(EventAction.ClearErrorAsn, new { asn.Id, AsnName = asn.Name });
     }
 
     public async Task ToggleServiceMode(int asnId)
@@ -258,7 +258,7 @@ public class AsnControlService : IAsnControlService
         // A true result is logged as service mode enabled, false as disabled.
         var state = asnControl.ToggleServiceMode();
         var evAction = state ? EventAction.SetAsnServiceMode : EventAction.ResetAsnServiceMode;
-        eventService.Add(evAction, new { asn.Id, asn.Name });
+        eventService.Add(evAction, new { asn.Id, AsnName = asn.Name });
     }
 
     /// <summary>

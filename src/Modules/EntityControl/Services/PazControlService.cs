@@ -69,7 +69,7 @@ public class PazControlService : IPazControlService
     {
         var (entity, entityControl) = await GetEntityControl(entityId);
         await entityControl.ClearError();
-        _eventService.Add(EventAction.ClearErrorAsn, new { EntityId = entity.Id, EntityName = entity.Name });
+        _eventService.Add(EventAction.ClearErrorAsn, new { EntityId = entity.Id, AsnName = entity.Name });
     }
 
     public async Task ToManual(int entityId)
