@@ -57,30 +57,50 @@ public class UnitTests : IClassFixture<FieldFixture>
     public async Task UnitWhoseDeviceDoesNotAnswerBacksOffAndItsEntityIsDeletedOnceItStops()
     {
         var client = _field.Client;
-        var unit = JObject.Parse(await FieldFixture.OkAsync(client.PostAsync("/api/unit", SakuraFactory.Json(new
-        {
-            name = "Unit without device", pollingRate = 500, type = "UniversalFillingUnit", config = FieldConfig.Unit(DeadPort())
-        }))));
-        var unitId = (int)unit["id"];
-        Assert.Equal(412, (int)(await client.PutAsync($"/api/unit/{unitId}/state?state=ACTIVE", null)).StatusCode);
-
-        var entity = JObject.Parse(await FieldFixture.OkAsync(client.PostAsync("/api/Entity", SakuraFactory.Json(new
-        {
-            unitId, name = "Switch 2", type = "Switch",
-            meta = JObject.Parse(FieldConfig.InitJson(0))["entities"][4]["meta"].ToString()
-        }))));
+        var (unitId, entityId) = await CreateUnitWithSwitchAsync("Unit without device", FieldConfig.Unit(DeadPort()));
         await FieldFixture.OkAsync(client.PutAsync($"/api/unit/{unitId}/state?state=ACTIVE", null));
 
         // The connection is refused: the unit pauses, and a resume tries again and pauses again.
         await FieldFixture.WaitAsync(async () => await client.GetStringAsync($"/api/unit/{unitId}/status") == "6");
         await FieldFixture.OkAsync(client.PostAsync($"/api/unit/{unitId}/resume-execution", null));
         await FieldFixture.WaitAsync(async () => await client.GetStringAsync($"/api/unit/{unitId}/status") == "6");
-        Assert.Equal(412, (int)(await client.DeleteAsync($"/api/Entity/{entity["id"]}")).StatusCode);
+        Assert.Equal(412, (int)(await client.DeleteAsync($"/api/Entity/{entityId}")).StatusCode);
 
         await FieldFixture.OkAsync(client.PutAsync($"/api/unit/{unitId}/state?state=DEACTIVE", null));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/unit/{unitId}/status")).StatusCode);
-        Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/Entity/{entity["id"]}")).StatusCode);
-        Assert.DoesNotContain("Switch 2", await client.GetStringAsync("/api/Entity"));
+        Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/Entity/{entityId}")).StatusCode);
+        Assert.DoesNotContain("Switch of Unit without device", await client.GetStringAsync("/api/Entity"));
+    }
+
+    [Fact]
+    public async Task UnitWhoseMainLinkIsDownRunsOverItsReserveLink()
+    {
+        var config = JObject.Parse(FieldConfig.Unit(DeadPort()));
+        config["setting"]["data"]["reserve"] = JObject.Parse(FieldConfig.Unit(_field.Device.Port))["setting"]["data"]["common"];
+        var (unitId, _) = await CreateUnitWithSwitchAsync("Unit with reserve", config.ToString());
+
+        await FieldFixture.OkAsync(_field.Client.PutAsync($"/api/unit/{unitId}/state?state=ACTIVE", null));
+        await FieldFixture.WaitAsync(async () => await _field.Client.GetStringAsync($"/api/unit/{unitId}/status") == "3");
+        await FieldFixture.OkAsync(_field.Client.PutAsync($"/api/unit/{unitId}/state?state=DEACTIVE", null));
+    }
+
+    /// <summary>A unit made through the API, and a switch on it (a unit runs only with an entity).</summary>
+    private async Task<(int UnitId, int EntityId)> CreateUnitWithSwitchAsync(string name, string config)
+    {
+        var client = _field.Client;
+        var unit = JObject.Parse(await FieldFixture.OkAsync(client.PostAsync("/api/unit", SakuraFactory.Json(new
+        {
+            name, pollingRate = 500, type = "UniversalFillingUnit", config
+        }))));
+        var unitId = (int)unit["id"];
+        Assert.Equal(412, (int)(await client.PutAsync($"/api/unit/{unitId}/state?state=ACTIVE", null)).StatusCode);
+
+        var entity = JObject.Parse(await FieldFixture.OkAsync(client.PostAsync("/api/Entity", SakuraFactory.Json(new
+        {
+            unitId, name = "Switch of " + name, type = "Switch",
+            meta = JObject.Parse(FieldConfig.InitJson(0))["entities"][4]["meta"].ToString()
+        }))));
+        return (unitId, (int)entity["id"]);
     }
 
     private static int DeadPort()
