@@ -5,7 +5,16 @@ using Sakura.Tests.Infrastructure;
 
 namespace Sakura.Tests.Field;
 
-/// <summary>The unit running against the device stand-in from the start.</summary>
+/// <summary>
+/// The unit running against the device stand-in from the start. Its tests run alone, after the
+/// others: the open shifts are kept in a static cache that every program started in this process
+/// reloads from its own database.
+/// </summary>
+[CollectionDefinition(nameof(RunningUnitFixture), DisableParallelization = true)]
+public class RunningUnitCollection : ICollectionFixture<RunningUnitFixture>
+{
+}
+
 public class RunningUnitFixture : FieldFixture
 {
     protected override string[] DeviceOptions => new[] { "--fill-seconds", "60" };
@@ -24,7 +33,8 @@ public class RunningUnitFixture : FieldFixture
 /// interlock (PAZ) control, the handover of control, and the end of fillings reaching the
 /// operation handlers.
 /// </summary>
-public class ControlTests : IClassFixture<RunningUnitFixture>
+[Collection(nameof(RunningUnitFixture))]
+public class ControlTests
 {
     private readonly RunningUnitFixture _field;
     private readonly HttpClient _client;

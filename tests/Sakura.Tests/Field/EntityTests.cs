@@ -7,7 +7,8 @@ namespace Sakura.Tests.Field;
 /// <summary>
 /// Entity and ASN records, generic device operations and the signal journal, on a running unit.
 /// </summary>
-public class EntityTests : IClassFixture<RunningUnitFixture>
+[Collection(nameof(RunningUnitFixture))]
+public class EntityTests
 {
     private readonly RunningUnitFixture _field;
     private readonly HttpClient _client;

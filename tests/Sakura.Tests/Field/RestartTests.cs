@@ -44,7 +44,7 @@ public class RestartTests
         await FieldFixture.WaitAsync(async () =>
         {
             var before = device.Read(0, 1)[0];
-            await Task.Delay(2500);
+            await Task.Delay(1500);
             return (device.Read(0, 1)[0] != before) == expected;
         }, 30);
     }
