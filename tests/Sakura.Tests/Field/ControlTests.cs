@@ -1,5 +1,6 @@
 using System.Net;
 using Newtonsoft.Json.Linq;
+using Sakura.Modules.Event.Enums;
 using Sakura.Modules.Operation.Dto;
 using Sakura.Tests.Infrastructure;
 
@@ -92,6 +93,17 @@ public class ControlTests
         await Post($"/api/AsnControl/{asn}/release-control");
         Assert.Equal(2, (int)(await _field.StatusAsync(FieldConfig.AsnName))["info"]["source"]);
         await Post($"/api/AsnControl/{asn}/interception-control");
+
+        // The journal describes what was done to whom.
+        await FieldFixture.WaitAsync(async () =>
+        {
+            var events = JObject.Parse(await _client.GetStringAsync("/api/event?page=0&size=1000&orderBy=Id&direction=desc"))["content"];
+            bool Described(EventAction action, string text) =>
+                events.Any(u => (int)u["action"] == (int)action && ((string)u["formatPayload"])?.Contains(text) == true);
+            return Described(EventAction.SetAsnServiceMode, $"<b>{FieldConfig.AsnName}</b>")
+                && Described(EventAction.AsnChangeState, $"<b>{FieldConfig.AsnName}</b>. Состояние: <b>Interrupt</b>")
+                && Described(EventAction.UnitChangeState, "<b>Unit 1</b>. Изменено состояние с <b>Инициализация</b> на <b>Запущен</b>");
+        });
     }
 
     [Fact]
