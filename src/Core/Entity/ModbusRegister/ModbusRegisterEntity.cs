@@ -188,10 +188,6 @@ namespace Sakura.Core.Entity.ModbusRegister
         }
 
         /// <summary>
-        /// This completes only once Read cycles execute the command. If Read stops being called,
-        /// the await never ends.
-        /// </summary>
-        /// <summary>
         /// The entity has no settings blocks: there is nothing to push or read back.
         /// </summary>
         public Task<bool> UpdateSettings(EntityModel entityModel = null)
@@ -209,6 +205,10 @@ namespace Sakura.Core.Entity.ModbusRegister
             throw new NotSupportedException();
         }
 
+        /// <summary>
+        /// This completes only once Read cycles execute the command. If Read stops being called,
+        /// the await never ends.
+        /// </summary>
         public async Task WriteTag(TagModel tag)
         {
             var command = new WriteTagCommand(tag, EntityModel.Meta, _transport);
