@@ -73,6 +73,17 @@ public class FieldFixture : IAsyncLifetime
         }
     }
 
+    /// <summary>Whether some unit still writes the loading arm's cycle counter (register 0) each poll.</summary>
+    public static async Task PollingAsync(DeviceProcess device, bool expected)
+    {
+        await WaitAsync(async () =>
+        {
+            var before = device.Read(0, 1)[0];
+            await Task.Delay(1500);
+            return (device.Read(0, 1)[0] != before) == expected;
+        }, 30);
+    }
+
     /// <summary>A WebSocket client of the program subscribed to the topics, collecting what arrives.</summary>
     public async Task<(WebSocket Socket, ConcurrentQueue<JObject> Messages)> SubscribeAsync(params string[] topics)
     {

@@ -22,30 +22,19 @@ public class RestartTests
         {
             var client = await factory.CreateUserClientAsync("field", "Field-pass-1", UserRole.Administrator, UserRole.Operator);
             await FieldFixture.OkAsync(client.PutAsync("/api/unit/1/state?state=ACTIVE", null));
-            await PollingAsync(device, true);
+            await FieldFixture.PollingAsync(device, true);
         }
-        await PollingAsync(device, false);
+        await FieldFixture.PollingAsync(device, false);
 
         using var program = new ProgramProcess(contentRoot.Path);
         await program.WaitStartedAsync();
-        await PollingAsync(device, true);
+        await FieldFixture.PollingAsync(device, true);
         await program.Client.PostAsync("/api/service/restart", null);
         await program.WaitStartedAsync(2);
 
         var login = await FieldFixture.OkAsync(program.Client.PostAsync("/api/auth/login", SakuraFactory.Json(new { name = "field", password = "Field-pass-1" })));
         program.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login);
         await FieldFixture.OkAsync(program.Client.PutAsync("/api/unit/1/state?state=DEACTIVE", null));
-        await PollingAsync(device, false);
-    }
-
-    /// <summary>Whether some unit still writes the loading arm's cycle counter (register 0) each poll.</summary>
-    private static async Task PollingAsync(DeviceProcess device, bool expected)
-    {
-        await FieldFixture.WaitAsync(async () =>
-        {
-            var before = device.Read(0, 1)[0];
-            await Task.Delay(1500);
-            return (device.Read(0, 1)[0] != before) == expected;
-        }, 30);
+        await FieldFixture.PollingAsync(device, false);
     }
 }

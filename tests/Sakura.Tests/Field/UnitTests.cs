@@ -46,10 +46,7 @@ public class UnitTests : IClassFixture<FieldFixture>
         Assert.Equal(1.5f, _field.Device.ReadFloat(410));
 
         await _field.SetUnitStateAsync("DEACTIVE");
-        await Task.Delay(1500);
-        var counter = _field.Device.Read(0, 1)[0];
-        await Task.Delay(2500);
-        Assert.Equal(counter, _field.Device.Read(0, 1)[0]);
+        await FieldFixture.PollingAsync(_field.Device, false);
         socket.Dispose();
     }
 
