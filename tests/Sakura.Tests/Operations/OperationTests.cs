@@ -152,7 +152,9 @@ public class OperationTests : IClassFixture<NormalModeFixture>
         Assert.Equal(21f, (float)additives["content"]![0]!["meanTemperature"]!);
         Assert.Equal("add-1", (string)additives["content"]![0]!["additiveAsnName"]);
         Assert.Equal(1f, (float)additives["volume"]!);
-        var operations = await Seed.GetAsync(op, "/api/operation?page=0&size=10&orderBy=ExternalNumber&direction=asc&filters=" + Seed.Filter("AsnId", asn.Id));
+        // The handlers run apart from the emit: wait until both operations carry their link.
+        var operations = await Seed.WaitAsync(op, "/api/operation?page=0&size=10&orderBy=ExternalNumber&direction=asc&filters=" + Seed.Filter("AsnId", asn.Id),
+            u => u["content"]!.Count() == 2 && u["content"]!.All(o => o["additiveOperationId"]!.Type != Newtonsoft.Json.Linq.JTokenType.Null));
         Assert.Equal((long)additives["content"]![0]!["id"]!, (long?)operations["content"]![0]!["additiveOperationId"]);
         Assert.Equal((long)additives["content"]![1]!["id"]!, (long?)operations["content"]![1]!["additiveOperationId"]);
         Assert.Equal("add-1", (string)operations["content"]![1]!["additiveAsnName"]);
