@@ -123,11 +123,11 @@ namespace Sakura.Modules.Integration.BackgroundServices
                                         new
                                         {
                                             IntegrationId = integration.Id,
-                                            IntegrationName = integration.Description,
-                                            IntegrationType = integration.Type,
+                                            Description = integration.Description,
+                                            Type = integration.Type,
                                             Resource = group.Resource,
                                             ExternalId = externalId,
-                                            Id = result.Id
+                                            InnerId = result.Id
                                         },
                                         null,
                                         integration.Id
@@ -142,9 +142,9 @@ namespace Sakura.Modules.Integration.BackgroundServices
                                     new
                                     {
                                         IntegrationId = integration.Id,
-                                        IntegrationName = integration.Description,
-                                        IntegrationType = integration.Type,
-                                        Message = ex.Message
+                                        Description = integration.Description,
+                                        Type = integration.Type,
+                                        ErrorMessage = ex.Message
                                     },
                                     null,
                                     integration.Id
@@ -167,9 +167,9 @@ namespace Sakura.Modules.Integration.BackgroundServices
                         new
                         {
                             IntegrationId = integration.Id,
-                            IntegrationName = integration.Description,
-                            IntegrationType = integration.Type,
-                            Message = ex.Message
+                            Description = integration.Description,
+                            Type = integration.Type,
+                            ErrorMessage = ex.Message
                         },
                         null,
                         integration.Id

@@ -137,7 +137,7 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "ProcessingSync");
-                    _eventManager.Add(EventAction.ErrorIntegration, new {IntegrationId = integration.Id, Name = integration.Description, IntegrationType = integration.Type, Comment = ex.Message}, integrationId: integration.Id);
+                    _eventManager.Add(EventAction.ErrorIntegration, new {IntegrationId = integration.Id, Description = integration.Description, Type = integration.Type, ErrorMessage = ex.Message}, integrationId: integration.Id);
                 }
             }
         }
@@ -149,7 +149,7 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
     }
 
     /// <summary>
-    /// ExternalId is the id on the remote server and SakuraId the local id, so events can map one
+    /// ExternalId is the id on the remote server and InnerId the local id, so events can map one
     /// to the other.
     /// </summary>
     private void LogSyncItem(IntegrationModel integration, ResourceType resource, int? externalId = null, int? innerId = null)
@@ -157,11 +157,11 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
         _eventManager.Add(EventAction.SyncItemIntegration, new
         {
             IntegrationId = integration.Id,
-            Name = integration.Description,
-            IntegrationType = integration.Type,
+            Description = integration.Description,
+            Type = integration.Type,
             Resource = resource,
             ExternalId = externalId,
-            SakuraId = innerId
+            InnerId = innerId
         }, integrationId: integration.Id);
     }
     
@@ -375,8 +375,8 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
             _eventManager.Add(EventAction.SyncItemIntegration, new
             {
                 IntegrationId = integration.Id,
-                Name = integration.Description,
-                IntegrationType = integration.Type,
+                Description = integration.Description,
+                Type = integration.Type,
                 Resource = ResourceType.ArchiveOperation
             }, integrationId: integration.Id);
         }
@@ -478,11 +478,11 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
                     _eventManager.Add(EventAction.SyncItemIntegration, new
                     {
                         IntegrationId = integration.Id,
-                        Name = integration.Description,
-                        IntegrationType = integration.Type,
+                        Description = integration.Description,
+                        Type = integration.Type,
                         Resource = ResourceType.GlossaryUnit,
                         ExternalId = externalUnit.Id,
-                        SakuraId = existUnit.Id,
+                        InnerId = existUnit.Id,
                     }, integrationId: integration.Id);
                 }
         
@@ -499,11 +499,11 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
                                 entityMappingIds.Add(externalEntity.Id, createdEntity.Id);
                                 _eventManager.Add(EventAction.SyncItemIntegration, new {
                                     IntegrationId = integration.Id,
-                                    Name = integration.Description,
-                                    IntegrationType = integration.Type,
+                                    Description = integration.Description,
+                                    Type = integration.Type,
                                     Resource = ResourceType.GlossaryEntity,
                                     ExternalId = externalEntity.Id,
-                                    SakuraId = createdEntity.Id
+                                    InnerId = createdEntity.Id
                                 }, integrationId: integration.Id);
                             }
                         }
@@ -529,11 +529,11 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
 
                                 _eventManager.Add(EventAction.SyncItemIntegration, new {
                                     IntegrationId = integration.Id,
-                                    Name = integration.Description,
-                                    IntegrationType = integration.Type,
+                                    Description = integration.Description,
+                                    Type = integration.Type,
                                     Resource = ResourceType.GlossaryEntity,
                                     ExternalId = externalEntity.Id,
-                                    SakuraId = existEntity.Id
+                                    InnerId = existEntity.Id
                                 }, integrationId: integration.Id);
                             }
                         }
@@ -575,11 +575,11 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
                 var createdUnit = await unitService!.CreateAsync(newUnitData);
                 _eventManager.Add(EventAction.SyncItemIntegration, new {
                     IntegrationId = integration.Id,
-                    Name = integration.Description,
-                    IntegrationType = integration.Type,
+                    Description = integration.Description,
+                    Type = integration.Type,
                     Resource = ResourceType.GlossaryUnit,
                     ExternalId = externalUnit.Id,
-                    SakuraId = createdUnit.Id
+                    InnerId = createdUnit.Id
                 }, integrationId: integration.Id);
 
                 foreach (var externalEntity in externalUnit.Entities)
@@ -588,11 +588,11 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
                     entityMappingIds.Add(externalEntity.Id, createdEntity.Id);
                     _eventManager.Add(EventAction.SyncItemIntegration, new {
                         IntegrationId = integration.Id,
-                        Name = integration.Description,
-                        IntegrationType = integration.Type,
+                        Description = integration.Description,
+                        Type = integration.Type,
                         Resource = ResourceType.GlossaryEntity,
                         ExternalId = externalEntity.Id,
-                        SakuraId = createdEntity.Id
+                        InnerId = createdEntity.Id
                     }, integrationId: integration.Id);
                 }
                 

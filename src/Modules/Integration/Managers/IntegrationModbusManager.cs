@@ -183,7 +183,7 @@ public class IntegrationModbusManager
         }
         catch (Exception ex)
         {
-            _eventManager.Add(EventAction.ErrorIntegration, new { item.Id, item.Description, item.Type, Error = ex.Message }, null, item.Id);
+            _eventManager.Add(EventAction.ErrorIntegration, new { item.Id, item.Description, item.Type, ErrorMessage = ex.Message }, null, item.Id);
             _logger.LogError(ex, item.Description);
         }
     }

@@ -99,7 +99,7 @@ public class IntegrationNotificationManager
                     {
                         // A failed request is recorded against its integration, and the remaining
                         // groups are still sent.
-                        _eventManager.Add(EventAction.ErrorIntegration, new { meta.Item.Id, meta.Item.Description, meta.Item.Type, Error = ex.Message }, null, meta.Item.Id);
+                        _eventManager.Add(EventAction.ErrorIntegration, new { meta.Item.Id, meta.Item.Description, meta.Item.Type, ErrorMessage = ex.Message }, null, meta.Item.Id);
                     }
                 }
             }

@@ -136,7 +136,9 @@ namespace Sakura.Modules.Glossary.FuelType.Services
                 { 
                     ExternalId = externalId, 
                     Synchronized = updated,
-                    IsActual = true 
+                    IsActual = true,
+                    // As the API stores a missing Config: the views parse it as JSON.
+                    Config = "null"
                 };
                 FuelTypeModel item = Utils.ObjectBuilder.CreateByDictionary(defaultItem, attributes);
                 return await CreateAsync(item);
