@@ -1,14 +1,24 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Modbus.Device;
 using Newtonsoft.Json.Linq;
+using Sakura.Core.Common.Manager;
+using Sakura.Core.Dto;
+using Sakura.Modules.Entity.Models;
+using Sakura.Modules.Glossary.Car.Models;
+using Sakura.Modules.Glossary.Driver.Models;
 using Sakura.Modules.Glossary.User.Models;
+using Sakura.Modules.Operation.Models;
 using Sakura.Tests.Infrastructure;
 
 namespace Sakura.Tests.Integration;
 
 /// <summary>
-/// Integrations through the program's API: their CRUD and the REST token one of them hands out.
+/// Integrations through the program's API: their CRUD, the REST token one of them hands out, the
+/// HTTP notifications and the Modbus mirror.
 /// </summary>
 public class IntegrationTests : IClassFixture<NormalModeFixture>
 {
@@ -110,5 +120,85 @@ public class IntegrationTests : IClassFixture<NormalModeFixture>
 
         await admin.DeleteAsync($"/api/integration/{id}");
         Assert.Equal(HttpStatusCode.Unauthorized, (await rest.GetAsync("/api/auth/current")).StatusCode);
+    }
+
+    internal static async Task WaitForAsync(Func<bool> condition, string what)
+    {
+        for (var until = DateTime.Now.AddSeconds(10); !condition(); await Task.Delay(100))
+        {
+            Assert.True(DateTime.Now < until, what);
+        }
+    }
+
+    [Fact]
+    public async Task SubscribedEventsAreSentToTheUrlWithTheMessageUntilTheIntegrationIsDeleted()
+    {
+        var admin = await AdminAsync();
+        using var listener = new NotificationListener();
+        var created = await CreateAsync(admin, 4, "notify", new
+        {
+            Type = 0,
+            Groups = new[]
+            {
+                new { Event = "AddUser", HttpMethod = "GET", Url = listener.Url + "?m=${message}" },
+                // Nothing listens there: the failure becomes an integration error, itself sent.
+                new { Event = "AddUser", HttpMethod = "GET", Url = $"http://127.0.0.1:{FreePort()}/?m=${{message}}" },
+                new { Event = "ErrorIntegration", HttpMethod = "GET", Url = listener.Url + "?m=${message}" },
+            }
+        });
+
+        var user = new { name = "notified user", password = "Secret12", roles = new[] { "Operator" }, isActual = true };
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/api/user", SakuraFactory.Json(user))).StatusCode);
+        await WaitForAsync(() => listener.Messages.Count >= 2, "two notifications");
+        Assert.Contains("Пользователь: <b>notified user</b>", listener.Messages);
+        Assert.Contains(listener.Messages, u => u.StartsWith("<b>Notification</b> (notify). ") && u.Length > 30);
+
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/integration/{created["id"]}")).StatusCode);
+        var count = listener.Messages.Count;
+        await admin.PostAsync("/api/user", SakuraFactory.Json(user with { name = "unnoticed user" }));
+        await Task.Delay(300);
+        Assert.Equal(count, listener.Messages.Count);
+    }
+
+    [Fact]
+    public async Task AModbusMasterReadsTheEntityDataAndTheOperationsCarAndDriver()
+    {
+        var admin = await AdminAsync();
+        var hub = _fixture.Factory.Services.GetRequiredService<HubManager>();
+        var port = FreePort();
+        const int entityId = 4242;
+        var created = await CreateAsync(admin, 0, "mirror", new
+        {
+            ModbusId = 1, Type = 0, IpAddress = "127.0.0.1", Port = port,
+            Map = new[] { new { EntityId = entityId, Offset = 10, MemoryType = 1 }, new { EntityId = entityId, Offset = 0, MemoryType = 0 } }
+        });
+
+        using var client = new TcpClient("127.0.0.1", port);
+        var master = ModbusIpMaster.CreateIp(client);
+        // The operation started on the ASN names the car and driver; the longest text fills all 15 registers.
+        var driver = "Константинопольский Александр Владимирович";
+        hub.Emit(new AsnCreateOperationDto(new AsnModel { Id = entityId },
+            new TaskOutModel { Car = new CarModel { Number = "А123ВС77", TrailerNumber = "ПР1234" }, Driver = new DriverModel { Name = driver } }));
+
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        var expected = new ushort[] { 7, 8, 9 }
+            .Concat(new[] { "А123ВС77", "ПР1234", driver[..30] }.SelectMany(u =>
+            {
+                var registers = new ushort[15];
+                var bytes = Encoding.GetEncoding(1251).GetBytes(u);
+                Buffer.BlockCopy(bytes, 0, registers, 0, bytes.Length);
+                return registers;
+            }))
+            .ToArray();
+        await WaitForAsync(() =>
+        {
+            // A slave skips writes until a master is connected, so the update is sent again until read.
+            hub.Emit(new EntityUpdatedDto(new EntityModel { Id = entityId }, null, new ushort[] { 7, 8, 9 }));
+            return master.ReadHoldingRegisters(1, 10, (ushort)expected.Length).SequenceEqual(expected);
+        }, "the mirrored registers");
+        Assert.Equal(expected, master.ReadInputRegisters(1, 0, (ushort)expected.Length));
+
+        await admin.DeleteAsync($"/api/integration/{created["id"]}");
+        await Assert.ThrowsAnyAsync<SocketException>(async () => await new TcpClient().ConnectAsync("127.0.0.1", port));
     }
 }

@@ -101,7 +101,7 @@ public class EntityProxyToModbusHandler : IHubHandler<EntityUpdatedDto>,
         var registers = GetEmptyRegisters();
         if (text.Length > registers.Length * 2)
         {
-            text = text[..20];
+            text = text[..(registers.Length * 2)];
         }
 
         var bytes = Encoding.GetEncoding(1251).GetBytes(text);
