@@ -15,6 +15,7 @@ using Sakura.Modules.Event.Enums;
 using Sakura.Modules.Event.Managers;
 using Sakura.Modules.Glossary.Car.Interfaces;
 using Sakura.Modules.Glossary.Car.Models;
+using Sakura.Modules.Glossary.FuelType.Dto;
 using Sakura.Modules.Glossary.FuelType.Interfaces;
 using Sakura.Modules.Glossary.FuelType.Models;
 using Sakura.Modules.Glossary.User.Interfaces;
@@ -282,7 +283,8 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
     {
         var requestUri = GetRequestUri(config, "fueltype");
         var data = await request.GetStringAsync(requestUri);
-        var externalItems = JsonConvert.DeserializeObject<List<FuelTypeModel>>(data);
+        // The remote answers with views, whose Config is parsed JSON.
+        var externalItems = JsonConvert.DeserializeObject<List<FuelTypeModelView>>(data).Select(u => u.ToModel()).ToList();
 
         if (!externalItems.Any())
         {
@@ -367,7 +369,7 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
             var operationResult = JsonConvert.DeserializeObject<PageViewModel<FullOperationModel>>(data);
             if (!operationResult.Content.Any())
             {
-                break;
+                continue;
             }
 
             // The operations are attached to the local ASN id, not the remote one.
