@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -54,16 +53,7 @@ public class IntegrationSyncSakuraTests : IClassFixture<NormalModeFixture>
     [Fact]
     public async Task UsersCarsFuelTypesUnitsAndOperationsArePulledFromAnotherInstance()
     {
-        await using var sourceDatabase = await TestDatabase.CreateAsync();
-        using var sourceRoot = new TestContentRoot(u => u["Connection"] = sourceDatabase.ConnectionString);
-        await using (var setup = new SakuraFactory(sourceRoot.Path))
-        {
-            await setup.CreateUserClientAsync("source admin", "Secret12", UserRole.Administrator);
-        }
-        using var source = new ProgramProcess(sourceRoot.Path);
-        await source.WaitStartedAsync();
-        var login = await source.Client.PostAsync("/api/auth/login", SakuraFactory.Json(new { name = "source admin", password = "Secret12" }));
-        source.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await login.Content.ReadAsStringAsync());
+        await using var source = await SignedInProgramProcess.StartAsync();
 
         var car = await SendAsync(source.Client, HttpMethod.Post, "/api/car", new { brand = "MAN", number = "C333CC", isActual = true });
         await SendAsync(source.Client, HttpMethod.Post, "/api/fueltype", new { name = "AI-95", color = "#ff0000", isActual = true, config = new { density = 0.75 } });
@@ -73,7 +63,7 @@ public class IntegrationSyncSakuraTests : IClassFixture<NormalModeFixture>
         var asn2 = await SendAsync(source.Client, HttpMethod.Post, $"/api/unit/{unit["id"]}/asn", new { name = "ASN 2" });
         var pump = await SendAsync(source.Client, HttpMethod.Post, "/api/entity", new { unitId = unit["id"], name = "Pump 1", type = "Pump", setting = "{}", meta = "{}" });
         // Hierarchy edges and operations come from the field side: written straight into its database.
-        await ExecuteAsync(sourceDatabase.ConnectionString,
+        await ExecuteAsync(source.Database.ConnectionString,
             $"""INSERT INTO system."EntityHierarchy"("ParentId", "ChildId") VALUES ({asn2["id"]}, {pump["id"]});""" + Operation(asn2["id"], 1) + Operation(asn2["id"], 2));
         var rest = await SendAsync(source.Client, HttpMethod.Post, "/api/integration", new { type = 2, description = "for the copy", isActual = true, config = new { } });
         var token = (string)rest["config"]["Token"];
@@ -108,7 +98,7 @@ public class IntegrationSyncSakuraTests : IClassFixture<NormalModeFixture>
         Assert.Equal(new long[] { 1, 2 }, await OperationNumbers());
 
         // The next pass takes what changed since: a new operation and a car changed on the source.
-        await ExecuteAsync(sourceDatabase.ConnectionString, Operation(asn2["id"], 3));
+        await ExecuteAsync(source.Database.ConnectionString, Operation(asn2["id"], 3));
         await SendAsync(source.Client, HttpMethod.Put, $"/api/car/{car["id"]}", new { brand = "Scania", number = "C333CC", isActual = true });
         await SyncPassAsync();
         Assert.Equal(new long[] { 1, 2, 3 }, await OperationNumbers());

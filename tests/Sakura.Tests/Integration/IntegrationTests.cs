@@ -201,4 +201,27 @@ public class IntegrationTests : IClassFixture<NormalModeFixture>
         await admin.DeleteAsync($"/api/integration/{created["id"]}");
         await Assert.ThrowsAnyAsync<SocketException>(async () => await new TcpClient().ConnectAsync("127.0.0.1", port));
     }
+
+    [Fact]
+    public async Task ModbusSlavesStartWithTheProgramAndBelongToTheRestartedHost()
+    {
+        await using var program = await SignedInProgramProcess.StartAsync();
+        var port = FreePort();
+        var created = await CreateAsync(program.Client, 0, "restarted", new
+        {
+            ModbusId = 1, Type = 0, IpAddress = "127.0.0.1", Port = port, Map = new[] { new { EntityId = 1, Offset = 0, MemoryType = 1 } }
+        });
+
+        Assert.Equal(HttpStatusCode.OK, (await program.Client.PostAsync("/api/service/restart", null)).StatusCode);
+        await program.Program.WaitStartedAsync(2);
+        using (var client = new TcpClient("127.0.0.1", port))
+        {
+            Assert.Equal(new ushort[] { 0 }, ModbusIpMaster.CreateIp(client).ReadHoldingRegisters(1, 0, 1));
+        }
+
+        // The slave answering is the restarted host's: deactivating the integration closes the port.
+        await program.Client.PutAsync($"/api/integration/{created["id"]}",
+            SakuraFactory.Json(new { type = 0, description = "restarted", isActual = false, config = created["config"] }));
+        await Assert.ThrowsAnyAsync<SocketException>(async () => await new TcpClient().ConnectAsync("127.0.0.1", port));
+    }
 }

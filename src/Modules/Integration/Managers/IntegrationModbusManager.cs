@@ -22,7 +22,7 @@ namespace Sakura.Modules.Integration.Managers;
 /// Keeps one running Modbus slave per active integration. Every public method takes _syncObject, so
 /// add, remove and register writes never interleave.
 /// </summary>
-public class IntegrationModbusManager
+public class IntegrationModbusManager : IDisposable
 {
     private readonly EventManager _eventManager;
     private readonly ILogger<IntegrationModbusManager> _logger;
@@ -185,6 +185,25 @@ public class IntegrationModbusManager
         {
             _eventManager.Add(EventAction.ErrorIntegration, new { item.Id, item.Description, item.Type, ErrorMessage = ex.Message }, null, item.Id);
             _logger.LogError(ex, item.Description);
+        }
+    }
+
+    /// <summary>
+    /// Frees the ports when the host stops, so a restarted host can listen on them again. No
+    /// events are sent: the host's services are going away.
+    /// </summary>
+    public void Dispose()
+    {
+        lock (_syncObject)
+        {
+            foreach (var meta in _metaItems)
+            {
+                meta.ModbusSlave.Dispose();
+                meta.SerialPort?.Close();
+                meta.TcpListener?.Stop();
+            }
+
+            _metaItems.Clear();
         }
     }
 
