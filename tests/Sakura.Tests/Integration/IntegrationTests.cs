@@ -144,6 +144,8 @@ public class IntegrationTests : IClassFixture<NormalModeFixture>
                 // Nothing listens there: the failure becomes an integration error, itself sent.
                 new { Event = "AddUser", HttpMethod = "GET", Url = $"http://127.0.0.1:{FreePort()}/?m=${{message}}" },
                 new { Event = "ErrorIntegration", HttpMethod = "GET", Url = listener.Url + "?m=${message}" },
+                // The failed notice of that error is not an error to notice again.
+                new { Event = "ErrorIntegration", HttpMethod = "GET", Url = $"http://127.0.0.1:{FreePort()}/?m=${{message}}" },
             }
         });
 
@@ -203,7 +205,7 @@ public class IntegrationTests : IClassFixture<NormalModeFixture>
     }
 
     [Fact]
-    public async Task ModbusSlavesStartWithTheProgramAndBelongToTheRestartedHost()
+    public async Task IntegrationsStartWithTheProgramAndModbusSlavesBelongToTheRestartedHost()
     {
         await using var program = await SignedInProgramProcess.StartAsync();
         var port = FreePort();
@@ -211,6 +213,10 @@ public class IntegrationTests : IClassFixture<NormalModeFixture>
         {
             ModbusId = 1, Type = 0, IpAddress = "127.0.0.1", Port = port, Map = new[] { new { EntityId = 1, Offset = 0, MemoryType = 1 } }
         });
+        // A notification config without groups is kept, and keeps nothing else from starting.
+        var notification = await CreateAsync(program.Client, 4, "no groups", new { Type = 0, Groups = Array.Empty<object>() });
+        Assert.Equal(HttpStatusCode.OK, (await program.Client.PutAsync($"/api/integration/{notification["id"]}",
+            SakuraFactory.Json(new { type = 4, description = "no groups", isActual = true, config = new { Type = 0 } }))).StatusCode);
 
         Assert.Equal(HttpStatusCode.OK, (await program.Client.PostAsync("/api/service/restart", null)).StatusCode);
         await program.Program.WaitStartedAsync(2);

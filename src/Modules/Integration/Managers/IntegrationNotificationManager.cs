@@ -98,8 +98,12 @@ public class IntegrationNotificationManager
                     catch (Exception ex)
                     {
                         // A failed request is recorded against its integration, and the remaining
-                        // groups are still sent.
-                        _eventManager.Add(EventAction.ErrorIntegration, new { meta.Item.Id, meta.Item.Description, meta.Item.Type, ErrorMessage = ex.Message }, null, meta.Item.Id);
+                        // groups are still sent. A failed notice of an integration error is not
+                        // recorded: that error would be noticed again, without end.
+                        if (payload.Action != EventAction.ErrorIntegration)
+                        {
+                            _eventManager.Add(EventAction.ErrorIntegration, new { meta.Item.Id, meta.Item.Description, meta.Item.Type, ErrorMessage = ex.Message }, null, meta.Item.Id);
+                        }
                     }
                 }
             }
@@ -107,23 +111,30 @@ public class IntegrationNotificationManager
     }
 
     /// <summary>
-    /// Exceptions are not caught here. Bad JSON escapes Setup or Updated, and in Setup the
-    /// remaining items are skipped.
+    /// A config that cannot be read (bad JSON, no Groups) is reported as ErrorIntegration and the
+    /// integration is not tracked, so Setup goes on with the remaining items and the start with it.
     /// </summary>
     private void Add(IntegrationModel item)
     {
-        var meta = new ItemMeta
+        try
         {
-            Item = item,
-            Config = JsonConvert.DeserializeObject<IntegrationNotificationModel>(item.Config)
-        };
-        if (!meta.Config.Groups.Any())
-        {
-            return;
-        }
+            var meta = new ItemMeta
+            {
+                Item = item,
+                Config = JsonConvert.DeserializeObject<IntegrationNotificationModel>(item.Config)
+            };
+            if (!meta.Config.Groups.Any())
+            {
+                return;
+            }
 
-        _metaItems.Add(meta);
-        _eventManager.Add(EventAction.StartIntegration, new { item.Id, item.Description, item.Type }, null, item.Id);
+            _metaItems.Add(meta);
+            _eventManager.Add(EventAction.StartIntegration, new { item.Id, item.Description, item.Type }, null, item.Id);
+        }
+        catch (Exception ex)
+        {
+            _eventManager.Add(EventAction.ErrorIntegration, new { item.Id, item.Description, item.Type, ErrorMessage = ex.Message }, null, item.Id);
+        }
     }
 
     private void Remove(IntegrationModel item)
