@@ -3,7 +3,7 @@ namespace Sakura.Modules.Integration.Enums
 	public enum IntegrationDatabaseType
 	{
 		/// <summary>
-		/// Postgres is the only member, so it is also the default, zero.
+		/// PostgreSql is the only member, so it is also the default, zero.
 		/// </summary>
 		PostgreSql
 	}
