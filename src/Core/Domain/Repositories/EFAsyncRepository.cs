@@ -56,7 +56,7 @@ namespace Sakura.Core.Domain.Repositories
         public virtual async Task<TModel> CreateAsync(TModel entity)
         {
             context.Set<TModel>().Add(entity);
-            KeepStoredRelated(entity);
+            KeepStoredRelated([entity]);
             await context.SaveChangesAsync();
             context.ChangeTracker.Clear();
             return entity;
@@ -66,7 +66,7 @@ namespace Sakura.Core.Domain.Repositories
         {
             var list = entities.ToList();
             context.Set<TModel>().AddRange(list);
-            list.ForEach(u => KeepStoredRelated(u));
+            KeepStoredRelated(list);
             await context.SaveChangesAsync();
             context.ChangeTracker.Clear();
             return list;
@@ -75,7 +75,7 @@ namespace Sakura.Core.Domain.Repositories
         public virtual async Task<TModel> UpdateAsync(TModel entity)
         {
             context.Entry(entity).State = EntityState.Modified;
-            KeepStoredRelated(entity);
+            KeepStoredRelated([entity]);
             await context.SaveChangesAsync();
             context.ChangeTracker.Clear();
             return entity;
@@ -83,14 +83,14 @@ namespace Sakura.Core.Domain.Repositories
 
         /// <summary>
         /// Related objects that already have a stored key (loaded rows hung on a navigation) are
-        /// left as they are: only new related objects are inserted with the entity.
+        /// left as they are: only new related objects are inserted with the entities saved.
         /// </summary>
-        private void KeepStoredRelated(TModel entity)
+        private void KeepStoredRelated(ICollection<TModel> entities)
         {
             context.ChangeTracker.DetectChanges();
             foreach (var entry in context.ChangeTracker.Entries().ToList())
             {
-                if (entry.Entity != entity && entry.State == EntityState.Added && entry.IsKeySet &&
+                if (!entities.Contains(entry.Entity as TModel) && entry.State == EntityState.Added && entry.IsKeySet &&
                     entry.Metadata.FindPrimaryKey()!.Properties.All(u => u.ValueGenerated == Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.OnAdd))
                 {
                     entry.State = EntityState.Unchanged;

@@ -25,6 +25,11 @@ public class EventManager
     private object syncObject;
     private JsonSerializerSettings jsonSerializerSettings;
 
+    /// <summary>
+    /// How payloads are written (camelCase keys, enums by name): the form EventActionLocale reads.
+    /// </summary>
+    public JsonSerializerSettings PayloadSettings => jsonSerializerSettings;
+
 
     public EventManager(RepositoryContextFactory repositoryContextFactory, HubManager hubManager, ILogger<EventManager> logger)
     {

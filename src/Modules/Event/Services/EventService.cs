@@ -8,8 +8,6 @@ using Sakura.Modules.Event.Managers;
 using Sakura.Modules.Event.Models;
 using Sakura.Modules.Glossary.User.Services;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
-using Newtonsoft.Json.Serialization;
 
 namespace Sakura.Modules.Event.Services
 {
@@ -26,15 +24,6 @@ namespace Sakura.Modules.Event.Services
         /// disposed.
         /// </summary>
         private readonly List<EventModel> _events;
-
-        // The payload is written as EventManager writes it (camelCase keys, enums by name), the form
-        // EventActionLocale reads.
-        private static readonly JsonSerializerSettings PayloadSettings = new()
-        {
-            ContractResolver = new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy() },
-            ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
-            Converters = { new StringEnumConverter() }
-        };
 
         public EventService(UserManagerService userManagerService, EventManager eventManagerService, IEventRepository eventRepository, HubManager hubManager)
         {
@@ -59,7 +48,7 @@ namespace Sakura.Modules.Event.Services
             var item = new EventModel
             {
                 UserId = _userManagerService.Current?.Id, EntityId = entityId, Action = action,
-                Payload = JsonConvert.SerializeObject(payload, PayloadSettings), Time = DateTimeOffset.Now
+                Payload = JsonConvert.SerializeObject(payload, _eventManagerService.PayloadSettings), Time = DateTimeOffset.Now
             };
             // If saving throws, the event is not queued and never gets emitted.
             await _eventRepository.CreateAsync(item);
