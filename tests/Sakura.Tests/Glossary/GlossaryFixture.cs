@@ -8,24 +8,20 @@ namespace Sakura.Tests.Glossary;
 /// The program on a database of its own whose filling settings name document type 1, with one
 /// signed-in user per role the glossary endpoints ask for.
 /// </summary>
-public class GlossaryFixture : IAsyncLifetime
+public class GlossaryFixture : NormalModeFixture
 {
-    public TestDatabase Database { get; private set; }
-    public TestContentRoot ContentRoot { get; private set; }
-    public SakuraFactory Factory { get; private set; }
     public HttpClient Operator { get; private set; }
     public HttpClient Administrator { get; private set; }
     public HttpClient Storekeeper { get; private set; }
 
-    public async Task InitializeAsync()
+    protected override void ChangeAppSettings(JObject appSettings)
     {
-        Database = await TestDatabase.CreateAsync();
-        ContentRoot = new TestContentRoot(u =>
-        {
-            u["Connection"] = Database.ConnectionString;
-            u["FillingSettings"]["DocumentTypeIds"] = new JArray(1);
-        });
-        Factory = new SakuraFactory(ContentRoot.Path);
+        appSettings["FillingSettings"]["DocumentTypeIds"] = new JArray(1);
+    }
+
+    public override async Task InitializeAsync()
+    {
+        await base.InitializeAsync();
         Operator = await Factory.CreateUserClientAsync("operator", "operator1", UserRole.Operator);
         Administrator = await Factory.CreateUserClientAsync("administrator", "administrator1", UserRole.Administrator);
         Storekeeper = await Factory.CreateUserClientAsync("storekeeper", "storekeeper1", UserRole.Storekeeper);
@@ -67,12 +63,5 @@ public class GlossaryFixture : IAsyncLifetime
             }
             await Task.Delay(500);
         }
-    }
-
-    public async Task DisposeAsync()
-    {
-        await Factory.DisposeAsync();
-        ContentRoot.Dispose();
-        await Database.DisposeAsync();
     }
 }

@@ -1,3 +1,5 @@
+using Newtonsoft.Json.Linq;
+
 namespace Sakura.Tests.Infrastructure;
 
 /// <summary>
@@ -9,12 +11,23 @@ public class NormalModeFixture : IAsyncLifetime
     public TestContentRoot ContentRoot { get; private set; }
     public SakuraFactory Factory { get; private set; }
 
-    public async Task InitializeAsync()
+    public virtual async Task InitializeAsync()
     {
         Database = await TestDatabase.CreateAsync();
-        ContentRoot = new TestContentRoot(u => u["Connection"] = Database.ConnectionString);
+        ContentRoot = new TestContentRoot(u =>
+        {
+            u["Connection"] = Database.ConnectionString;
+            ChangeAppSettings(u);
+        });
         Factory = new SakuraFactory(ContentRoot.Path);
         Factory.CreateClient().Dispose();
+    }
+
+    /// <summary>
+    /// The settings a test class needs beside the connection.
+    /// </summary>
+    protected virtual void ChangeAppSettings(JObject appSettings)
+    {
     }
 
     public async Task DisposeAsync()

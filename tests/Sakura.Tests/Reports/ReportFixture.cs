@@ -17,11 +17,8 @@ namespace Sakura.Tests.Reports;
 /// what every report test reads: an administrator, an operator (with a last name) whose shift is
 /// open, the document type 1, a unit with an ASN and two operations ended in that shift.
 /// </summary>
-public class ReportFixture : IAsyncLifetime
+public class ReportFixture : NormalModeFixture
 {
-    public TestDatabase Database { get; private set; }
-    public TestContentRoot ContentRoot { get; private set; }
-    public SakuraFactory Factory { get; private set; }
 
     public HttpClient Admin { get; private set; }
     public HttpClient Operator { get; private set; }
@@ -30,15 +27,14 @@ public class ReportFixture : IAsyncLifetime
     public int DocumentTypeId { get; private set; }
     public List<OperationModel> Operations { get; } = new();
 
-    public async Task InitializeAsync()
+    protected override void ChangeAppSettings(JObject appSettings)
     {
-        Database = await TestDatabase.CreateAsync();
-        ContentRoot = new TestContentRoot(u =>
-        {
-            u["Connection"] = Database.ConnectionString;
-            u["FillingSettings"]!["DocumentTypeIds"] = new JArray(1);
-        });
-        Factory = new SakuraFactory(ContentRoot.Path);
+        appSettings["FillingSettings"]!["DocumentTypeIds"] = new JArray(1);
+    }
+
+    public override async Task InitializeAsync()
+    {
+        await base.InitializeAsync();
 
         Admin = await Factory.CreateUserClientAsync("report-admin", "admin-pass-1", UserRole.Administrator);
         int operatorId;
@@ -97,12 +93,5 @@ public class ReportFixture : IAsyncLifetime
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {body}");
         return body.Length == 0 ? null : JToken.Parse(body);
-    }
-
-    public async Task DisposeAsync()
-    {
-        await Factory.DisposeAsync();
-        ContentRoot.Dispose();
-        await Database.DisposeAsync();
     }
 }
