@@ -1,8 +1,8 @@
 // Stands in for a loading unit's controller: one unit with one loading arm (ASN), one additive
 // dispenser, one safety interlock (PAZ) and one switch, served as a Modbus TCP slave (the NModbus4
-// stand-in's ModbusTcpSlave) on 127.0.0.1. It holds the registers of the example map in
-// notes/gaps-field.md §6 (and of the devices added after it, see MapDescription) and does just what
-// the unit code needs to run: a unit cycle counter and clock, state machines driven by the commands
+// stand-in's ModbusTcpSlave) on 127.0.0.1. It holds the registers of the map below (Device's
+// constants and MapDescription) and does just what the unit code needs to run: a unit cycle
+// counter and clock, state machines driven by the commands
 // written to the control registers, and the handover of control. Values are little-endian, low word
 // first: register i = b[2i] | b[2i+1] << 8. What the field does (a panel asking for control, a
 // panel starting a filling, an interlock tripping) is done by writing the registers from outside.
@@ -65,20 +65,23 @@ await listen;
 
 internal class Device
 {
-    // Register map (protocol addresses), the example offsets of gaps-field.md §6.
+    // Register map (protocol addresses).
     private const int Control = 0;            // CycleCount +0, SourceCommand +1, Command +2, Algorithm +3, Dose +4 (f32), AdditiveDose +6 (f32), ManualControl +8, AdditionalCommand +9
     private const int ArchiveControl = 20;    // RequestOperation +0 (u32), RequestError +2
     private const int Info = 100;             // 43 registers, see WriteInfo
     private const int AdditionalInfo = 150;   // 36 registers, all zero
-    private const int OperationInfo = 200;    // 40 registers, see Record
+    // The last finished operation, 40 registers: NumberOfOperation +0, AdditiveOperation +2, TimeStart +4, TimeFinish +6 (u32),
+    // StartSumVolume +8, StartSumMass +12 (f64), Dose +16, Volume +18, Mass +20, Mean/LastTemperature +22/+24, Mean/LastDensity +26/+28 (f32),
+    // UnitNumber +30, TypeOfOperation +31, Source +33, Algorithm +34.
+    private const int OperationInfo = 200;
     private const int SourceControlInfo = 250; // Available +0, State +1, Request +2, Source +3
-    private const int ArchiveOperationInfo = 300;
+    private const int ArchiveOperationInfo = 300; // the record asked for through ArchiveControl, laid out as OperationInfo
     private const int UnitInfo = 500;         // CycleCount +0, CommunicationStatus +1, EquipmentStatus +2, CurrentTimestamp +3 (u32)
     private const int SyncTimestamp = 506;    // the clock is set by writing u32 local seconds here
     // The additive dispenser.
     private const int AdditiveControl = 600;  // CycleCount +0, SourceCommand +1, Mode +2, Command +3, Dose +4 (f32), Speed +6 (f32)
     private const int AdditiveInfo = 610;     // State +0, CurrentState +1, Mode +2, Source +3, LastOperationNumber +6 (u32), CurrDose +10, CurrSetSpeed +12, CurrVolume +18 (f32), SumVolume +22 (f64)
-    private const int AdditiveOperationInfo = 660; // NumberOfOperation +0 (u32), Dose +15, Volume +17 (f32), Source +31
+    private const int AdditiveOperationInfo = 660; // NumberOfOperation +0, TimeStart +3, TimeFinish +5 (u32), Dose +15, Volume +17 (f32), Mode +30, Source +31
     private const int AdditiveSourceControlInfo = 700;
     // The safety interlock (PAZ): its state lives in its Info.State register, so tripping it is a write there.
     private const int PazControl = 800;       // CycleCount +0, SourceCommand +1, Command +2
@@ -93,13 +96,13 @@ internal class Device
         { (400, 401, 410, 2), (710, 711, 712, 2), (850, 851, 852, 2) };
 
     public const string MapDescription =
-        "Register map (gaps-field.md §6): Control 0..9 (CycleCount 0, SourceCommand 1, Command 2, Algorithm 3, Dose 4 f32, AdditiveDose 6 f32, ManualControl 8, AdditionalCommand 9);\n" +
+        "Register map: Control 0..9 (CycleCount 0, SourceCommand 1, Command 2, Algorithm 3, Dose 4 f32, AdditiveDose 6 f32, ManualControl 8, AdditionalCommand 9);\n" +
         "  ArchiveControl 20..23 (RequestOperation 20 u32, RequestError 22); Info 100..142 (State 130, CurrentState 131, Source 132); AdditionalInfo 150..185;\n" +
-        "  OperationInfo 200..239; SourceControlInfo 250..253 (a panel asks for control by writing 1 to Request 252); ArchiveOperationInfo 300..339;\n" +
+        "  OperationInfo 200..239 (NumberOfOperation 200 u32, AdditiveOperation 202 u32, TimeStart 204 u32, TimeFinish 206 u32); SourceControlInfo 250..253 (a panel asks for control by writing 1 to Request 252); ArchiveOperationInfo 300..339;\n" +
         "  settings: hash 400, trigger 401, params 410..411;\n" +
         "  unit Info 500..504 (CycleCount 500, CommunicationStatus 501, EquipmentStatus 502, CurrentTimestamp 503 u32 local seconds), clock set at 506 (u32).\n" +
         "  Additive: Control 600..609 (SourceCommand 601, Mode 602, Command 603, Dose 604 f32, Speed 606 f32), Info 610..649 (State 610, CurrentState 611, Source 613),\n" +
-        "  AdditionalInfo 650..659, OperationInfo 660..699, SourceControlInfo 700..703, settings hash 710, trigger 711, params 712..713.\n" +
+        "  AdditionalInfo 650..659, OperationInfo 660..699 (NumberOfOperation 660 u32, TimeStart 663 u32, TimeFinish 665 u32, Mode 690), SourceControlInfo 700..703, settings hash 710, trigger 711, params 712..713.\n" +
         "  PAZ: Control 800..802 (SourceCommand 801, Command 802), Info 810..812 (State 810: write 1 to trip it), ValveInfo 813..820, BlockInfo 821..836,\n" +
         "  SourceControlInfo 837..840, settings hash 850, trigger 851, params 852..853.\n" +
         "  Switch: info 900 (io) 901 (sp), control 910 (command) 911 (select).\n" +
@@ -111,7 +114,6 @@ internal class Device
     private readonly DataStore _store;
     private readonly double _fillSeconds;
     private readonly Dictionary<uint, ushort[]> _archive = new();
-    private DateTime _lastSecond = DateTime.Now;
     private DateTime _lastStep = DateTime.Now;
     private double _clockOffset;
 
@@ -125,12 +127,13 @@ internal class Device
     private float _volume, _dose, _flow;
     private ushort _algorithm, _type;
     private uint _timeStart;
+    private uint _fillingAdditiveOperation;    // the additive operation that ran during the filling
 
     // The additive dispenser: AdditiveStateEnum 1 Stop, 2 FillingAllowed, 3 Filling, 5 Finish, 10 Interrupt.
     private ushort _additiveState = 1, _additiveMode;
     private float _additiveDose, _additiveSpeed, _additiveVolume;
     private double _additiveSumVolume;
-    private uint _additiveLastOperation;
+    private uint _additiveLastOperation, _additiveTimeStart;
 
     public Device(DataStore store, uint lastOperation, double fillSeconds, double clockOffset)
     {
@@ -142,17 +145,13 @@ internal class Device
         Tick();
     }
 
-    /// <summary>Every 100 ms: the unit counter and clock once a second, the filling ramps, the registers.</summary>
+    /// <summary>Every 100 ms (a scan): the unit counter and clock, the filling ramps, the registers.</summary>
     public void Tick()
     {
         lock (_store.SyncRoot)
         {
             var now = DateTime.Now;
-            if (now - _lastSecond >= TimeSpan.FromSeconds(1))
-            {
-                _lastSecond = now;
-                _unitCycle++;
-            }
+            _unitCycle++;
 
             var seconds = (now - _lastStep).TotalSeconds;
             _lastStep = now;
@@ -328,6 +327,7 @@ internal class Device
                 _startSumVolume = _sumVolume;
                 _startSumMass = _sumMass;
                 _timeStart = LocalSeconds(DateTime.Now);
+                _fillingAdditiveOperation = 0;
                 _currentState |= 0x40;
                 _state = 4;
                 break;
@@ -371,9 +371,11 @@ internal class Device
                 _additiveDose = BitConverter.ToSingle(Bytes(new[] { Get(AdditiveControl + 4), Get(AdditiveControl + 5) }));
                 _additiveSpeed = BitConverter.ToSingle(Bytes(new[] { Get(AdditiveControl + 6), Get(AdditiveControl + 7) }));
                 _additiveVolume = 0;
+                _additiveTimeStart = LocalSeconds(DateTime.Now);
                 _additiveState = 2;
                 break;
             case 2 when _additiveState == 2:   // Start
+                _additiveTimeStart = LocalSeconds(DateTime.Now);
                 _additiveState = 3;
                 break;
             case 3 when _additiveState == 3:   // Pause
@@ -396,14 +398,23 @@ internal class Device
         }
     }
 
-    /// <summary>Ends the dose: State 5 (Finish) and the finished operation in the additive's OperationInfo.</summary>
+    /// <summary>
+    /// Ends the dose: State 5 (Finish) and the finished operation in the additive's OperationInfo;
+    /// a dose ended while the loading arm fills is that filling's additive operation.
+    /// </summary>
     private void FinishAdditive()
     {
         _additiveState = 5;
         _additiveLastOperation++;
+        if (_state is 4 or 10)
+        {
+            _fillingAdditiveOperation = _additiveLastOperation;
+        }
+
         Put(AdditiveOperationInfo, U32(_additiveLastOperation));
+        Put(AdditiveOperationInfo + 3, U32(_additiveTimeStart), U32(LocalSeconds(DateTime.Now)));
         Put(AdditiveOperationInfo + 15, BitConverter.GetBytes(_additiveDose), BitConverter.GetBytes(_additiveVolume));
-        Put(AdditiveOperationInfo + 31, U16(_additiveSource.Source));
+        Put(AdditiveOperationInfo + 30, U16(_additiveMode), U16(_additiveSource.Source));
         Console.WriteLine($"additive operation {_additiveLastOperation} finished: volume {_additiveVolume:0.##} of dose {_additiveDose:0.##}");
     }
 
@@ -417,6 +428,7 @@ internal class Device
         var record = new ushort[40];
         void Set(int offset, byte[] bytes) => Registers(bytes).CopyTo(record, offset);
         Set(0, U32(_lastOperation));
+        Set(2, U32(_fillingAdditiveOperation));
         Set(4, U32(_timeStart));
         Set(6, U32(LocalSeconds(DateTime.Now)));
         Set(8, BitConverter.GetBytes(_startSumVolume));

@@ -136,6 +136,10 @@ public class ControlTests
     public async Task AdditiveControlRunsADoseAndHandsOverControl()
     {
         var additive = _field.Ids[FieldConfig.AdditiveName];
+        // The dose runs during a filling started at the device.
+        var asn = _field.Ids[FieldConfig.AsnName];
+        StartAtDevice(400);
+        await WaitAsnAsync(asn, 4);
         await Post($"/api/additive-control/{additive}/start", new { mode = 2, dose = 50, speed = 1 });
         Assert.Equal(2, await StateAsync(FieldConfig.AdditiveName));
         await Post($"/api/additive-control/{additive}/launch");
@@ -147,6 +151,23 @@ public class ControlTests
         await Post($"/api/additive-control/{additive}/stop");
         await FieldFixture.WaitAsync(async () => await StateAsync(FieldConfig.AdditiveName) == 1);
         Assert.Contains(_field.Factory.Recorder.Received, u => u is AdditiveEndFillingDto end && end.Operation.Dose == 50);
+        await Post($"/api/AsnControl/{asn}/stop");
+        await WaitAsnAsync(asn, 1);
+
+        // The filling's operation and the additive operation are linked, and the additive one has its times and mode.
+        JToken operation = null;
+        await FieldFixture.WaitAsync(async () =>
+        {
+            var page = JObject.Parse(await _client.GetStringAsync("/api/operation?page=0&size=50&orderBy=Id&direction=desc"));
+            operation = page["content"].FirstOrDefault(u => (float)u["dose"] == 400 && u["additiveOperationId"].Type != JTokenType.Null);
+            return operation != null;
+        });
+        Assert.Equal(FieldConfig.AdditiveName, (string)operation["additiveAsnName"]);
+        var additiveOperations = JObject.Parse(await _client.GetStringAsync("/api/additive-operation?page=0&size=50&orderBy=Id&direction=desc"));
+        var additiveOperation = additiveOperations["content"].Single(u => (long)u["id"] == (long)operation["additiveOperationId"]);
+        Assert.Equal(50f, (float)additiveOperation["dose"]);
+        Assert.Equal("ByDose", (string)additiveOperation["mode"]);
+        Assert.InRange((DateTime)additiveOperation["startTime"], DateTime.Now.AddMinutes(-5), (DateTime)additiveOperation["endTime"]);
 
         await Post($"/api/additive-control/{additive}/release-control");
         Assert.Equal(412, (int)(await _client.PostAsync($"/api/additive-control/{additive}/launch", null)).StatusCode);

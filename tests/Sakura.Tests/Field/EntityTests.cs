@@ -113,6 +113,15 @@ public class EntityTests
 
         await FieldFixture.OkAsync(_client.PostAsync($"/api/entity-control/{@switch}/run/switchChange", SakuraFactory.Json(new { value = 0 })));
         await SignalAsync(u => (long)u["id"] == (long)row["id"] && u["timeOff"].Type != JTokenType.Null);
+
+        // On and off again within one batch of the journal: one row, closed.
+        await FieldFixture.OkAsync(_client.PostAsync($"/api/entity-control/{@switch}/run/switchChange", SakuraFactory.Json(new { value = 1 })));
+        await Task.Delay(1200);
+        await FieldFixture.OkAsync(_client.PostAsync($"/api/entity-control/{@switch}/run/switchChange", SakuraFactory.Json(new { value = 0 })));
+        await SignalAsync(u => (long)u["id"] > (long)row["id"] && u["timeOff"].Type != JTokenType.Null);
+        await Task.Delay(3500);
+        var page = JObject.Parse(await _client.GetStringAsync("/api/entity-signal?page=0&size=20&orderBy=Id&direction=desc"));
+        Assert.Single(page["content"], u => (string)u["tag"] == "info.io[0]" && (long)u["id"] > (long)row["id"]);
     }
 
     private async Task<JToken> SignalAsync(Func<JToken, bool> match)

@@ -79,7 +79,7 @@ public class ReportTests : IClassFixture<ReportFixture>
     }
 
     [Fact]
-    public async Task EveryPrintEndpointFillsTheSeededHtmlTemplate()
+    public async Task EveryPrintEndpointFillsTheSeededTemplates()
     {
         var seeded = (await Ok(_fixture.Admin.GetAsync("/api/template-report")))
             .Where(u => ((string)u["templateFilename"]).EndsWith(".html"))
@@ -119,6 +119,20 @@ public class ReportTests : IClassFixture<ReportFixture>
             {
                 Assert.True(html.Contains(text), $"{url}: no {text} in {html}");
             }
+        }
+
+        // The seeded xlsx templates open and get their list rows filled from the same data.
+        var xlsx = (await Ok(_fixture.Admin.GetAsync("/api/template-report")))
+            .Where(u => ((string)u["templateFilename"]).EndsWith(".xlsx")).ToDictionary(u => (string)u["templateFilename"], u => (int)u["id"]);
+        foreach (var (url, cell, expected) in new[]
+        {
+            ($"/api/operation/print/{xlsx["ArchiveOperation.xlsx"]}?orderBy=Id&direction=asc", "E2", "1000.5"),
+            ($"/api/entity-signal/print/{xlsx["ArchiveAlarm.xlsx"]}?orderBy=Id&direction=asc", "C2", "Door open"),
+        })
+        {
+            var (content, _) = await File(_fixture.Admin.GetAsync(url));
+            using var workbook = new XLWorkbook(new MemoryStream(content));
+            Assert.Equal(expected, workbook.Worksheet(1).Cell(cell).Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         // The free report has no seeded template: one of ours, with the helpers.

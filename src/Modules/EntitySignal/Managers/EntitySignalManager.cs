@@ -78,14 +78,14 @@ public class EntitySignalManager
                 {
                     if (signalInDatabase == null)
                     {
-                        repository.CreateAsync(new Models.EntitySignalModel
+                        signalsInDatabase.Add(repository.CreateAsync(new Models.EntitySignalModel
                         {
                             EntityId = signal.EntityId,
                             Tag = signal.Tag,
                             TimeOn = signal.DateTime,
                             Message = signal.Message,
                             Type = signal.Type
-                        }).GetAwaiter().GetResult();
+                        }).GetAwaiter().GetResult());
                     }
                 }
                 else
