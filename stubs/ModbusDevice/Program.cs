@@ -209,19 +209,28 @@ internal class Device
 
         lock (_store.SyncRoot)
         {
-            if (Covers(Control + 1))
+            // Each device's handover: its SourceCommand and its panel's Request.
+            foreach (var (handover, sourceCommand, request) in new[]
             {
-                _asnSource.OnCommand(Get(Control + 1));
+                (_asnSource, Control + 1, SourceControlInfo + 2),
+                (_additiveSource, AdditiveControl + 1, AdditiveSourceControlInfo + 2),
+                (_pazSource, PazControl + 1, PazSourceControlInfo + 2)
+            })
+            {
+                if (Covers(sourceCommand))
+                {
+                    handover.OnCommand(Get(sourceCommand));
+                }
+
+                if (Covers(request))
+                {
+                    handover.OnPanelRequest(Get(request));
+                }
             }
 
             if (Covers(Control + 2))
             {
                 OnCommand(Get(Control + 2));
-            }
-
-            if (Covers(SourceControlInfo + 2))
-            {
-                _asnSource.OnPanelRequest(Get(SourceControlInfo + 2));
             }
 
             if (Covers(ArchiveControl))
@@ -255,24 +264,9 @@ internal class Device
                 }
             }
 
-            if (Covers(AdditiveControl + 1))
-            {
-                _additiveSource.OnCommand(Get(AdditiveControl + 1));
-            }
-
             if (Covers(AdditiveControl + 3))
             {
                 OnAdditiveCommand(Get(AdditiveControl + 3));
-            }
-
-            if (Covers(AdditiveSourceControlInfo + 2))
-            {
-                _additiveSource.OnPanelRequest(Get(AdditiveSourceControlInfo + 2));
-            }
-
-            if (Covers(PazControl + 1))
-            {
-                _pazSource.OnCommand(Get(PazControl + 1));
             }
 
             if (Covers(PazControl + 2))
@@ -287,11 +281,6 @@ internal class Device
                 };
                 _store.HoldingRegisters[PazInfo + 1] = (ushort)next;
                 Console.WriteLine($"PAZ command {Get(PazControl + 2)}: State {state} -> {next}");
-            }
-
-            if (Covers(PazSourceControlInfo + 2))
-            {
-                _pazSource.OnPanelRequest(Get(PazSourceControlInfo + 2));
             }
 
             if (Covers(SwitchControl) && Get(SwitchControl) == 1)

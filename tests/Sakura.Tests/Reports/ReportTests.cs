@@ -81,7 +81,8 @@ public class ReportTests : IClassFixture<ReportFixture>
     [Fact]
     public async Task EveryPrintEndpointFillsTheSeededTemplates()
     {
-        var seeded = (await Ok(_fixture.Admin.GetAsync("/api/template-report")))
+        var templates = await Ok(_fixture.Admin.GetAsync("/api/template-report"));
+        var seeded = templates
             .Where(u => ((string)u["templateFilename"]).EndsWith(".html"))
             .GroupBy(u => (int)u["resource"]).ToDictionary(g => g.Key, g => g.Min(u => (int)u["id"]));
         int Seeded(ResourceTypeNumber resource) => seeded[(int)resource];
@@ -122,7 +123,7 @@ public class ReportTests : IClassFixture<ReportFixture>
         }
 
         // The seeded xlsx templates open and get their list rows filled from the same data.
-        var xlsx = (await Ok(_fixture.Admin.GetAsync("/api/template-report")))
+        var xlsx = templates
             .Where(u => ((string)u["templateFilename"]).EndsWith(".xlsx")).ToDictionary(u => (string)u["templateFilename"], u => (int)u["id"]);
         foreach (var (url, cell, expected) in new[]
         {
