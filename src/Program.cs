@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Options;
-using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using Sakura.Core;
 using Sakura.Core.Common;
@@ -99,16 +98,8 @@ public class Program
         builder.Services.AddOptions<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme)
             .Configure<IOptionsMonitor<AppSettings>>((o, settings) =>
             {
-                // "id" and the role claims are read as they were written.
                 o.MapInboundClaims = false;
-                o.TokenValidationParameters = new TokenValidationParameters
-                {
-                    IssuerSigningKey = AuthService.GetSigningKey(settings.CurrentValue.AuthSettings.Key),
-                    ValidateIssuer = false,
-                    ValidateAudience = false,
-                    ValidateLifetime = false,
-                    RoleClaimType = System.Security.Claims.ClaimTypes.Role
-                };
+                o.TokenValidationParameters = AuthService.GetTokenValidationParameters(settings.CurrentValue.AuthSettings.Key);
             });
         builder.Services.AddAuthorization();
 
@@ -128,13 +119,14 @@ public class Program
         }
 
         app.UseMiddleware<ExceptionTransformMiddleware>();
-        app.UseMiddleware<RestartMiddleware>();
         app.UseWebSockets();
         app.UseMiddleware<WebSocketManagerMiddleware>();
         app.UseMiddleware<MetrologyCheckMiddleware>();
         app.UseRouting();
         app.UseAuthentication();
         app.UseMiddleware<UserManagerMiddleware>();
+        // Only an administrator restarts the running program; for anyone else there is no such path.
+        app.UseWhen(u => u.User.IsInRole("Administrator"), u => u.UseMiddleware<RestartMiddleware>());
         app.UseAuthorization();
         app.MapControllers();
         return app;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -8,10 +9,12 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Sakura.Core.Common;
+using Sakura.Core.Exceptions;
 using Sakura.Core.Factories;
 using Sakura.Modules.App.Interfaces;
 using Sakura.Modules.App.Managers;
 using Sakura.Modules.App.Models.Settings;
+using Sakura.Modules.Auth.Services;
 using Sakura;
 
 namespace Sakura.Middleware;
@@ -66,6 +69,11 @@ public class ConfigurationMiddleware
             }
             else if (path == "/api/db/clear-connection-string")
             {
+                if (!IsAdministrator(context))
+                {
+                    throw new AccessDeniedException();
+                }
+
                 appSettings.Update(u => u.Connection = null);
                 context.Response.StatusCode = 204;
                 await context.Response.WriteAsync(string.Empty);
@@ -103,6 +111,31 @@ public class ConfigurationMiddleware
         }
 
         await context.Response.WriteAsync(string.Empty);
+    }
+
+    /// <summary>
+    /// With the database down no user can be read: an administrator is told by a bearer token
+    /// signed with the saved key that holds the role.
+    /// </summary>
+    private bool IsAdministrator(HttpContext context)
+    {
+        var key = appSettings.Value.AuthSettings?.Key;
+        var authorization = context.Request.Headers.Authorization.ToString();
+        if (string.IsNullOrEmpty(key) || !authorization.StartsWith("Bearer "))
+        {
+            return false;
+        }
+
+        try
+        {
+            return new JwtSecurityTokenHandler { MapInboundClaims = false }
+                .ValidateToken(authorization["Bearer ".Length..], AuthService.GetTokenValidationParameters(key), out _)
+                .IsInRole("Administrator");
+        }
+        catch (Exception)
+        {
+            return false;
+        }
     }
 
     private async Task UpdateConnectionString(HttpContext context)
@@ -146,7 +179,7 @@ public class ConfigurationMiddleware
 
     private async Task CreateDatabase(HttpContext context)
     {
-        var data = context.Request.Form["data"].ToString() ?? throw new ArgumentException("data");
+        var data = (string)context.Request.Form["data"] ?? throw new ArgumentException("data");
 
         IsProcessRestoreDatabase = true;
 

@@ -1,6 +1,12 @@
 using System.Net;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
+using Sakura.Modules.App.Models.Settings;
 using Sakura.Modules.App.Services;
+using Sakura.Modules.Auth.Services;
+using Sakura.Modules.Glossary.User.Models;
 using Sakura.Tests.Infrastructure;
 
 namespace Sakura.Tests.App;
@@ -30,13 +36,25 @@ public class DatabaseDownTests
     }
 
     [Fact]
-    public async Task ClearConnectionStringForgetsTheSavedConnection()
+    public async Task ClearConnectionStringForgetsTheSavedConnectionForAnAdministratorOnly()
     {
         await using var database = new TestDatabase();
-        using var contentRoot = new TestContentRoot(u => u["Connection"] = database.ConnectionString);
+        var key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+        using var contentRoot = new TestContentRoot(u =>
+        {
+            u["Connection"] = database.ConnectionString;
+            u["AuthSettings"]["Key"] = key;
+        });
         await using var factory = new SakuraFactory(contentRoot.Path);
         var client = factory.CreateClient();
+        var tokens = new AuthService(null, null, Options.Create(new AppSettings { AuthSettings = new AuthSettings { Key = key } }));
 
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/api/db/clear-connection-string", null)).StatusCode);
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokens.GenerateTokenByUser(new UserModel { Id = 1, Roles = [UserRole.Operator] }));
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/api/db/clear-connection-string", null)).StatusCode);
+        Assert.Equal(database.ConnectionString, (string)contentRoot.AppSettings["Connection"]);
+
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokens.GenerateTokenByUser(new UserModel { Id = 1, Roles = [UserRole.Administrator] }));
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("/api/db/clear-connection-string", null)).StatusCode);
 
         Assert.Equal(JTokenType.Null, contentRoot.AppSettings["Connection"].Type);

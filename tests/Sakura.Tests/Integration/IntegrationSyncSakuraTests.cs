@@ -74,7 +74,7 @@ public class IntegrationSyncSakuraTests : IClassFixture<NormalModeFixture>
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync($"/api/integration/sync-sakura/test-connection?Server={server}&Token=wrong")).StatusCode);
 
         var all = new[] { "TrackCreated", "TrackUpdate" };
-        await IntegrationTests.CreateAsync(admin, 3, "copy", new
+        var link = await IntegrationTests.CreateAsync(admin, 3, "copy", new
         {
             Server = server, Token = token, Period = 1,
             Groups = new[] { "GlossaryUser", "GlossaryCar", "GlossaryFuelType", "GlossaryUnit", "ArchiveOperation" }
@@ -103,6 +103,20 @@ public class IntegrationSyncSakuraTests : IClassFixture<NormalModeFixture>
         await SyncPassAsync();
         Assert.Equal(new long[] { 1, 2, 3 }, await OperationNumbers());
         Assert.Equal("Scania", (string)Assert.Single(await SendAsync(admin, HttpMethod.Get, "/api/car"), u => (string)u["externalId"] == (string)car["id"])["brand"]);
+
+        // A link that only updates takes the unit's new name, not its new entity nor that entity's edge.
+        var pump2 = await SendAsync(source.Client, HttpMethod.Post, "/api/entity", new { unitId = unit["id"], name = "Pump 2", type = "Pump", setting = "{}", meta = "{}" });
+        await ExecuteAsync(source.Database.ConnectionString, $"""INSERT INTO system."EntityHierarchy"("ParentId", "ChildId") VALUES ({asn1["id"]}, {pump2["id"]});""");
+        await SendAsync(source.Client, HttpMethod.Put, $"/api/unit/{unit["id"]}", new { name = "Unit 1b", pollingRate = 1000, config = "{}", type = 0 });
+        await SendAsync(admin, HttpMethod.Put, $"/api/integration/{link["id"]}", new
+        {
+            type = 3, description = "copy", isActual = true,
+            config = new { Server = server, Token = token, Period = 1, Groups = new[] { new { Resource = "GlossaryUnit", SynchronizationType = new[] { "TrackUpdate" } } } }
+        });
+        await SyncPassAsync();
+        localUnit = Assert.Single(await SendAsync(admin, HttpMethod.Get, "/api/unit"), u => (string)u["externalId"] == (string)unit["id"]);
+        Assert.Equal("Unit 1b", (string)localUnit["name"]);
+        Assert.Equal(3, localUnit["entities"].Count());
 
         // Deactivating the REST integration on the source takes the access away.
         await SendAsync(source.Client, HttpMethod.Put, $"/api/integration/{rest["id"]}", new { type = 2, description = "for the copy", isActual = false, config = new { } });

@@ -98,6 +98,7 @@ public class IntegrationTests : IClassFixture<NormalModeFixture>
         Assert.Equal(HttpStatusCode.Forbidden, (await operatorClient.PostAsync("/api/integration", SakuraFactory.Json(new { type = 2, description = "x", config = new { } }))).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PutAsync("/api/integration/999999", SakuraFactory.Json(new { type = 2, description = "x", config = new { } }))).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync("/api/integration/999999")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await operatorClient.GetAsync("/api/integration/sync-sakura/test-connection?Server=http://127.0.0.1:1&Token=t")).StatusCode);
     }
 
     [Fact]
@@ -111,6 +112,9 @@ public class IntegrationTests : IClassFixture<NormalModeFixture>
 
         Assert.Equal(HttpStatusCode.OK, (await rest.GetAsync("/api/auth/current")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await rest.GetAsync("/api/integration")).StatusCode);
+        // Its service user signs in with no password that can be guessed from the integration.
+        Assert.Equal(HttpStatusCode.NotFound, (await _fixture.Factory.CreateClient().PostAsync("/api/auth/login",
+            SakuraFactory.Json(new { name = "Интеграция rest", password = $"Интеграция {id}" }))).StatusCode);
 
         await admin.PutAsync($"/api/integration/{id}", SakuraFactory.Json(new { type = 2, description = "rest", isActual = false, config = new { } }));
         Assert.Equal(HttpStatusCode.Unauthorized, (await rest.GetAsync("/api/auth/current")).StatusCode);
@@ -202,6 +206,14 @@ public class IntegrationTests : IClassFixture<NormalModeFixture>
 
         await admin.DeleteAsync($"/api/integration/{created["id"]}");
         await Assert.ThrowsAnyAsync<SocketException>(async () => await new TcpClient().ConnectAsync("127.0.0.1", port));
+
+        // One that could not start, its port being taken, is not started by its deletion.
+        var busy = new TcpListener(IPAddress.Loopback, port);
+        busy.Start();
+        var idle = await CreateAsync(admin, 0, "busy", new { ModbusId = 1, Type = 0, IpAddress = "127.0.0.1", Port = port, Map = new[] { new { EntityId = entityId, Offset = 0, MemoryType = 1 } } });
+        busy.Stop();
+        await admin.DeleteAsync($"/api/integration/{idle["id"]}");
+        await Assert.ThrowsAnyAsync<SocketException>(async () => await new TcpClient().ConnectAsync("127.0.0.1", port));
     }
 
     [Fact]
@@ -218,6 +230,8 @@ public class IntegrationTests : IClassFixture<NormalModeFixture>
         Assert.Equal(HttpStatusCode.OK, (await program.Client.PutAsync($"/api/integration/{notification["id"]}",
             SakuraFactory.Json(new { type = 4, description = "no groups", isActual = true, config = new { Type = 0 } }))).StatusCode);
 
+        using var anonymous = new HttpClient { BaseAddress = program.Client.BaseAddress };
+        Assert.Equal(HttpStatusCode.NotFound, (await anonymous.PostAsync("/api/service/restart", null)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await program.Client.PostAsync("/api/service/restart", null)).StatusCode);
         await program.Program.WaitStartedAsync(2);
         using (var client = new TcpClient("127.0.0.1", port))

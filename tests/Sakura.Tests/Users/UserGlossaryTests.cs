@@ -55,6 +55,8 @@ public class UserGlossaryTests : IClassFixture<NormalModeFixture>
         Assert.Equal("Changed", user.Value<string>("lastName"));
         Assert.Equal(["Operator", "Witness"], user["roles"].Values<string>());
         Assert.Null(user["password"]);
+        var otherId = await CreatedId(await admin.PostAsync("/api/user", SakuraFactory.Json(NewUser("crud-other"))));
+        Assert.Equal(HttpStatusCode.Conflict, (await admin.PutAsync($"/api/user/{otherId}", SakuraFactory.Json(NewUser("crud-user")))).StatusCode);
 
         Assert.Equal(HttpStatusCode.OK, (await admin.PutAsync($"/api/user/{id}/password", SakuraFactory.Json(new { password = "second2" }))).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await _factory.CreateClient().PostAsync("/api/auth/login", SakuraFactory.Json(new { name = "crud-user", password = "second2" }))).StatusCode);
@@ -116,7 +118,7 @@ public class UserGlossaryTests : IClassFixture<NormalModeFixture>
     }
 
     [Fact]
-    public async Task ATokenOfADeletedOrInactiveUserGets401()
+    public async Task ADeletedOrInactiveUserGetsNoTokenAndItsTokenGets401()
     {
         var admin = await _factory.CreateUserClientAsync("token-admin", "secret1", UserRole.Administrator);
         var deleted = await _factory.CreateUserClientAsync("token-deleted", "secret1", UserRole.Operator);
@@ -129,6 +131,10 @@ public class UserGlossaryTests : IClassFixture<NormalModeFixture>
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await deleted.GetAsync("/api/auth/current")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await inactive.GetAsync("/api/user")).StatusCode);
+        foreach (var name in new[] { "token-deleted", "token-inactive" })
+        {
+            Assert.Equal(HttpStatusCode.NotFound, (await _factory.CreateClient().PostAsync("/api/auth/login", SakuraFactory.Json(new { name, password = "secret1" }))).StatusCode);
+        }
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/auth/current")).StatusCode);
     }
 }

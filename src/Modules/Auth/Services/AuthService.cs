@@ -35,6 +35,21 @@ public class AuthService
     }
 
     /// <summary>
+    /// Only the signature is checked; "id" and the role claims are read as they were written.
+    /// </summary>
+    public static TokenValidationParameters GetTokenValidationParameters(string key)
+    {
+        return new TokenValidationParameters
+        {
+            IssuerSigningKey = GetSigningKey(key),
+            ValidateIssuer = false,
+            ValidateAudience = false,
+            ValidateLifetime = false,
+            RoleClaimType = ClaimTypes.Role
+        };
+    }
+
+    /// <summary>
     /// The token for a right name and password, or null.
     /// </summary>
     public async Task<string> Login(string name, string password)

@@ -106,7 +106,7 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
                         continue;
                     }
 
-                    var request = new HttpClient();
+                    using var request = new HttpClient();
                     // Every request for this link sends the configured token as a Bearer header.
                     request.DefaultRequestHeaders.Authorization = new("Bearer", integrationConfig.Token);
                     // Groups run in configured order. ProcessingOperations only sees ASNs that
@@ -606,11 +606,11 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
             }
         }
 
-        // Remote parent and child ids are translated into local ids. An id missing from
-        // entityMappingIds throws KeyNotFoundException, which rolls back the transaction. Pairs
-        // already stored locally are dropped, so repeated passes do not insert the same edge
-        // twice.
+        // Remote parent and child ids are translated into local ids. A pair with an end that has
+        // no local entity (not created, e.g. without TrackCreated) is skipped. Pairs already
+        // stored locally are dropped, so repeated passes do not insert the same edge twice.
         var externalModifiedHierarchies = externalEntityHierarchy
+            .Where(u => entityMappingIds.ContainsKey(u.ParentId) && entityMappingIds.ContainsKey(u.ChildId))
             .Select(u => new EntityHierarchyModel
             {
                 ParentId = entityMappingIds[u.ParentId],

@@ -12,10 +12,10 @@ namespace Sakura.Modules.Integration.Controllers
     public class IntegrationSyncSakuraController : ControllerBase
     {    
         [HttpGet("test-connection")]
-        [Authorize]
+        [Authorize(Roles = "Administrator")]
         public async Task<ActionResult> TestConnection([FromQuery] IntegrationSyncSakuraModel config)
         {
-            var request = new HttpClient();
+            using var request = new HttpClient();
             
             var uri = config.Server + "/api/auth/current";
             request.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", config.Token);

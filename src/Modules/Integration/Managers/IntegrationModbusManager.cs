@@ -74,7 +74,7 @@ public class IntegrationModbusManager : IDisposable
         lock (_syncObject)
         {
             var existItem = _metaItems.FirstOrDefault(u => u.Item.Id == item.Id);
-            if (item.IsActual && existItem == null)
+            if (item.IsActual && item.Deleted == null && existItem == null)
             {
                 Add(item);
                 return;

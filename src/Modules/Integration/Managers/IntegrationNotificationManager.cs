@@ -53,7 +53,7 @@ public class IntegrationNotificationManager
         lock (_syncObject)
         {
             var existItem = _metaItems.FirstOrDefault(u => u.Item.Id == item.Id);
-            if (item.IsActual && existItem == null)
+            if (item.IsActual && item.Deleted == null && existItem == null)
             {
                 Add(item);
                 return;
@@ -93,7 +93,7 @@ public class IntegrationNotificationManager
                     var url = group.Url.Replace("${message}", Uri.EscapeDataString(message ?? string.Empty));
                     try
                     {
-                        _httpClient.GetAsync(url).GetAwaiter().GetResult();
+                        _httpClient.GetAsync(url).GetAwaiter().GetResult().EnsureSuccessStatusCode();
                     }
                     catch (Exception ex)
                     {

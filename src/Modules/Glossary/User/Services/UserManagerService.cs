@@ -63,7 +63,7 @@ public class UserManagerService
 
     public async Task<UserModel> Login(string name, string password)
     {
-        var users = await userRepository.GetAsync(u => u.Name == name);
+        var users = await userRepository.GetAsync(u => u.Name == name && u.IsActual);
         if (users.Count == 0)
         {
             return null;
@@ -112,7 +112,7 @@ public class UserManagerService
 
     public async Task<UserModel> FindAccountAsync(string name, string password)
     {
-        var users = await userRepository.GetAsync(u => u.Name == name && u.Password == GetHash(password));
+        var users = await userRepository.GetAsync(u => u.Name == name && u.IsActual && u.Password == GetHash(password));
 
         if (users.Count == 0) return null;
         return users[0];
@@ -184,7 +184,7 @@ public class UserManagerService
         var user = new UserModel
         {
             Name = "Интеграция " + integration.Description,
-            Password = GetHash($"Интеграция {integration.Id}"),
+            Password = GetHash(Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))),
             Roles = new[]
             {
                 UserRole.Administrator,
@@ -242,6 +242,12 @@ public class UserManagerService
         if (entity.RestIntegrationId != null)
         {
             throw new AccessDeniedException();
+        }
+
+        var existUserName = await userRepository.GetAsync(u => u.Name == user.Name && u.Id != id);
+        if (existUserName.Count != 0)
+        {
+            throw new ObjectNotUniqueException();
         }
 
         entity.AccessCardId = user.AccessCardId;
