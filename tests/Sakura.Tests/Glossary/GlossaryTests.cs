@@ -305,4 +305,46 @@ public class GlossaryTests : IClassFixture<GlossaryFixture>
                 break;
         }
     }
+
+    [Fact]
+    public async Task ContractUpdateWithItsOwnLimitsKeepsThemAndAddsOnlyTheNewOnes()
+    {
+        var client = _f.Operator;
+        var fuel = (int)(await SendAsync(client, Post, "/api/fueltype", new { name = "Kerosene", isActual = true, config = new { } })).Body["id"];
+        var partner = (int)(await SendAsync(client, Post, "/api/partner", new { name = "Contoso" })).Body["id"];
+        var contract = (await SendAsync(client, Post, $"/api/partner/{partner}/contract", new { number = "C-1", limits = new[] { new { fuelTypeId = fuel, totalVolume = 100, active = true } } })).Body["contracts"].Single();
+        var limit = contract["limits"].Single();
+
+        var (status, updated) = await SendAsync(client, Put, $"/api/contract/{contract["id"]}", new
+        {
+            number = "C-1a", limits = new object[] { new { id = (int)limit["id"], fuelTypeId = fuel, totalVolume = 100, active = true }, new { fuelTypeId = fuel, totalVolume = 50, active = true } }
+        });
+        Assert.Equal(200, status);
+        Assert.Equal(new[] { 50.0, 100.0 }, updated["limits"].Select(u => (double)u["totalVolume"]).Order());
+        Assert.Equal(200, (await SendAsync(client, Put, $"/api/contract/{contract["id"]}", new { number = "C-1b", limits = updated["limits"].Select(u => new { id = (int)u["id"], fuelTypeId = fuel }) })).Status);
+        Assert.Equal(2, (await SendAsync(client, Get, $"/api/partner/{partner}")).Body["contracts"].Single()["limits"].Count());
+    }
+
+    [Fact]
+    public async Task GlossaryMetaAndItsEntriesTakeBackTheJsonTheyAnsweredAndAMissingTemplateIsNotFound()
+    {
+        var client = _f.Operator;
+        var attributes = JArray.FromObject(new[] { new { key = "code" } });
+        var config = JObject.FromObject(new { view = "table" });
+        var (_, meta) = await SendAsync(client, Post, "/api/glossary-meta", new { name = "Depots", isActual = true, attributes, config });
+        var id = (int)meta["id"];
+        Assert.Equal(200, (await SendAsync(client, Put, $"/api/glossary-meta/{id}", meta)).Status);
+        var read = (await SendAsync(client, Get, $"/api/glossary-meta/{id}")).Body;
+        Assert.True(JToken.DeepEquals(attributes, read["attributes"]), read.ToString());
+        Assert.True(JToken.DeepEquals(config, read["config"]), read.ToString());
+        var copy = (int)(await SendAsync(client, Post, "/api/glossary-meta", meta)).Body["id"];
+        Assert.True(JToken.DeepEquals(config, (await SendAsync(client, Get, $"/api/glossary-meta/{copy}")).Body["config"]));
+
+        var url = $"/api/glossary/by-meta/{id}";
+        var (_, entry) = await SendAsync(client, Post, url, new { isActual = true, attributes = new { code = "D1" } });
+        Assert.Equal(200, (await SendAsync(client, Put, $"{url}/{entry["id"]}", entry)).Status);
+        Assert.Equal("D1", (string)(await SendAsync(client, Get, $"{url}/{entry["id"]}")).Body["attributes"]["code"]);
+
+        Assert.Equal(404, (await SendAsync(client, Get, "/api/template-report/999999")).Status);
+    }
 }

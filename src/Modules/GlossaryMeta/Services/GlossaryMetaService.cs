@@ -43,8 +43,8 @@ namespace Sakura.Modules.GlossaryMeta.Services
         ExternalId = data.ExternalId,
         Name = data.Name,
         Description = data.Description,
-        Attributes = JsonConvert.SerializeObject(data.Attributes),
-        Config = JsonConvert.SerializeObject(data.Config),
+        Attributes = data.Attributes as string ?? JsonConvert.SerializeObject(data.Attributes),
+        Config = data.Config as string ?? JsonConvert.SerializeObject(data.Config),
         IsActual = data.IsActual,
         Created = System.DateTimeOffset.Now,
         Synchronized = data.ExternalId == null ? null : data.Synchronized
@@ -89,8 +89,8 @@ namespace Sakura.Modules.GlossaryMeta.Services
 
       item.Name = data.Name;
       item.Description = data.Description;
-      item.Attributes = JsonConvert.SerializeObject(data.Attributes);
-      item.Config = JsonConvert.SerializeObject(data.Config);
+      item.Attributes = data.Attributes as string ?? JsonConvert.SerializeObject(data.Attributes);
+      item.Config = data.Config as string ?? JsonConvert.SerializeObject(data.Config);
       item.IsActual = data.IsActual;
       item.Updated = System.DateTimeOffset.Now;
       // ExternalId is never changed here, so Synchronized follows the stored ExternalId, not the

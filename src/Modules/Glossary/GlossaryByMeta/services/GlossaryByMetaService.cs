@@ -32,7 +32,7 @@ public class GlossaryByMetaService : IGlossaryByMetaService
     {
       ExternalId = data.ExternalId,
       GlossaryMetaId = metaId,
-      Attributes = JsonConvert.SerializeObject(data.Attributes),
+      Attributes = data.Attributes as string ?? JsonConvert.SerializeObject(data.Attributes),
       IsActual = data.IsActual,
       Created = DateTimeOffset.Now,
       Synchronized = data.ExternalId == null ? null : data.Synchronized
@@ -69,14 +69,14 @@ public class GlossaryByMetaService : IGlossaryByMetaService
     }
 
     var item = await _glossaryByMetaRepository.GetAsync(id);
-    if (item == null)
+    if (item == null || item.GlossaryMetaId != metaId)
     {
       throw new ObjectNotFoundException();
     }
 
     // Attributes are replaced as a whole, not merged. GlossaryMetaId and ExternalId stay as
     // stored.
-    item.Attributes = JsonConvert.SerializeObject(data.Attributes);
+    item.Attributes = data.Attributes as string ?? JsonConvert.SerializeObject(data.Attributes);
     item.IsActual = data.IsActual;
     item.Updated = DateTimeOffset.Now;
     item.Synchronized = item.ExternalId == null ? null : data.Synchronized;
@@ -91,7 +91,7 @@ public class GlossaryByMetaService : IGlossaryByMetaService
   public async Task<GlossaryByMetaModel> DeleteAsync(int metaId, long id)
   {
     var item = await _glossaryByMetaRepository.GetAsync(id);
-    if (item == null)
+    if (item == null || item.GlossaryMetaId != metaId)
     {
       throw new ObjectNotFoundException();
     }

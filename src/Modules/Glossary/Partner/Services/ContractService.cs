@@ -38,9 +38,10 @@ namespace Sakura.Modules.Glossary.Partner.Services
             entity.Date = contract.Date;
 
 
-            if (contract.Limits != null && contract.Limits.Count > 0)
+            // Only limits without an id are new; those already on the contract keep their rows.
+            if (contract.Limits != null && contract.Limits.Any((u) => u.Id == 0))
             {
-                var limits = contract.Limits.Select((u) => { u.ContractId = id;  return u; });
+                var limits = contract.Limits.Where((u) => u.Id == 0).Select((u) => { u.ContractId = id;  return u; }).ToList();
                 
                 await limitRepository.AddRange(limits);
                 entity.Limits.AddRange(limits);

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Sakura.Core.Exceptions;
 using Sakura.Modules.Glossary.TemplateReport.Dto;
 using Sakura.Modules.Glossary.TemplateReport.Interfaces;
 
@@ -36,6 +37,7 @@ namespace Sakura.Modules.Glossary.TemplateReport.Controllers
         public async Task<TemplateReportWithBase64ContentDto> GetSingle(int id)
         {
             var result = await templateReportRepository.GetAsync(id);
+            if (result == null) throw new ObjectNotFoundException();
 
             return new TemplateReportWithBase64ContentDto(result);
         }
