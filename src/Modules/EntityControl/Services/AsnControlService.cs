@@ -132,19 +132,18 @@ public class AsnControlService : IAsnControlService
                 (float)task.Dose.Value
             );
 
-        // The unit's algorithm is changed to the task's before the operation is created. asn is
-        // replaced by the updated model, which is then emitted and logged.
-        if (asn.Algorithm != task.Algorithm)
-        {
-            asn.Algorithm = task.Algorithm;
-            asn = await _asnService.UpdateFillingAlgorithm(asnId, task.Algorithm);
-        }
-
-
-        // Covers operation creation, the device start, the hub emit and event logging. A failure
-        // in any of them releases the reservation.
+        // Covers the algorithm change, operation creation, the device start, the hub emit and
+        // event logging. A failure in any of them releases the reservation.
         try
         {
+            // The unit's algorithm is changed to the task's before the operation is created. asn is
+            // replaced by the updated model, which is then emitted and logged.
+            if (asn.Algorithm != task.Algorithm)
+            {
+                asn.Algorithm = task.Algorithm;
+                asn = await _asnService.UpdateFillingAlgorithm(asnId, task.Algorithm);
+            }
+
             var operation = await asnOperationService.CreateOperation(asn.Id, task);
             await asnControl.Start(task);
             hubManager.Emit(
