@@ -90,12 +90,13 @@ namespace Sakura.Modules.Document.Repositories
         public async Task UnlinkOperations(IEnumerable<DocumentOperationModel> links)
         {
             // Stubs carrying only the key pair are enough for EF to delete the rows by key without
-            // loading them first.
+            // loading them first. A pair with no stored row is skipped.
             var payload = links.Select(u => new DocumentOperationModel
             {
                 DocumentId = u.DocumentId,
                 OperationId = u.OperationId
-            });
+            }).Where(u => context.Set<DocumentOperationModel>()
+                .Any(l => l.DocumentId == u.DocumentId && l.OperationId == u.OperationId));
 
             context.Set<DocumentOperationModel>().RemoveRange(payload);
             await context.SaveChangesAsync();

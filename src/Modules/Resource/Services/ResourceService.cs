@@ -32,7 +32,7 @@ namespace Sakura.Modules.Resource.Services
             if (_cache is not null)
                 return _cache;
 
-            _cache = new List<ResourceMetaModel>();
+            var cache = new List<ResourceMetaModel>();
 
             var resourceTypes = Enum.GetValues(typeof(ResourceType));
             // Every ResourceType value is visited. A new value needs a case in
@@ -74,9 +74,11 @@ namespace Sakura.Modules.Resource.Services
                     meta.Attributes.Add(metaAttribute);
                 }
 
-                _cache.Add(meta);
+                cache.Add(meta);
             }
 
+            // Published only when complete, so a concurrent first call never sees a partial list.
+            _cache = cache;
             return _cache;
         }
 

@@ -74,7 +74,7 @@ public class ShiftManager
         // Reloads the saved row by the Id the repository assigned. The cached object is this
         // reloaded one, not the caller's.
         shift = await shiftRepository.GetAsQueryable().FirstOrDefaultAsync(u => u.Id == shift.Id);
-        cache.Add(shift);
+        lock (cache) cache.Add(shift);
         return shift;
     }
     /// <summary>
@@ -89,12 +89,15 @@ public class ShiftManager
         shift.EndTime = DateTimeOffset.Now;
         await shiftRepository.CloseAsync(shift);
         // ConcurrentBag cannot remove one item, so the bag is refilled with every shift except
-        // this Id.
-        var remaining = cache.Where(u => u.Id != shift.Id).ToList();
-        cache.Clear();
-        foreach (var item in remaining)
+        // this Id, under the lock an opening adds under, so no shift opened meanwhile is lost.
+        lock (cache)
         {
-            cache.Add(item);
+            var remaining = cache.Where(u => u.Id != shift.Id).ToList();
+            cache.Clear();
+            foreach (var item in remaining)
+            {
+                cache.Add(item);
+            }
         }
         return shift;
     }

@@ -67,7 +67,7 @@ namespace Sakura.Modules.Glossary.Partner.Services
 
         public async Task<LimitModel> ReserveVolume(int id, float volume)
         {
-            logger.LogTrace("Резервирование обьема [{1}]  c лимита [{0}]", id, volume);
+            logger.LogTrace("Резервирование обьема [{0}]  c лимита [{1}]", volume, id);
 
             var limit = await limitRepository.GetAsync(id);
 
@@ -85,7 +85,7 @@ namespace Sakura.Modules.Glossary.Partner.Services
 
             if (limit.TotalVolume - limit.CurrentVolume - volume < 0)
             {
-                logger.LogError("Нельзя выдавать больше [{0}] чем разрешено [{1}] по лимиту[{2}]", volume, limit.TotalVolume - limit.CurrentVolume - volume, id);
+                logger.LogError("Нельзя выдавать больше [{0}] чем разрешено [{1}] по лимиту[{2}]", volume, limit.TotalVolume - limit.CurrentVolume, id);
                 throw new OverflowException();
 
             }
