@@ -81,7 +81,9 @@ public class IntegrationDatabaseTests : IClassFixture<NormalModeFixture>, IAsync
     [Fact]
     public async Task ListAndInfoShowTheDatabasesAndColumnsAConnectionReaches()
     {
-        var user = await _fixture.Factory.CreateUserClientAsync("dbuser", "Secret12", UserRole.Operator);
+        var operatorClient = await _fixture.Factory.CreateUserClientAsync("dboperator", "Secret12", UserRole.Operator);
+        Assert.Equal(HttpStatusCode.Forbidden, (await operatorClient.GetAsync("/api/integration/database/list?" + ConnectionQuery(null))).StatusCode);
+        var user = await _fixture.Factory.CreateUserClientAsync("dbuser", "Secret12", UserRole.Administrator);
 
         var databases = JArray.Parse(await user.GetStringAsync("/api/integration/database/list?" + ConnectionQuery(null)));
         Assert.Contains(databases, u => (string)u == _external);

@@ -19,7 +19,7 @@ namespace Sakura.Modules.Integration.Controllers
         }
 
         [HttpGet("list")]
-        [Authorize]
+        [Authorize(Roles = "Administrator")]
         public async Task<List<string>> TestConnection([FromQuery] IntegrationDatabaseConnectionModel connection)
         {
             var result = await _integrationDatabaseService.GetDatabaseListAsync(connection);
@@ -27,7 +27,7 @@ namespace Sakura.Modules.Integration.Controllers
         }
 
         [HttpGet("info")]
-        [Authorize]
+        [Authorize(Roles = "Administrator")]
         public async Task<List<IntegrationDatabaseInfoModel>> GetDatabaseInfo([FromQuery] IntegrationDatabaseConnectionModel connection)
         {
             var result = await _integrationDatabaseService.GetDatabaseInfoAsync(connection);
