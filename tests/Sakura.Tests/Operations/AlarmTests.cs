@@ -1,4 +1,5 @@
 using System.Net;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Sakura.Core.Entity.Command;
@@ -60,6 +61,8 @@ public class AlarmTests : IClassFixture<NormalModeFixture>
     {
         var client = await _factory.CreateUserClientAsync("alarm-op", "secret1", UserRole.Operator);
         await Seed.AddAsync(_factory, new InstructionModel { Code = "I1", Name = "Call", IsActual = true, Created = DateTimeOffset.Now });
+        // Seeded without the glossary event: the next batch loads it.
+        _factory.Services.GetRequiredService<AlarmManager>().SyncGlossary();
         var asn = await Seed.AsnAsync(_factory, "alarm-asn", meta: Meta);
         var command = new ProcessTagCommand(asn, JsonConvert.DeserializeObject<ConfigurationMetaModel>(Meta)!.Attributes, _factory.Services);
         const string list = "/api/alarm?page=0&size=10&orderBy=TimeOn";
@@ -118,5 +121,30 @@ public class AlarmTests : IClassFixture<NormalModeFixture>
         var door = mine.Single(u => (string)u["description"] == "Door");
         Assert.Equal("info.flags[0]", (string)door["tag"]);
         Assert.True((bool)door["state"]!);
+    }
+
+    [Fact]
+    public async Task ANotEqualLimitOpensOnAReadingWithoutValueAndClearsBackAtTheLimit()
+    {
+        var client = await _factory.CreateUserClientAsync("ne-op", "secret1", UserRole.Operator);
+        var meta = JsonConvert.SerializeObject(new ConfigurationMetaModel { Attributes = new()
+        {
+            ["info"] = [new() { Name = "level", Type = ConfigurationFieldTypeEnum.Float4, LimitAlarm = [new() { Operator = "!=", Value = 80, Priority = 10, Description = "Level" }] }]
+        } });
+        var asn = await Seed.AsnAsync(_factory, "ne-asn", meta: meta);
+        var command = new ProcessTagCommand(asn, JsonConvert.DeserializeObject<ConfigurationMetaModel>(meta)!.Attributes, _factory.Services);
+        Dictionary<string, Dictionary<string, object>> Level(object value) => new() { ["info"] = new() { ["level"] = value } };
+        const string list = "/api/alarm?page=0&size=10&orderBy=TimeOn";
+
+        // A reading without a value differs from 80; the one after it is taken as a first reading, and 80 clears.
+        Execute(command, Level(80f));
+        Execute(command, Level(null));
+        var level = Alarm(await Seed.GetAsync(client, list), "Level");
+        Assert.Equal(JTokenType.Null, level["value"]!.Type);
+        Assert.Equal(JTokenType.Null, level["timeOff"]!.Type);
+        Execute(command, Level(70f));
+        Execute(command, Level(80f));
+        Assert.NotEqual(JTokenType.Null, Alarm(await Seed.GetAsync(client, list), "Level")["timeOff"]!.Type);
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"/api/alarm/{(long)level["id"]!}/ack", null)).StatusCode);
     }
 }

@@ -218,7 +218,7 @@ public class AlarmManager
             TimeOn = data.DateTime,
             EntityId = data.EntityId,
             Description = data.Description ?? "ОПИСАНИЕ НЕ ЗАДАНО",
-            Value = data.CurrentValue!.ToString(),
+            Value = data.CurrentValue?.ToString(),
             ValueLimit = $"{data.Operator} {data.LimitValue}",
             Tag = data.Tag
         };
