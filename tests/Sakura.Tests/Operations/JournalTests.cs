@@ -4,6 +4,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Sakura.Core.Common.Manager;
 using Sakura.Core.Dto;
 using Sakura.Core.Unit;
+using Sakura.Modules.EntitySignal.Dto;
+using Sakura.Modules.EntitySignal.Managers;
 using Sakura.Modules.Event.Enums;
 using Sakura.Modules.Event.Managers;
 using Sakura.Modules.Glossary.User.Models;
@@ -68,6 +70,8 @@ public class JournalTests : IClassFixture<NormalModeFixture>
         Assert.Equal(HttpStatusCode.OK, (await op.DeleteAsync($"/api/trend-meta/{gone}")).StatusCode);
         Assert.Equal("Pressure", (string)Assert.Single(await Seed.GetAsync(op, "/api/trend-meta"))["name"]);
         Assert.Equal("Pressure", (string)(await Seed.GetAsync(op, $"/api/trend-meta/{meta}"))["name"]);
+        // A meta whose tag the readings lack leaves the others' values to be stored.
+        Assert.Equal(HttpStatusCode.OK, (await op.PostAsync("/api/trend-meta", SakuraFactory.Json(new { entityId = asn.Id, tag = "info.level", name = "L", color = "#00f", isActual = true }))).StatusCode);
 
         // A reading of the entity, written at once instead of after 30 s.
         _factory.Services.GetRequiredService<HubManager>().Emit(new EntityUpdatedDto(asn, null, null, new() { ["info"] = new() { ["pressure"] = 42.5f, ["flow"] = 3f } }));
@@ -105,5 +109,25 @@ public class JournalTests : IClassFixture<NormalModeFixture>
         Assert.Equal(HttpStatusCode.OK, (await op.DeleteAsync($"/api/dashboard/{id}")).StatusCode);
         Assert.Empty(await Seed.GetAsync(admin, "/api/dashboard"));
         Assert.Equal(HttpStatusCode.NotFound, (await op.GetAsync($"/api/dashboard/{id}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task ASignalOnOffOnAndOnAgainInOneBatchGivesAClosedRowAndAnOpenOne()
+    {
+        var op = await _factory.CreateUserClientAsync("sig-op", "secret1", UserRole.Operator);
+        var asn = await Seed.AsnAsync(_factory, "sig-asn");
+        var signals = _factory.Services.GetRequiredService<EntitySignalManager>();
+        var now = DateTimeOffset.Now;
+
+        foreach (var (state, second) in new[] { (true, 0), (false, 1), (true, 2), (true, 3) })
+        {
+            signals.Push(new EntitySignalShortDto { EntityId = asn.Id, Tag = "info.io[1]", Message = "Door", State = state, DateTime = now.AddSeconds(second) });
+        }
+        Seed.Elapse<EntitySignalManager>(_factory);
+
+        var rows = (await Seed.GetAsync(op, "/api/entity-signal?page=0&size=10&orderBy=Id&direction=asc"))["content"]!.Where(u => (string)u["entityName"] == "sig-asn").ToList();
+        Assert.Equal(2, rows.Count);
+        Assert.NotEqual(JTokenType.Null, rows[0]["timeOff"]!.Type);
+        Assert.Equal(JTokenType.Null, rows[1]["timeOff"]!.Type);
     }
 }

@@ -72,7 +72,7 @@ public class EntitySignalManager
 
             foreach (EntitySignalShortDto signal in signals)
             {
-                var signalInDatabase = signalsInDatabase.FirstOrDefault(u => u.EntityId == signal.EntityId && u.Tag == signal.Tag);
+                var signalInDatabase = signalsInDatabase.FirstOrDefault(u => u.EntityId == signal.EntityId && u.Tag == signal.Tag && u.TimeOff == null);
 
                 if (Convert.ToBoolean(signal.State))
                 {

@@ -81,8 +81,9 @@ public class TrendMetaManager
             context.Database.OpenConnection();
             if (_isNeedSyncMeta)
             {
-                SyncMeta(context);
+                // Reset first, so a request made while the meta loads is kept for the next flush.
                 _isNeedSyncMeta = false;
+                SyncMeta(context);
             }
 
             // Keyed by whole seconds since DateTime.MinValue, so rows are written in time order
@@ -95,6 +96,12 @@ public class TrendMetaManager
                 var matches = items.Where(u => u.EntityId == metaItem.EntityId);
                 foreach (var match in matches)
                 {
+                    // A tag without a dot, or one the reading lacks, leaves this meta out of the row.
+                    if (metaTag.Length < 2 || !match.Data.TryGetValue(metaTag[0], out var group) || !group.TryGetValue(metaTag[1], out var value))
+                    {
+                        continue;
+                    }
+
                     // Convert rounds to the nearest second, e.g. 12.4 s gives 12 and 12.6 s gives
                     // 13.
                     var time = Convert.ToUInt64(match.Time.Subtract(DateTime.MinValue).TotalSeconds);
@@ -103,9 +110,6 @@ public class TrendMetaManager
                         dataByTime.Add(time, new Dictionary<int, object>());
                     }
 
-                    // A tag without a dot or a key missing from the reading throws, and the batch
-                    // then ends in the catch below.
-                    var value = match.Data[metaTag[0]][metaTag[1]];
                     if (dataByTime[time].ContainsKey(metaItem.Id))
                     {
                         dataByTime[time][metaItem.Id] = value;
@@ -145,7 +149,9 @@ public class TrendMetaManager
         }
         catch (Exception exception)
         {
-            // Errors are logged and swallowed; drained readings are not put back.
+            // Errors are logged and swallowed; drained readings are not put back. The meta is
+            // loaded again at the next flush, in case this load failed.
+            _isNeedSyncMeta = true;
             _logger.LogCritical(exception, nameof(OnTime));
         }
     }
