@@ -1,6 +1,10 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.WebSockets;
+using System.Reflection;
 using System.Text;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Sakura.Core.Common;
@@ -9,6 +13,7 @@ using Sakura.Modules.App.Models.Settings;
 using Sakura.Modules.Glossary.User.Models;
 using Sakura.Modules.Maintenance.Interfaces;
 using Sakura.Modules.Maintenance.Models;
+using Sakura.Modules.Ws.Service;
 using Sakura.Tests.Infrastructure;
 
 namespace Sakura.Tests.App;
@@ -120,5 +125,36 @@ public class AppTests : IClassFixture<NormalModeFixture>
         var settings = (MaintenanceSettingsModel)await maintenance.GetAsync();
         Assert.Equal(30, settings.Period2);
         Assert.Equal([2], settings.Done.Keys);
+    }
+
+    [Fact]
+    public async Task AWebSocketDroppedWithoutACloseFrameLeavesTheConnections()
+    {
+        // Over a real server, whose socket sees the drop as the network shows it.
+        using var root = new TestContentRoot(u => u["Connection"] = _fixture.Database.ConnectionString);
+        await using var factory = new SakuraFactory(root.Path);
+        factory.UseKestrel(0);
+        factory.StartServer();
+        var address = factory.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var service = factory.Services.GetRequiredService<WebSocketManagerService>();
+        var connections = (ConcurrentDictionary<string, WebSocket>)typeof(WebSocketManagerService).GetField("_sockets", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!;
+        using var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri(address.Replace("http", "ws") + "/ws"), default);
+        await socket.SendAsync(Encoding.UTF8.GetBytes("{\"subscribe\":\"e\"}"), WebSocketMessageType.Text, true, default);
+        await WaitAsync(() => connections.Count == 1);
+
+        socket.Abort();
+
+        await WaitAsync(() => connections.IsEmpty);
+        Assert.Empty(connections);
+
+        static async Task WaitAsync(Func<bool> done)
+        {
+            var until = DateTime.Now.AddSeconds(10);
+            while (!done() && DateTime.Now < until)
+            {
+                await Task.Delay(100);
+            }
+        }
     }
 }

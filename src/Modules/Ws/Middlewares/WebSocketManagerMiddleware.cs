@@ -41,18 +41,27 @@ public class WebSocketManagerMiddleware
         });
     }
     
-    protected async Task Receive(WebSocket socket, Action<WebSocketReceiveResult, byte[]> handleMessage)
+    protected async Task Receive(WebSocket socket, Func<WebSocketReceiveResult, byte[], Task> handleMessage)
     {
         var buffer = new byte[1024 * 4];
 
         while (socket.State == WebSocketState.Open)
         {
-            var result = await socket.ReceiveAsync(buffer: new ArraySegment<byte>(buffer), cancellationToken: CancellationToken.None);
+            WebSocketReceiveResult result;
+            try
+            {
+                result = await socket.ReceiveAsync(buffer: new ArraySegment<byte>(buffer), cancellationToken: CancellationToken.None);
+            }
+            catch (WebSocketException) when (socket.State == WebSocketState.Aborted)
+            {
+                // The client went away without a close frame: handled as its close.
+                result = new WebSocketReceiveResult(0, WebSocketMessageType.Close, true);
+            }
             var truncArray = new byte[result.Count];
             
             Array.Copy(buffer, truncArray, truncArray.Length);
             
-            handleMessage(result, truncArray);
+            await handleMessage(result, truncArray);
         }
     }
 }

@@ -36,7 +36,6 @@ public class WebSocketManagerService
     {
         var id = _sockets.FirstOrDefault(u => u.Value == socket).Key;
         _sockets.TryRemove(id, out _);
-        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "...", CancellationToken.None);
 
         lock (_syncObject)
         {
@@ -47,6 +46,12 @@ public class WebSocketManagerService
                     _topics[u.Key].Remove(socket);
                 }
             }
+        }
+
+        // Last, so a close that fails leaves the socket in no list; an aborted socket cannot be closed.
+        if (socket.State != WebSocketState.Aborted)
+        {
+            await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "...", CancellationToken.None);
         }
     }
 
@@ -83,7 +88,10 @@ public class WebSocketManagerService
                     var topic = message.Value<string>("subscribe");
                     if (_topics.ContainsKey(topic))
                     {
-                        _topics[topic].Add(socket);
+                        if (!_topics[topic].Contains(socket))
+                        {
+                            _topics[topic].Add(socket);
+                        }
                     }
                     else
                     {
