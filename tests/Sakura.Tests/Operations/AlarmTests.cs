@@ -124,27 +124,37 @@ public class AlarmTests : IClassFixture<NormalModeFixture>
     }
 
     [Fact]
-    public async Task ANotEqualLimitOpensOnAReadingWithoutValueAndClearsBackAtTheLimit()
+    public async Task NotEqualLimitsOpenOnAReadingWithoutValueOrAnotherNumberAndClearBackAtTheLimit()
     {
         var client = await _factory.CreateUserClientAsync("ne-op", "secret1", UserRole.Operator);
         var meta = JsonConvert.SerializeObject(new ConfigurationMetaModel { Attributes = new()
         {
-            ["info"] = [new() { Name = "level", Type = ConfigurationFieldTypeEnum.Float4, LimitAlarm = [new() { Operator = "!=", Value = 80, Priority = 10, Description = "Level" }] }]
+            ["info"] =
+            [
+                new() { Name = "level", Type = ConfigurationFieldTypeEnum.Float4, LimitAlarm = [new() { Operator = "!=", Value = 80, Priority = 10, Description = "Level" }] },
+                new() { Name = "mode", Type = ConfigurationFieldTypeEnum.UInt2, LimitAlarm = [new() { Operator = "!=", Value = 0, Priority = 10, Description = "Mode" }] }
+            ]
         } });
         var asn = await Seed.AsnAsync(_factory, "ne-asn", meta: meta);
         var command = new ProcessTagCommand(asn, JsonConvert.DeserializeObject<ConfigurationMetaModel>(meta)!.Attributes, _factory.Services);
-        Dictionary<string, Dictionary<string, object>> Level(object value) => new() { ["info"] = new() { ["level"] = value } };
+        Dictionary<string, Dictionary<string, object>> Tags(object level, ushort mode) => new() { ["info"] = new() { ["level"] = level, ["mode"] = mode } };
         const string list = "/api/alarm?page=0&size=10&orderBy=TimeOn";
 
         // A reading without a value differs from 80; the one after it is taken as a first reading, and 80 clears.
-        Execute(command, Level(80f));
-        Execute(command, Level(null));
-        var level = Alarm(await Seed.GetAsync(client, list), "Level");
-        Assert.Equal(JTokenType.Null, level["value"]!.Type);
-        Assert.Equal(JTokenType.Null, level["timeOff"]!.Type);
-        Execute(command, Level(70f));
-        Execute(command, Level(80f));
-        Assert.NotEqual(JTokenType.Null, Alarm(await Seed.GetAsync(client, list), "Level")["timeOff"]!.Type);
-        Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"/api/alarm/{(long)level["id"]!}/ack", null)).StatusCode);
+        // The register's ushort 0 is the limit 0.
+        Execute(command, Tags(80f, 0));
+        Execute(command, Tags(null, 2));
+        var on = await Seed.GetAsync(client, list);
+        Assert.Equal(JTokenType.Null, Alarm(on, "Level")["value"]!.Type);
+        Assert.Equal("2", (string)Alarm(on, "Mode")["value"]);
+        Assert.All(new[] { Alarm(on, "Level"), Alarm(on, "Mode") }, u => Assert.Equal(JTokenType.Null, u["timeOff"]!.Type));
+        Execute(command, Tags(70f, 2));
+        Execute(command, Tags(80f, 0));
+        var off = await Seed.GetAsync(client, list);
+        foreach (var alarm in new[] { Alarm(off, "Level"), Alarm(off, "Mode") })
+        {
+            Assert.NotEqual(JTokenType.Null, alarm["timeOff"]!.Type);
+            Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"/api/alarm/{(long)alarm["id"]!}/ack", null)).StatusCode);
+        }
     }
 }

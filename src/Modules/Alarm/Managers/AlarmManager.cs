@@ -227,12 +227,18 @@ public class AlarmManager
     }
 
     /// <summary>
-    /// Supports only "=", "!=", "&gt;" and "&lt;"; any other operator yields false. "=" uses
-    /// object.Equals, so the types must match: boxed 5 (int) does not equal 5f. "&gt;" and "&lt;"
-    /// convert both sides to float.
+    /// Supports only "=", "!=", "&gt;" and "&lt;"; any other operator yields false. Every operator
+    /// compares a number as a float, so boxed 5 (ushort) equals the limit 5f. "=" and "!=" compare a
+    /// state (bool) or a missing value with object.Equals.
     /// </summary>
     private bool IsTrueCondition(object? value, object limitValue, string conditionOperator)
     {
+        if (value is not (null or bool) && conditionOperator is "=" or "!=")
+        {
+            value = Convert.ToSingle(value);
+            limitValue = Convert.ToSingle(limitValue);
+        }
+
         if (conditionOperator == "=")
         {
             return Equals(value, limitValue);
