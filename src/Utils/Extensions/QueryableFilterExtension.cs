@@ -110,10 +110,11 @@ namespace Sakura.Utils.Extensions
 
             }
 
-            else if (filterOperator == TableFilterOperator.In)
+            else if (filterOperator == TableFilterOperator.In || filterOperator == TableFilterOperator.NotIn)
             {
                 // TransformFilters guarantees at least two values here, since it drops empty lists
-                // and turns single values into Equal, so checks[0] and checks[1] always exist.
+                // and turns single values into Equal or NotEqual, so checks[0] and checks[1] always
+                // exist. NotIn is the negation of In.
                 var checks = new List<Expression>();
                 foreach (var value in (object[])propertyValue)
                 {
@@ -126,6 +127,9 @@ namespace Sakura.Utils.Extensions
                 body = Expression.OrElse(checks[0], checks[1]);
                 for (int i = 2; i < checks.Count; i++)
                     body = Expression.OrElse(body, checks[i]);
+
+                if (filterOperator == TableFilterOperator.NotIn)
+                    body = Expression.Not(body);
             }
 
 
@@ -207,6 +211,13 @@ namespace Sakura.Utils.Extensions
 
             else if (propertyType == typeof(DateTime) && value is not null)
             {
+                // The Equal range and the period filters from TransformFilters pass DateTime or
+                // DateTimeOffset values rather than strings.
+                if (value is DateTime dt)
+                    return Expression.Constant(dt);
+                if (value is DateTimeOffset dto)
+                    return Expression.Constant(dto.LocalDateTime);
+
                 var date = (string)value;
 
                 if (!DateTime.TryParseExact(date, "HH:mm dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var result))
@@ -217,11 +228,16 @@ namespace Sakura.Utils.Extensions
 
             else if (propertyType == typeof(DateTimeOffset) && value is not null)
             {
-                // Period filters from TransformFilters pass DateTime values rather than strings,
-                // for example CurrentDay's now.Date.
+                // Period filters from TransformFilters pass DateTime or DateTimeOffset values
+                // rather than strings, for example CurrentDay's now.Date and LastDay's now minus a
+                // day.
                 if (value is DateTime dt)
                 {
                     return Expression.Constant(new DateTimeOffset(dt));
+                }
+                if (value is DateTimeOffset dto)
+                {
+                    return Expression.Constant(dto);
                 }
 
 
@@ -254,6 +270,8 @@ namespace Sakura.Utils.Extensions
                     {
                         if (value is DateTime dt)
                             return Expression.Constant(dt, typeof(DateTime?));
+                        if (value is DateTimeOffset dto)
+                            return Expression.Constant(dto.LocalDateTime, typeof(DateTime?));
 
 
                         var date = (string)value;
@@ -268,6 +286,8 @@ namespace Sakura.Utils.Extensions
                     {
                         if (value is DateTimeOffset dt)
                             return Expression.Constant(dt, typeof(DateTimeOffset?));
+                        if (value is DateTime day)
+                            return Expression.Constant(new DateTimeOffset(day), typeof(DateTimeOffset?));
 
                         var date = (string)value;
 

@@ -188,4 +188,42 @@ public class OperationTests : IClassFixture<NormalModeFixture>
         // Paging asks for an order.
         Assert.Equal(HttpStatusCode.BadRequest, (await op.GetAsync("/api/operation?page=0&size=2")).StatusCode);
     }
+
+    [Fact]
+    public async Task ArchiveFiltersExcludeListsAndTakeDatesAndPeriodsOnEveryDateColumn()
+    {
+        var op = await _factory.CreateUserClientAsync("filter-op", "secret1", UserRole.Operator);
+        var asns = new[] { await Seed.AsnAsync(_factory, "filter-a"), await Seed.AsnAsync(_factory, "filter-b"), await Seed.AsnAsync(_factory, "filter-c") };
+        using (var scope = _factory.Services.CreateScope())
+        {
+            var operations = scope.ServiceProvider.GetRequiredService<IOperationService>();
+            foreach (var asn in asns)
+            {
+                var old = Filling(0, 10);
+                (old.StartTime, old.EndTime) = (new DateTime(2020, 5, 1, 10, 0, 0), new DateTime(2020, 5, 1, 10, 10, 0));
+                await operations.SaveOperation(asn.Id, old);
+                await operations.SaveOperation(asn.Id, Filling(0, 20));
+            }
+        }
+        // The list's rows under a filter; the operations' list also keeps to these ASNs (In, 24).
+        async Task<JToken> List(string list, string field, int filterOperator, object value)
+        {
+            var filters = new JArray(new JObject { ["field"] = field, ["operator"] = filterOperator, ["value"] = value == null ? null : JToken.FromObject(value) });
+            if (list == "operation")
+                filters.Add(new JObject { ["field"] = "AsnId", ["operator"] = 24, ["value"] = new JArray(asns.Select(u => u.Id)) });
+            return (await Seed.GetAsync(op, $"/api/{list}?page=0&size=50&orderBy=Id&direction=asc&filters=" + Uri.EscapeDataString(filters.ToString())))["content"]!;
+        }
+        async Task<float[]> Volumes(string field, int filterOperator, object value) =>
+            (await List("operation", field, filterOperator, value)).Select(u => (float)u["volume"]!).ToArray();
+
+        // NotIn (25) excludes its values; Equal (13) on a date column takes the day; LastDay (26) and
+        // LastWeek (27) on a DateTime and a nullable DateTime column take the recent rows.
+        Assert.Equal(new[] { 10f, 20f }, await Volumes("AsnId", 25, new[] { asns[1].Id, asns[2].Id }));
+        Assert.Equal(new[] { 10f, 10f, 10f }, await Volumes("StartTime", 13, "01.05.2020"));
+        Assert.Equal(new[] { 20f, 20f, 20f }, await Volumes("StartTime", 26, null));
+        Assert.Equal(new[] { 20f, 20f, 20f }, await Volumes("EndTime", 27, null));
+        // Periods on a DateTimeOffset column and on a nullable one (CurrentDay, 29).
+        await List("event", "Time", 26, null);
+        await List("shift", "EndTime", 29, null);
+    }
 }
