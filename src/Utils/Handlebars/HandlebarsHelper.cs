@@ -81,7 +81,9 @@ namespace Sakura.Utils.Handlebars
 
                         var m = Math.Pow(10, n);
 
-                        var res = Math.Ceiling(src * m) / m;
+                        // The product is rounded to 10 places first, so binary noise such as
+                        // 1.1 * 100 = 110.00000000000001 does not round up to the next step.
+                        var res = Math.Ceiling(Math.Round(src * m, 10)) / m;
 
                         output.WriteSafeString(res);
                     }

@@ -11,6 +11,7 @@ using Sakura.Core.Domain.Repositories;
 using Sakura.Core.Entity.Additive.Models;
 using Sakura.Modules.Alarm.Interfaces;
 using Sakura.Modules.Alarm.Models;
+using Sakura.Modules.Document.Interfaces;
 using Sakura.Modules.Document.Models;
 using Sakura.Modules.Entity.Interfaces;
 using Sakura.Modules.Entity.Models;
@@ -285,5 +286,21 @@ public class ReportTests : IClassFixture<ReportFixture>
         var body = document.MainDocumentPart!.Document.Body!;
         return (body.Elements<Paragraph>().First().InnerText,
             body.Descendants<TableRow>().Select(r => string.Join("|", r.Elements<TableCell>().Select(c => c.InnerText))).ToArray());
+    }
+
+    [Fact]
+    public async Task DocumentWithoutAShiftIsPrintedAndRoundStepsUpOnlyPastItsValue()
+    {
+        long id;
+        using (var scope = _fixture.Factory.Services.CreateScope())
+        {
+            id = (await scope.ServiceProvider.GetRequiredService<IDocumentRepository>().CreateAsync(new DocumentModel
+            {
+                Number = "WB-0", CreatedAt = DateTimeOffset.Now, DocumentTypeId = _fixture.DocumentTypeId, Data = new Dictionary<string, object>()
+            })).Id;
+        }
+        // 1.1 × 100 is a hair above 110 in binary.
+        var template = await _fixture.TemplateAsync("NoShift.html", Encoding.UTF8.GetBytes("{{Data.Document.Number}}|{{Data.Shift.User.Name}}|{{Round 1.1 2}}"));
+        Assert.Equal("WB-0||1.1", await Text(_fixture.Admin.GetAsync($"/api/filling-document/{id}/document/{template}")));
     }
 }

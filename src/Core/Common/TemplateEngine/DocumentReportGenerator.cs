@@ -45,12 +45,13 @@ public class DocumentReportGenerator
             .Where(u => operationIds.Contains(u.Id)).ToListAsync();
 
         // ReportGenerator wraps this as payload.data, so templates reach it as data.document,
-        // data.operations and so on. The current user also appears at the top level.
+        // data.operations and so on. The current user also appears at the top level. A document
+        // without a shift gives a null shift, as in DocumentDto.
         var data = new
         {
             user = new UserDto(userManagerService.Current),
             document = new DocumentDto(document),
-            shift = new ShiftDto(document.Shift),
+            shift = document.Shift != null ? new ShiftDto(document.Shift) : null,
             operations
         };
 
