@@ -1,5 +1,5 @@
 // Stand-in for the ClosedXML.Report package, which no registry here serves. Built on ClosedXML.
-// Only what ReportGenerator calls: XLTemplate(Stream), AddVariable(object), Generate(), SaveAs(Stream).
+// Only what ReportGenerator calls: XLTemplate(Stream), AddVariable(object), Generate(), SaveAs(Stream), Dispose().
 // Template convention (the one the seeded xlsx templates use):
 //   {{path}} in a text cell. The first segment of the path names a variable (a public property of the
 //   object given to AddVariable: user, data); the next segments, separated by '.' or '/', are property
@@ -18,7 +18,7 @@ using ClosedXML.Excel;
 
 namespace ClosedXML.Report
 {
-    public class XLTemplate
+    public class XLTemplate : IDisposable
     {
         private static readonly Regex Tag = new(@"\{\{\s*(.*?)\s*\}\}", RegexOptions.Compiled);
 
@@ -62,6 +62,11 @@ namespace ClosedXML.Report
         public void SaveAs(Stream stream)
         {
             _workbook.SaveAs(stream);
+        }
+
+        public void Dispose()
+        {
+            _workbook.Dispose();
         }
 
         private void GenerateRow(IXLWorksheet sheet, int rowNumber)

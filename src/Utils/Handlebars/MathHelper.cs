@@ -23,7 +23,7 @@ namespace Sakura.Utils.Handlebars
 
         public static object Mul(object a, object b) => Execute(
                     a, b,
-                    (int x, int y) => x * y,
+                    (int x, int y) => (long)x * y,
                     (long x, long y) => x * y,
                     (double x, double y) => x * y
             );

@@ -66,9 +66,9 @@ public class ReportGenerator
 
     private ReportResultModel GenerateXlsx(TemplateReportModel templateReportModel, object data)
     {
-        MemoryStream templateFile = new(templateReportModel.TemplateContent);
+        using MemoryStream templateFile = new(templateReportModel.TemplateContent);
 
-        var template = new XLTemplate(templateFile);
+        using var template = new XLTemplate(templateFile);
 
         // Exposes the payload's properties, user and data, as template variables.
         template.AddVariable(data);
