@@ -81,6 +81,60 @@ public class UnitTests : IClassFixture<FieldFixture>
         await FieldFixture.OkAsync(_field.Client.PutAsync($"/api/unit/{unitId}/state?state=DEACTIVE", null));
     }
 
+    [Fact]
+    public async Task UnitWithoutMetaRunsAndConnectsAgainAtOnceWhenItsLinkDrops()
+    {
+        var client = _field.Client;
+        using var relay = new Relay(_field.Device.Port);
+        var config = JObject.Parse(FieldConfig.Unit(relay.Port));
+        config.Remove("meta");
+        var (unitId, _) = await CreateUnitWithSwitchAsync("Unit without meta", config.ToString());
+        await FieldFixture.OkAsync(client.PutAsync($"/api/unit/{unitId}/state?state=ACTIVE", null));
+        await FieldFixture.WaitAsync(async () => await client.GetStringAsync($"/api/unit/{unitId}/status") == "3");
+
+        // The link drops: the unit connects again at its third failed call, not after a pause.
+        relay.Cut();
+        await FieldFixture.WaitAsync(() => Task.FromResult(relay.Accepted == 2), 8);
+        await FieldFixture.WaitAsync(async () => await client.GetStringAsync($"/api/unit/{unitId}/status") == "3", 5);
+        await FieldFixture.OkAsync(client.PutAsync($"/api/unit/{unitId}/state?state=DEACTIVE", null));
+    }
+
+    [Fact]
+    public async Task EntitiesOutliveATagWriteTheDeviceRefusesAndReadAGroupAddedToTheirMeta()
+    {
+        var client = _field.Client;
+        var (unitId, switchId) = await CreateUnitWithSwitchAsync("Unit with registers", FieldConfig.Unit(_field.Device.Port));
+        // Register 920, and 1200, which the device (0..999) does not have: a group of read function
+        // 2 (coils) with no bit field in it is written, never read.
+        var registers = JObject.FromObject(new
+        {
+            attributes = new { values = new[] { new { name = "v", type = "UInt2", storageType = "UInt2" } }, remote = new[] { new { name = "v", type = "UInt2", storageType = "UInt2" } } },
+            mappingTable = new { values = new { offset = 920, size = 1, v = 0 }, remote = new { offset = 1200, size = 1, readFunction = 2, v = 0 } }
+        });
+        var entityId = (int)JObject.Parse(await FieldFixture.OkAsync(client.PostAsync("/api/Entity", SakuraFactory.Json(new
+        {
+            unitId, name = "Registers", type = "ModbusRegister", meta = registers.ToString()
+        }))))["id"];
+        await FieldFixture.OkAsync(client.PutAsync($"/api/unit/{unitId}/state?state=ACTIVE", null));
+        await FieldFixture.WaitAsync(async () => await client.GetStringAsync($"/api/unit/{unitId}/status") == "3");
+
+        // The refused write is answered as failed, and the entity's next write goes through.
+        var refused = await client.PostAsync($"/api/entity-control/{entityId}/tag", SakuraFactory.Json(new { name = "remote.v", value = 1 })).WaitAsync(TimeSpan.FromSeconds(15));
+        Assert.Equal(412, (int)refused.StatusCode);
+        await FieldFixture.OkAsync(client.PostAsync($"/api/entity-control/{entityId}/tag", SakuraFactory.Json(new { name = "values.v", value = 5 })).WaitAsync(TimeSpan.FromSeconds(15)));
+        Assert.Equal(5, _field.Device.Read(920, 1)[0]);
+
+        // A group added to the running switch's meta is read.
+        var meta = JObject.Parse(FieldConfig.InitJson(0))["entities"][4]["meta"];
+        meta["attributes"]["extra"] = JArray.FromObject(new[] { new { name = "v", type = "UInt2", storageType = "UInt2" } });
+        meta["mappingTable"]["extra"] = JObject.FromObject(new { offset = 921, size = 1, v = 0 });
+        await FieldFixture.OkAsync(client.PutAsync($"/api/Entity/{switchId}/meta", SakuraFactory.Json(meta)));
+        _field.Device.Write(921, 9);
+        await FieldFixture.WaitAsync(async () =>
+            (int?)JObject.Parse(await client.GetStringAsync($"/api/entity-control/{switchId}/status"))["extra"]?["v"] == 9);
+        await FieldFixture.OkAsync(client.PutAsync($"/api/unit/{unitId}/state?state=DEACTIVE", null));
+    }
+
     /// <summary>A unit made through the API, and a switch on it (a unit runs only with an entity).</summary>
     private async Task<(int UnitId, int EntityId)> CreateUnitWithSwitchAsync(string name, string config)
     {

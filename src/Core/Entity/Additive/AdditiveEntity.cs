@@ -69,6 +69,11 @@ namespace Sakura.Core.Entity.Additive
         private AdditiveControlMappingTable _controlMappingTable;
 
         /// <summary>
+        /// Блокировка списка команд
+        /// </summary>
+        private readonly object _commandsLock = new();
+
+        /// <summary>
         /// Конструктор
         /// </summary>
         /// <param name="entityModel">Модель сущности</param>
@@ -140,10 +145,13 @@ namespace Sakura.Core.Entity.Additive
             ProcessInterceptionControl();
 
             // A command whose Execute returns true is finished and dropped. The rest are retried
-            // on the next poll.
-            _additiveData.Commands = _additiveData.Commands
-                .Where(u => !u.Execute(dictData))
-                .ToList();
+            // on the next poll. The lock keeps commands added meanwhile from other threads.
+            lock (_commandsLock)
+            {
+                _additiveData.Commands = _additiveData.Commands
+                    .Where(u => !u.Execute(dictData))
+                    .ToList();
+            }
 
             // Under own control, the end of a dose comes from entering Finish. Under external
             // control it comes from bit 0 of CurrentState.
@@ -186,8 +194,11 @@ namespace Sakura.Core.Entity.Additive
 
             UpdateSettingCommand command = new UpdateSettingCommand(_setting, _transport, EntityModel, ServiceProvider);
             // At most one settings command is queued, so a newer call replaces a pending one.
-            _additiveData.Commands = _additiveData.Commands.Where(u => !(u is UpdateSettingCommand)).ToList();
-            _additiveData.Commands.Add(command);
+            lock (_commandsLock)
+            {
+                _additiveData.Commands = _additiveData.Commands.Where(u => !(u is UpdateSettingCommand)).ToList();
+                _additiveData.Commands.Add(command);
+            }
 
             // The command runs inside Read, so this completes only while polling continues.
             return await command.WaitCompleted();
@@ -207,13 +218,16 @@ namespace Sakura.Core.Entity.Additive
             // Only the tag command picks up the new meta here. The control table and block
             // registrations keep their values from Init and Setup.
             _meta = JsonConvert.DeserializeObject<AdditiveEntityMeta>(entityModel.Meta);
-            _additiveData.Commands = _additiveData.Commands
-            .Where(u => !(u is ProcessTagCommand))
-            .ToList();
+            lock (_commandsLock)
+            {
+                _additiveData.Commands = _additiveData.Commands
+                .Where(u => !(u is ProcessTagCommand))
+                .ToList();
 
-            // The tag command is built with the current EntityModel, which this method does not
-            // replace.
-            _additiveData.Commands.Add(new ProcessTagCommand(EntityModel, _meta.Attributes, ServiceProvider));
+                // The tag command is built with the current EntityModel, which this method does not
+                // replace.
+                _additiveData.Commands.Add(new ProcessTagCommand(EntityModel, _meta.Attributes, ServiceProvider));
+            }
         }
 
         /// <summary>
@@ -443,8 +457,14 @@ namespace Sakura.Core.Entity.Additive
         {
             WriteTagCommand command = new WriteTagCommand(tag, this.EntityModel.Meta, this._transport);
             // Read executes the command, so this returns only after a poll completes it.
-            this._additiveData.Commands.Add(command);
-            await command.WaitCompleted();
+            lock (_commandsLock)
+            {
+                this._additiveData.Commands.Add(command);
+            }
+            if (!await command.WaitCompleted())
+            {
+                throw new SakuraUnitException();
+            }
         }
 
         public async Task InterceptionControl()

@@ -45,6 +45,7 @@ namespace Sakura.Core.Entity.Asn
         private bool _isSyncCompleted;
         private uint? _requestOperationNumber;
         private ushort _currentCountAttermptsToReadOperation;
+        private readonly object _commandsLock = new();
         /// <summary>
         /// The depth of the unit's archive. Sync never starts further back than LastOperationNumber
         /// minus this value.
@@ -146,8 +147,12 @@ namespace Sakura.Core.Entity.Asn
             }
 
             // Commands whose Execute returns true are dropped, and the rest are retried on the
-            // next poll. WaitCompleted callers therefore depend on Read being called.
-            _asnData.Commands = _asnData.Commands.Where(u => !u.Execute(dictData)).ToList();
+            // next poll. WaitCompleted callers therefore depend on Read being called. The lock
+            // keeps commands added meanwhile from other threads.
+            lock (_commandsLock)
+            {
+                _asnData.Commands = _asnData.Commands.Where(u => !u.Execute(dictData)).ToList();
+            }
 
             if (IsAvailableControl())
             {
@@ -210,8 +215,11 @@ namespace Sakura.Core.Entity.Asn
             }
             UpdateSettingCommand command = new UpdateSettingCommand(_setting, _transport, EntityModel, ServiceProvider);
             // Only the latest settings command is kept.
-            _asnData.Commands = _asnData.Commands.Where(u => u is not UpdateSettingCommand).ToList();
-            _asnData.Commands.Add(command);
+            lock (_commandsLock)
+            {
+                _asnData.Commands = _asnData.Commands.Where(u => u is not UpdateSettingCommand).ToList();
+                _asnData.Commands.Add(command);
+            }
 
             // Completes only when a later Read executes the command.
             return await command.WaitCompleted();
@@ -227,8 +235,11 @@ namespace Sakura.Core.Entity.Asn
             // Transport blocks and the control block stay as set at Setup and Init. Only parsing
             // and tag attributes take the new meta.
             _meta = JsonConvert.DeserializeObject<AsnEntityMeta>(entityModel.Meta);
-            _asnData.Commands = _asnData.Commands.Where(u => u is not ProcessTagCommand).ToList();
-            _asnData.Commands.Add(new ProcessTagCommand(EntityModel, _meta.Attributes, ServiceProvider));
+            lock (_commandsLock)
+            {
+                _asnData.Commands = _asnData.Commands.Where(u => u is not ProcessTagCommand).ToList();
+                _asnData.Commands.Add(new ProcessTagCommand(EntityModel, _meta.Attributes, ServiceProvider));
+            }
         }
 
         private void ProcessState()
@@ -472,8 +483,14 @@ namespace Sakura.Core.Entity.Asn
             // Other tags are written by the poll loop, and this await returns after Read executes
             // them.
             var command = new WriteTagCommand(tag, EntityModel.Meta, _transport);
-            _asnData.Commands.Add(command);
-            await command.WaitCompleted();
+            lock (_commandsLock)
+            {
+                _asnData.Commands.Add(command);
+            }
+            if (!await command.WaitCompleted())
+            {
+                throw new SakuraUnitException();
+            }
         }
 
         /// <summary>

@@ -52,8 +52,8 @@ public class AckAlarmCommand : EntityCommand
                 (ushort)(_controlMappingTable["offset"] + _controlMappingTable["command"]),
                 (ushort)0);
             
-            Completed = DateTimeOffset.Now;
             Result = true;
+            Completed = DateTimeOffset.Now;
             return true;
         }
         

@@ -32,21 +32,28 @@ public class SwitchChangeCommand : EntityCommand
     /// <inheritdoc/>
     public override bool Execute(Dictionary<string, Dictionary<string, object>> data)
     {
-        // Writes once. Later calls return true without touching the device.
+        // Writes once. Later calls return true without touching the device, also after a write
+        // that threw: that one completes without a result.
         if (Completed.HasValue)
         {
             return true;
         }
 
         Counter++;
-        // Register = control offset + the "select" entry. A missing key throws
-        // KeyNotFoundException here, on the first Execute.
-        _transport.WriteRegister(
-            (ushort)(_controlMappingTable["offset"] + _controlMappingTable["select"]), 
-            _newValue);
+        try
+        {
+            // Register = control offset + the "select" entry. A missing key throws
+            // KeyNotFoundException here, on the first Execute.
+            _transport.WriteRegister(
+                (ushort)(_controlMappingTable["offset"] + _controlMappingTable["select"]), 
+                _newValue);
         
-        Completed = DateTimeOffset.Now;
-        Result = true;
+            Result = true;
+        }
+        finally
+        {
+            Completed = DateTimeOffset.Now;
+        }
         return true;
     }
 }

@@ -104,7 +104,7 @@ public class UpdateSettingCommand : EntityCommand
         }
 
         // Later cycles poll the hash register until it matches or Counter reaches Timeout. Either
-        // way the trigger is reset to 0, and Result is false when the wait ran out.
+        // way the trigger is reset to 0, and Result is false when the hash still differs.
         _hashFromController = _modbusTransport.ReadRegister(_hashOffset);
         if (_hashFromController != _expectedHash && Counter < Timeout)
         {
@@ -112,15 +112,15 @@ public class UpdateSettingCommand : EntityCommand
         }
 
         _modbusTransport.WriteRegister(_triggerOffset, 0);
-        OnCompletedExecute(Counter < Timeout);
+        OnCompletedExecute(_hashFromController == _expectedHash);
         
         return true;
     }
     
     private void OnCompletedExecute(bool result = true)
     {
-        Completed = DateTimeOffset.Now;
         Result = result;
+        Completed = DateTimeOffset.Now;
         var eventManager = _serviceProvider.GetService<EventManager>();
         eventManager.Add(EventAction.EntitySyncSettings, new
         {

@@ -35,17 +35,23 @@ public class WriteTagCommand : EntityCommand
     /// <inheritdoc/>
     public override bool Execute(Dictionary<string, Dictionary<string, object>> data)
     {
-        // Writes once. Later calls return true without writing again.
+        // Writes once. Later calls return true without writing again, also after a write that
+        // threw: that one completes without a result.
         if (Completed.HasValue)
         {
             return true;
         }
 
         Counter++;
-        _transport.WriteRegister(_registerOffset, _data);
-
-        Completed = DateTimeOffset.Now;
-        Result = true;
+        try
+        {
+            _transport.WriteRegister(_registerOffset, _data);
+            Result = true;
+        }
+        finally
+        {
+            Completed = DateTimeOffset.Now;
+        }
         return true;
     }
 

@@ -3,6 +3,7 @@ using Sakura.Core.Common.Models;
 using Sakura.Core.Dto;
 using Sakura.Core.Entity.Command;
 using Sakura.Core.Entity.Simple;
+using Sakura.Core.Unit.Common.Exceptions;
 using Sakura.Core.Unit.Common.Helpers;
 using Sakura.Core.Unit.Common.Transport;
 using Sakura.Core.Unit.Common.Transport.Modbus;
@@ -23,6 +24,7 @@ namespace Sakura.Core.Entity.ModbusRegister
         private Dictionary<string, Dictionary<string, object>> _modelData;
         private List<EntityCommand> _commands;
         private ModbusBlockTransport _transport;
+        private readonly object _commandsLock = new();
 
         public ModbusRegisterEntity(EntityModel entityModel, IServiceProvider serviceProvider) : base(entityModel, serviceProvider)
         {
@@ -100,8 +102,12 @@ namespace Sakura.Core.Entity.ModbusRegister
                 }
             }
             // Commands run after the fresh values are stored. Those returning true are dropped,
-            // and the rest run again on the next Read.
-            _commands = _commands.Where(u => !u.Execute(_modelData)).ToList();
+            // and the rest run again on the next Read. The lock keeps commands added meanwhile
+            // from other threads.
+            lock (_commandsLock)
+            {
+                _commands = _commands.Where(u => !u.Execute(_modelData)).ToList();
+            }
 
             Dictionary<string, object> result = GetLastData();
             HubManager.Emit<EntityUpdatedDto>
@@ -158,8 +164,11 @@ namespace Sakura.Core.Entity.ModbusRegister
             }
             // Only the previous ProcessTagCommand is replaced, so reloading meta does not stack
             // them. Other pending commands are kept.
-            _commands = _commands.Where(u => !(u is ProcessTagCommand)).ToList();
-            _commands.Add(new ProcessTagCommand(EntityModel, _meta.Attributes, ServiceProvider));
+            lock (_commandsLock)
+            {
+                _commands = _commands.Where(u => !(u is ProcessTagCommand)).ToList();
+                _commands.Add(new ProcessTagCommand(EntityModel, _meta.Attributes, ServiceProvider));
+            }
         }
 
         /// <summary>
@@ -207,13 +216,19 @@ namespace Sakura.Core.Entity.ModbusRegister
 
         /// <summary>
         /// This completes only once Read cycles execute the command. If Read stops being called,
-        /// the await never ends.
+        /// the await never ends. A write that fails throws.
         /// </summary>
         public async Task WriteTag(TagModel tag)
         {
             var command = new WriteTagCommand(tag, EntityModel.Meta, _transport);
-            _commands.Add(command);
-            await command.WaitCompleted();
+            lock (_commandsLock)
+            {
+                _commands.Add(command);
+            }
+            if (!await command.WaitCompleted())
+            {
+                throw new SakuraUnitException();
+            }
         }
 
         #endregion IEntity[Dictionary<string, object>]

@@ -60,6 +60,11 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
     private PazControlMappingTable _controlMappingTable;
 
     /// <summary>
+    ///     Блокировка списка команд
+    /// </summary>
+    private readonly object _commandsLock = new();
+
+    /// <summary>
     ///     Создание блока аварийной защиты
     /// </summary>
     public PazEntity(EntityModel entityModel, IServiceProvider serviceProvider) : base(entityModel, serviceProvider)
@@ -133,10 +138,13 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
         ProcessInterceptionControl();
 
         // A command whose Execute returns true leaves the queue. One returning false stays and
-        // runs again next cycle.
-        _pazData.Commands = _pazData.Commands
-            .Where(u => !u.Execute(dictData))
-            .ToList();
+        // runs again next cycle. The lock keeps commands added meanwhile from other threads.
+        lock (_commandsLock)
+        {
+            _pazData.Commands = _pazData.Commands
+                .Where(u => !u.Execute(dictData))
+                .ToList();
+        }
 
         // State handling runs only while this side holds control. _prevState is updated
         // regardless, so a change seen under external control is not handled later.
@@ -179,10 +187,13 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
 
         var command = new UpdateSettingCommand(_setting, _transport, EntityModel, ServiceProvider);
         // Only one settings command stays queued, so the unit receives only the latest settings.
-        _pazData.Commands = _pazData.Commands
-            .Where(u => u is not UpdateSettingCommand)
-            .ToList();
-        _pazData.Commands.Add(command);
+        lock (_commandsLock)
+        {
+            _pazData.Commands = _pazData.Commands
+                .Where(u => u is not UpdateSettingCommand)
+                .ToList();
+            _pazData.Commands.Add(command);
+        }
 
         // Completes only after a later Read cycle executes the command.
         return await command.WaitCompleted();
@@ -347,8 +358,12 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
         // The write runs from the read loop like other queued commands and completes only after a
         // Read cycle executes it.
         var command = new WriteTagCommand(tag, EntityModel.Meta, _transport);
-        _pazData.Commands.Add(command);
-        await command.WaitCompleted();
+        lock (_commandsLock)
+        {
+            _pazData.Commands.Add(command);
+        }
+        if (!await command.WaitCompleted())
+            throw new SakuraUnitException();
     }
 
     /// <summary>

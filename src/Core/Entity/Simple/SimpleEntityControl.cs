@@ -9,6 +9,7 @@ using Sakura.Core.Unit.Common.Transport.Modbus;
 using Sakura.Core.Entity.Command;
 using Sakura.Core.Dto;
 using Sakura.Core.Exceptions;
+using Sakura.Core.Unit.Common.Exceptions;
 using Sakura.Modules.Configuration.Models;
 using Sakura.Modules.Entity.Models;
 using Sakura.Core.Unit.Common.Transport;
@@ -31,6 +32,11 @@ namespace Sakura.Core.Entity.Simple
         /// Коллекция команд.
         /// </summary>
         private List<EntityCommand> _commands;
+
+        /// <summary>
+        /// Блокировка коллекции команд.
+        /// </summary>
+        private readonly object _commandsLock = new();
         
         #endregion
 
@@ -105,8 +111,12 @@ namespace Sakura.Core.Entity.Simple
             }
             
             // Execute returns true when a command is finished; finished commands are dropped and
-            // the rest wait for the next Read in their original order.
-            _commands = _commands.Where(u => !u.Execute(_modelData)).ToList();
+            // the rest wait for the next Read in their original order. The lock keeps commands
+            // added meanwhile from other threads.
+            lock (_commandsLock)
+            {
+                _commands = _commands.Where(u => !u.Execute(_modelData)).ToList();
+            }
 
             var dataToEntityManager = GetLastData();
             // Emitted after the commands ran, so the update reflects the queue left after this
@@ -144,8 +154,11 @@ namespace Sakura.Core.Entity.Simple
             var updateSettingCommand = new UpdateSettingCommand(_setting, _transport, EntityModel, ServiceProvider);
             
             // Only one settings command is queued at a time; a pending one is replaced.
-            _commands = _commands.Where(u => u is not UpdateSettingCommand).ToList();
-            _commands.Add(updateSettingCommand);
+            lock (_commandsLock)
+            {
+                _commands = _commands.Where(u => u is not UpdateSettingCommand).ToList();
+                _commands.Add(updateSettingCommand);
+            }
 
             // Completes only when a later Read executes the command, so polling must be running.
             return await updateSettingCommand.WaitCompleted();
@@ -167,10 +180,19 @@ namespace Sakura.Core.Entity.Simple
         public void UpdateMeta(EntityModel entityModel)
         {
             // Blocks already registered with the transport and the buffers in _modelData stay as
-            // they were; only the tag processing is rebuilt.
+            // they were; a group new to them gets both, as in Setup, and the tag processing is
+            // rebuilt.
             _meta = JsonConvert.DeserializeObject<SimpleEntityMeta>(entityModel.Meta);
-            _commands = _commands.Where(u => u is not ProcessTagCommand).ToList();
-            _commands.Add(new ProcessTagCommand(EntityModel, _meta.Attributes, ServiceProvider));
+            foreach (var pair in _meta.Attributes.Where(u => !_modelData.ContainsKey(u.Key)))
+            {
+                _modelData.Add(pair.Key, pair.Value.ToDictionary(attribute => attribute.Name, _ => (object) null));
+                _transport.AppendBlock(this, pair.Key, _meta.MappingTable[pair.Key]["offset"], _meta.MappingTable[pair.Key]["size"]);
+            }
+            lock (_commandsLock)
+            {
+                _commands = _commands.Where(u => u is not ProcessTagCommand).ToList();
+                _commands.Add(new ProcessTagCommand(EntityModel, _meta.Attributes, ServiceProvider));
+            }
         }
 
         /// <summary>
@@ -218,7 +240,10 @@ namespace Sakura.Core.Entity.Simple
                 case "ackAlarm": {
                     // Queued like every other command; the await returns only after Read runs it.
                     var command = new AckAlarmCommand(_transport, _meta);
-                    _commands.Add(command);
+                    lock (_commandsLock)
+                    {
+                        _commands.Add(command);
+                    }
                     return await command.WaitCompleted();
                 }
 
@@ -233,7 +258,10 @@ namespace Sakura.Core.Entity.Simple
                         // Convert.ToUInt16 throws for values outside 0..65535 or for non-numeric
                         // strings.
                         var command = new SwitchChangeCommand(_meta, Convert.ToUInt16(value), _transport);
-                        _commands.Add(command);
+                        lock (_commandsLock)
+                        {
+                            _commands.Add(command);
+                        }
                         return await command.WaitCompleted();
                     }
 
@@ -255,8 +283,14 @@ namespace Sakura.Core.Entity.Simple
         {
             // Gets the raw Meta JSON string, not the parsed _meta.
             var command = new WriteTagCommand(tag, EntityModel.Meta, _transport);
-            _commands.Add(command);
-            await command.WaitCompleted();
+            lock (_commandsLock)
+            {
+                _commands.Add(command);
+            }
+            if (!await command.WaitCompleted())
+            {
+                throw new SakuraUnitException();
+            }
         }
         
         #endregion
