@@ -271,7 +271,7 @@ public class UniversalFillingUnit : SourceUnit
 
     private void SyncCurrentTime()
     {
-        if(_config.Meta.MappingTable.SyncDateByTimestamp == null && _config.Meta.MappingTable.SyncDateByDateParts == null)
+        if(_config.Meta?.MappingTable?.SyncDateByTimestamp == null && _config.Meta?.MappingTable?.SyncDateByDateParts == null)
             return;
             
         var currentDatetime = DateTime.Now;

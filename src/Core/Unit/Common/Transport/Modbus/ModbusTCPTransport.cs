@@ -153,10 +153,10 @@ namespace Sakura.Core.Unit.Common.Transport.Modbus
             try
             {
                 var start = DateTimeOffset.Now;
-                // Holding registers are read if either the argument or the constructor function is
-                // 0x03. Input registers are read only when neither is. For example, a constructor
-                // with 0x03 and an argument of 0x04 still reads holding registers.
-                var data = readFunction == ModbusReadFunction.Function0x03 || _readFunction == ModbusReadFunction.Function0x03 ? _master.ReadHoldingRegisters(_modbusId, addr, numberOfPoints) : _master.ReadInputRegisters(_modbusId, addr, numberOfPoints);
+                // The argument, or the constructor function when there is none, chooses: 0x03 reads
+                // holding registers, anything else input registers. For example, a constructor
+                // with 0x03 and an argument of 0x04 reads input registers.
+                var data = (readFunction ?? _readFunction) == ModbusReadFunction.Function0x03 ? _master.ReadHoldingRegisters(_modbusId, addr, numberOfPoints) : _master.ReadInputRegisters(_modbusId, addr, numberOfPoints);
 
                 _hubManager.Emit(new ModbusDiagnosticDto 
                 { 
@@ -361,14 +361,14 @@ namespace Sakura.Core.Unit.Common.Transport.Modbus
         /// </summary>
         private void ErrorCommunication()
         {
-            // On the third consecutive error, the client is reconnected, but only if the socket
-            // still reports connected. The count is not reset by the reconnect. From the seventh
-            // error on, the state is ErrorConnect and calls are refused.
+            // On the third consecutive error, the client is reconnected, also when the device has
+            // dropped the socket. The count is not reset by the reconnect. From the seventh error
+            // on, the state is ErrorConnect and calls are refused.
             lock (_syncObject)
             {
                 _errorCounter++;
                
-                if (_errorCounter == 3 && _tcpClient.Connected)
+                if (_errorCounter == 3)
                 {
                     Close();
                     // Close then Open replace both the client and the master. If the reconnect
