@@ -347,13 +347,14 @@ namespace Sakura.Core.Entity.Asn
                 throw new ArgumentException($"Algorithm");
             }
             
-            if (fillingTask.Dose <= 0 && (fillingTask.TypeOfOperation & TypeOfOperation.ByDose) != 0)
+            // A missing dose counts as 0 here, as it is sent.
+            if (fillingTask.Dose.GetValueOrDefault() <= 0 && (fillingTask.TypeOfOperation & TypeOfOperation.ByDose) != 0)
             {
                 throw new ArgumentException($"volume must be > 0");
             }
             
             // The additive check passes if either the dose or the concentration is positive.
-            if (fillingTask.AdditiveDose <= 0 && fillingTask.AdditiveConcentration <= 0 && (fillingTask.TypeOfOperation & TypeOfOperation.Additive) != 0)
+            if (fillingTask.AdditiveDose.GetValueOrDefault() <= 0 && fillingTask.AdditiveConcentration.GetValueOrDefault() <= 0 && (fillingTask.TypeOfOperation & TypeOfOperation.Additive) != 0)
             {
                 throw new ArgumentException($"additive volume must be > 0");
             }
