@@ -29,11 +29,11 @@ public class RestartTests
         using var program = new ProgramProcess(contentRoot.Path);
         await program.WaitStartedAsync();
         await FieldFixture.PollingAsync(device, true);
-        await program.Client.PostAsync("/api/service/restart", null);
-        await program.WaitStartedAsync(2);
-
         var login = await FieldFixture.OkAsync(program.Client.PostAsync("/api/auth/login", SakuraFactory.Json(new { name = "field", password = "Field-pass-1" })));
         program.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login);
+        await FieldFixture.OkAsync(program.Client.PostAsync("/api/service/restart", null));
+        await program.WaitStartedAsync(2);
+
         await FieldFixture.OkAsync(program.Client.PutAsync("/api/unit/1/state?state=DEACTIVE", null));
         await FieldFixture.PollingAsync(device, false);
     }
