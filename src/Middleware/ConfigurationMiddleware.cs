@@ -69,7 +69,8 @@ public class ConfigurationMiddleware
             }
             else if (path == "/api/db/clear-connection-string")
             {
-                if (!IsAdministrator(context))
+                // Until a signing key is saved the program has never had users: the clear stays open.
+                if (!string.IsNullOrEmpty(appSettings.Value.AuthSettings?.Key) && !IsAdministrator(context))
                 {
                     throw new AccessDeniedException();
                 }

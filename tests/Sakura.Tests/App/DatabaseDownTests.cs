@@ -39,6 +39,14 @@ public class DatabaseDownTests
     public async Task ClearConnectionStringForgetsTheSavedConnectionForAnAdministratorOnly()
     {
         await using var database = new TestDatabase();
+        using (var freshRoot = new TestContentRoot(u => u["Connection"] = database.ConnectionString))
+        await using (var fresh = new SakuraFactory(freshRoot.Path))
+        {
+            var freshClient = fresh.CreateClient();
+            Assert.Equal(HttpStatusCode.NoContent, (await freshClient.PostAsync("/api/db/clear-connection-string", null)).StatusCode);
+            Assert.Equal(512, (int)(await freshClient.GetAsync("/api/app/version")).StatusCode);
+        }
+
         var key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
         using var contentRoot = new TestContentRoot(u =>
         {
