@@ -8,7 +8,7 @@ using Sakura.Modules.App.Models;
 using Sakura.Modules.App.Repositories;
 using Sakura.Modules.App.Services;
 
-namespace Sakura.Modules.app;
+namespace Sakura.Modules.App;
 
 /// <summary>
 /// Registers the application services and the automatic backup background service, and maps the
