@@ -6,18 +6,18 @@ namespace Sakura.Modules.EntityControl;
 
 public class UnitInitializer : IAsyncInitializer
 {
-    private readonly IUnitControlService _unitService;
+    private readonly IUnitControlService _unitControlService;
     private readonly IUnitRepository _unitRepository;
     private readonly Entity.Interfaces.IEntityService _entityService;
     private readonly ILogger<UnitInitializer> _logger;
 
     public UnitInitializer(
-        IUnitControlService unitService, 
+        IUnitControlService unitControlService, 
         IUnitRepository unitRepository,
         Entity.Interfaces.IEntityService entityService,
         ILogger<UnitInitializer> logger)
     {
-        _unitService = unitService;
+        _unitControlService = unitControlService;
         _unitRepository = unitRepository;
         _entityService = entityService;
         _logger = logger;
@@ -25,13 +25,13 @@ public class UnitInitializer : IAsyncInitializer
 
     public async Task InitializeAsync()
     {
-        var activeUnit = await _unitRepository.GetActiveUnitAsync();
+        var activeUnits = await _unitRepository.GetActiveUnitAsync();
         // Each unit gets its own try. A unit that throws is logged as critical and skipped, the
         // rest still load, and startup is not stopped. No active units means nothing is added.
-        foreach (var unit in activeUnit) 
+        foreach (var unit in activeUnits) 
             try
             {
-                _unitService.Add(unit, unit.Entities);
+                _unitControlService.Add(unit, unit.Entities);
             }
             catch (Exception ex)
             {

@@ -29,7 +29,7 @@ public class AsnService : IAsnService
     private IAsnRepository asnRepository;
     private IFuelTypeRepository fuelTypeRepository;
     private IUnitRepository unitRepository;
-    private IUnitControlService unitService;
+    private IUnitControlService unitControlService;
     private IWitnessShiftService witnessShiftService;
     private IEventService eventService;
 
@@ -41,7 +41,7 @@ public class AsnService : IAsnService
         IAsnRepository asnRepository,
         IFuelTypeRepository fuelTypeRepository,
         IUnitRepository unitRepository,
-        IUnitControlService unitService,
+        IUnitControlService unitControlService,
         IWitnessShiftService witnessShiftService,
         IEventService eventService,
         ILogger<AsnService> logger
@@ -52,7 +52,7 @@ public class AsnService : IAsnService
         this.asnRepository = asnRepository;
         this.fuelTypeRepository = fuelTypeRepository;
         this.unitRepository = unitRepository;
-        this.unitService = unitService;
+        this.unitControlService = unitControlService;
         this.witnessShiftService = witnessShiftService;
         this.eventService = eventService;
         this.logger = logger;
@@ -81,7 +81,7 @@ public class AsnService : IAsnService
             throw new ObjectNotFoundException();
         }
 
-        if (unitService.GetUnit(unitId) != null)
+        if (unitControlService.GetUnit(unitId) != null)
         {
             throw new UnitNotStoppedException();
         }
@@ -193,7 +193,7 @@ public class AsnService : IAsnService
 
         // A null control means the device has no running instance, and the filling check is
         // skipped.
-        var asnControl = unitService.GetAsnControl(id);
+        var asnControl = unitControlService.GetAsnControl(id);
 
         if (asnControl is not null)
         {

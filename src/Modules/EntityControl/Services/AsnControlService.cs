@@ -40,14 +40,14 @@ public class AsnControlService : IAsnControlService
     private readonly ShiftManager _shiftManager;
     private readonly UserManagerService userManagerService;
     private readonly HubManager hubManager;
-    private readonly IUnitControlService unitService;
+    private readonly IUnitControlService unitControlService;
 
     public AsnControlService(
         UserManagerService userManagerService,
         ShiftManager shiftManager,
         IAsnService asnService,
         IAsnRepository asnRepository,
-        IUnitControlService unitService,
+        IUnitControlService unitControlService,
         IOperationService asnOperationService,
         ILimitService limitService,
         IEventService eventService,
@@ -61,7 +61,7 @@ public class AsnControlService : IAsnControlService
         _asnService = asnService;
         this.userManagerService = userManagerService;
         _shiftManager = shiftManager;
-        this.unitService = unitService;
+        this.unitControlService = unitControlService;
         this.asnOperationService = asnOperationService;
         this.limitService = limitService;
         this.eventService = eventService;
@@ -116,7 +116,7 @@ public class AsnControlService : IAsnControlService
             throw new WitnessShiftNotOpenException();
         }
 
-        var asnControl = unitService.GetAsnControl(asnId);
+        var asnControl = unitControlService.GetAsnControl(asnId);
         if (asnControl == null)
         {
             logger.LogError("АСН [{0}] контроллер не запущен", asnId);
@@ -176,7 +176,7 @@ public class AsnControlService : IAsnControlService
         var asn = await asnRepository.GetAsync(asnId);
         if (asn == null) throw new ObjectNotFoundException(nameof(asn));
 
-        var asnControl = unitService.GetAsnControl(asn.Id);
+        var asnControl = unitControlService.GetAsnControl(asn.Id);
         if (asnControl == null)
         {
             logger.LogError("АСН [{0}] контроллер не запущен", asnId);
@@ -271,7 +271,7 @@ public class AsnControlService : IAsnControlService
             throw new AccessDeniedException();
         var asn = await asnRepository.GetAsync(asnId);
         if (asn == null) throw new ObjectNotFoundException(nameof(asn));
-        var asnControl = unitService.GetAsnControl(asnId);
+        var asnControl = unitControlService.GetAsnControl(asnId);
         if (asnControl == null) throw new UnitStoppedException();
         return new Tuple<AsnModel, IAsnEntity<object>>(asn, asnControl);
     }
