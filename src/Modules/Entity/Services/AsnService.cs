@@ -75,8 +75,8 @@ public class AsnService : IAsnService
             throw new ArgumentException(nameof(data.Name));
         }
 
-        UnitModel response = await unitRepository.GetAsync(unitId);
-        if (response == null)
+        UnitModel unit = await unitRepository.GetAsync(unitId);
+        if (unit == null)
         {
             throw new ObjectNotFoundException();
         }

@@ -100,10 +100,10 @@ public class EntityControlService : IEntityControlService
     /// </summary>
     public object GetStatus(int entityId)
     {
-        var unit = _unitControlService.GetEntityControl(entityId);
-        if (unit == null)
+        var entityControl = _unitControlService.GetEntityControl(entityId);
+        if (entityControl == null)
             throw new ObjectNotFoundException();
 
-        return unit.GetLastData();
+        return entityControl.GetLastData();
     }
 }

@@ -53,18 +53,18 @@ public class UnitControlService : IUnitControlService, IDisposable
             units[unit.Id].unitController.Stop();
             Remove(unit);
         }
-        var _unit =  UnitFactory.CreateSourceUnit(unit, entities, _serviceProvider);
+        var sourceUnit =  UnitFactory.CreateSourceUnit(unit, entities, _serviceProvider);
         // When the factory returns null nothing is registered, and a controller replaced above
         // stays removed.
-        if (_unit == null) return null;
+        if (sourceUnit == null) return null;
         
-        UnitAsnPair unitAsn =  new UnitAsnPair(){ unitModel = unit,unitController = _unit, Entities = entities};
+        UnitAsnPair unitAsn =  new UnitAsnPair(){ unitModel = unit,unitController = sourceUnit, Entities = entities};
         units.Add(unit.Id, unitAsn);
         // Polling starts only after the pair is registered, at the unit's PollingRate.
-        _unit.Run(unit.PollingRate);
+        sourceUnit.Run(unit.PollingRate);
 
 
-        return _unit;
+        return sourceUnit;
     }
 
     public void ResumeExecution(int unitId)
