@@ -129,7 +129,7 @@ public class AsnControlService : IAsnControlService
             asn.State != AsnState.Verification)
             limit = await limitService.ReserveVolume(
                 task.LimitId.Value,
-                (float)task.Dose.Value
+                task.Dose.Value
             );
 
         // Covers the algorithm change, operation creation, the device start, the hub emit and
@@ -161,7 +161,7 @@ public class AsnControlService : IAsnControlService
             // Releases by reserving the negative dose. For example, a reserved 500 is undone by
             // reserving -500.
             if (limit != null)
-                await limitService.ReserveVolume(limit.Id, -(float)task.Dose.Value);
+                await limitService.ReserveVolume(limit.Id, -task.Dose.Value);
             throw;
         }
     }

@@ -74,7 +74,7 @@ public class EntitySignalManager
             {
                 var signalInDatabase = signalsInDatabase.FirstOrDefault(u => u.EntityId == signal.EntityId && u.Tag == signal.Tag && u.TimeOff == null);
 
-                if (Convert.ToBoolean(signal.State))
+                if (signal.State)
                 {
                     if (signalInDatabase == null)
                     {
