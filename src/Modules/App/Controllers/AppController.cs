@@ -119,7 +119,7 @@ namespace Sakura.Modules.App.Controllers
 
             // The member names of this object become the JSON keys the client reads at start-up.
             // Renaming any of the locals above changes the response shape.
-            var result =
+            return this.Ok(
             new
             {
                 documentTypes,
@@ -135,8 +135,7 @@ namespace Sakura.Modules.App.Controllers
                 trendMeta,
                 glossaryByMeta,
                 symbols,
-            };
-            return this.Ok(result);
+            });
         }
 
         /// <summary>
@@ -176,7 +175,7 @@ namespace Sakura.Modules.App.Controllers
         {
             // Only actual fuel types are sent. ParentId is included so the client can rebuild the
             // tree.
-            var data = await this._fuelTypeRepository
+            return await this._fuelTypeRepository
             .GetAsQueryable()
             .Where(u => u.IsActual)
             .Select(u =>
@@ -188,13 +187,11 @@ namespace Sakura.Modules.App.Controllers
                 u.Description,
                 u.Color,
             }).ToListAsync();
-
-            return data;
         }
 
         private async Task<System.Collections.Generic.IEnumerable<object>> GetTemplateReports()
         {
-            var data = await this._templateReportRepository
+            return await this._templateReportRepository
             .GetAsQueryable()
             .Where(u => u.IsActual)
             .Select(u =>
@@ -206,8 +203,6 @@ namespace Sakura.Modules.App.Controllers
                 u.Resource,
                 u.Script,
             }).ToListAsync();
-
-            return data;
         }
 
         private System.Collections.Generic.IEnumerable<object> GetUnitTypes()
@@ -224,7 +219,7 @@ namespace Sakura.Modules.App.Controllers
         private async Task<System.Collections.Generic.IEnumerable<object>> GetUnits()
         {
             // Units are not filtered by IsActual, unlike most lists here.
-            var data = await this._unitRepository
+            return await this._unitRepository
             .GetAsQueryable()
             .Select(u =>
             new
@@ -247,7 +242,6 @@ namespace Sakura.Modules.App.Controllers
                 .ToList(),
             })
             .ToListAsync();
-            return data;
         }
 
         private async Task<System.Collections.Generic.IDictionary<int, System.Collections.Generic.List<int>>> GetEntityHierarchy()
@@ -259,7 +253,7 @@ namespace Sakura.Modules.App.Controllers
             // {1: [2, 3], 2: [4]}. Children keep the row order of the unordered query, and
             // duplicate rows repeat a child. Entities without children get no key, and an empty
             // table gives an empty dictionary. The int keys are written as JSON string keys.
-            var entityHierarchy = data
+            return data
             .Aggregate(new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<int>>(), (acc, u) =>
             {
                 if (!acc.ContainsKey(u.ParentId))
@@ -271,28 +265,25 @@ namespace Sakura.Modules.App.Controllers
 
                 return acc;
             });
-            return entityHierarchy;
         }
 
         private object GetEventActionVariants()
         {
             // Lists every EventAction member, ordered by value, each paired with its localized
             // text. The sequence is left lazy and is enumerated when the response is serialized.
-            var eventActions = System.Enum
+            return System.Enum
                 .GetValues<EventAction>()
                 .Select(u => new
                 {
                     value = u,
                     text = EventActionLocale.ToString(u),
                 });
-
-            return eventActions;
         }
 
         private async Task<System.Collections.Generic.IEnumerable<object>> GetDashboards()
         {
             // Only actual dashboards are sent, each with its Config.
-            var data = await this._dashboardRepository
+            return await this._dashboardRepository
             .GetAsQueryable()
             .Where(u => u.IsActual)
             .Select(u =>
@@ -303,13 +294,11 @@ namespace Sakura.Modules.App.Controllers
                 u.Config,
             })
             .ToListAsync();
-
-            return data;
         }
 
         private async Task<System.Collections.Generic.IEnumerable<object>> GetInstructions()
         {
-            var data = await this._instructionRepository
+            return await this._instructionRepository
             .GetAsQueryable()
             .Where(u => u.IsActual)
             .Select(u =>
@@ -321,26 +310,22 @@ namespace Sakura.Modules.App.Controllers
                 u.Code,
             })
             .ToListAsync();
-
-            return data;
         }
 
         private async Task<System.Collections.Generic.IEnumerable<object>> GetAlarmPriorities()
         {
             // Returns whole entities rather than a projection, so every mapped property reaches
             // the client.
-            var data = await this._alarmPriorityRepository
+            return await this._alarmPriorityRepository
             .GetAsQueryable()
             .Where(u => u.IsActual)
             .ToListAsync();
-
-            return data;
         }
 
         private async Task<System.Collections.Generic.IEnumerable<object>> GetTrendMeta()
         {
             // Trend metadata is sent in full, with no IsActual filter.
-            var data = await this._trendMetaRepository
+            return await this._trendMetaRepository
             .GetAsQueryable()
             .Select(u =>
             new
@@ -354,14 +339,12 @@ namespace Sakura.Modules.App.Controllers
                 u.Config,
             })
             .ToListAsync();
-
-            return data;
         }
 
         private async Task<System.Collections.Generic.IEnumerable<object>> GetGlossaryByMeta()
         {
             // There is no IsActual filter.
-            var data = await this._glossaryMetaRepository
+            return await this._glossaryMetaRepository
             .GetAsQueryable()
             .Select(u =>
             new
@@ -373,8 +356,6 @@ namespace Sakura.Modules.App.Controllers
                 u.Config,
             })
             .ToListAsync();
-
-            return data;
         }
 
         private async Task<System.Collections.Generic.IEnumerable<object>> GetSymbols()
@@ -382,7 +363,7 @@ namespace Sakura.Modules.App.Controllers
             // This is the only list here with a fixed order, by Id. The others come back in
             // whatever order the database returns. It uses the minimal queryable rather than
             // GetAsQueryable.
-            var data = await this._symbolRepository
+            return await this._symbolRepository
             .GetAsMinimalQueryable()
             .Where(u => u.IsActual == true)
             .OrderBy(u => u.Id)
@@ -396,8 +377,6 @@ namespace Sakura.Modules.App.Controllers
                 u.Attributes,
                 u.Script,
             }).ToListAsync();
-
-            return data;
         }
     }
 }

@@ -48,9 +48,7 @@ public class AsnController:ControllerBase
     [Authorize]
     public async Task<ActionResult<AsnModel>> UpdateState(int id,AsnState state)
     {
-        var asn = await _asnService.UpdateStateAsync(id,state);
-
-        return asn;
+        return await _asnService.UpdateStateAsync(id,state);
     }
     
     [HttpPut("{id}/fuel-type/{idFuelType}")]
@@ -78,8 +76,6 @@ public class AsnController:ControllerBase
     [Authorize]
     public async Task<AsnModel> UpdateRepair(int id,[FromBody]UpdateAsnRepairStatusDto payload)
     {
-        var asn = await _asnService.UpdateRepairStateAsync(id,payload.Message,payload.State);
-
-        return asn;
+        return await _asnService.UpdateRepairStateAsync(id,payload.Message,payload.State);
     }
 }

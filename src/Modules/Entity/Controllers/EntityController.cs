@@ -31,9 +31,7 @@ public class EntityController:ControllerBase
     [Authorize]
     public async Task<IEnumerable<EntityModel>> GetAll()
     {
-        var result = await _entityRepository.GetAsync();
-
-        return result;
+        return await _entityRepository.GetAsync();
     }
     
     /// <summary>
@@ -44,12 +42,10 @@ public class EntityController:ControllerBase
     [Authorize]
     public async Task<dynamic> Get(int id)
     {
-        var entities = await _entityRepository.GetAsMinimalQueryable()
+        return await _entityRepository.GetAsMinimalQueryable()
             .Include(u=>u.Unit)
             .Select(u=>new {u.Id,u.Name, u.Type,u.UnitId,UnitName = u.Unit.Name,UnitState = u.Unit.State,UnitType = u.Unit.Type,u.Meta,u.Setting,u.Config})
             .FirstOrDefaultAsync(u => u.Id == id);
-
-        return entities;
     }
     
     /// <summary>
@@ -63,10 +59,8 @@ public class EntityController:ControllerBase
         var entityIds = await _entityRepository.GetAsMinimalQueryable()
             .Select(u => u.Id).ToListAsync();
 
-        var result = await _entityHierarchyRepository.GetAsMinimalQueryable().Where(u=>entityIds.Contains(u.ChildId) || entityIds.Contains(u.ParentId))
+        return await _entityHierarchyRepository.GetAsMinimalQueryable().Where(u=>entityIds.Contains(u.ChildId) || entityIds.Contains(u.ParentId))
             .ToListAsync();
-
-        return result;
     }
 
     [HttpGet("{id}/children")]
@@ -91,9 +85,7 @@ public class EntityController:ControllerBase
     public async Task<EntityModel> Create([FromBody] EntityModel data)
     {
         // The unit comes from the body's UnitId, not from the route.
-        var entity = await _entityService.CreateAsync(data.UnitId,data);
-
-        return entity;
+        return await _entityService.CreateAsync(data.UnitId,data);
     } 
     
     [HttpPut("{id}")]

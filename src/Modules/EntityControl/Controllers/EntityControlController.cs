@@ -47,8 +47,7 @@ public class EntityControlController : ControllerBase
     {
         // Returned as object, so the serializer writes the runtime type of whatever the service
         // gives back rather than a fixed schema.
-        var ret = await _entityControlService.ReadSettingAsync(id);
-        return ret;
+        return await _entityControlService.ReadSettingAsync(id);
     } 
 
     /// <summary>
@@ -74,8 +73,7 @@ public class EntityControlController : ControllerBase
     {
         // GetStatus is synchronous. A null status goes out as 204 No Content through the default
         // output formatters, not as a 200 with a body.
-        var status = _entityControlService.GetStatus(id);
-        return Ok(status);
+        return Ok(_entityControlService.GetStatus(id));
     }
     
     /// <summary>

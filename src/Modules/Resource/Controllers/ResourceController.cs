@@ -23,8 +23,6 @@ public class ResourceController : ControllerBase
     [Authorize]
     public List<ResourceMetaModel> GetMetaAll()
     {
-        var result = _resourceService.GetMeta();
-
-        return result;
+        return _resourceService.GetMeta();
     }
 }
