@@ -245,8 +245,7 @@ public class UnitConfigurationService : IUnitConfigurationService
         // Обновляем сущность по информации из конфигурации
         await _entityService.UpdateSettingAsync(asnId.Value, setting);
         // An existing Tzk gets only the new setting and meta; its name and numbers stay.
-        var result = await _entityService.UpdateMetaAsync(asnId.Value, meta);
-        return (AsnModel)result;
+        return (AsnModel)await _entityService.UpdateMetaAsync(asnId.Value, meta);
     }
 
     private async Task<AdditiveAsnModel> CreateOrUpdateAdditive(ConfigurationEntityModel configuration, int unitId,
@@ -273,8 +272,7 @@ public class UnitConfigurationService : IUnitConfigurationService
         await _entityService.UpdateSettingAsync(entityId.Value, setting);
         // As with a Tzk, only setting and meta are replaced, and the AsnId link is not changed on
         // update.
-        var result = await _entityService.UpdateMetaAsync(entityId.Value, meta);
-        return (AdditiveAsnModel)result;
+        return (AdditiveAsnModel)await _entityService.UpdateMetaAsync(entityId.Value, meta);
     }
 
     private async Task<EntityModel> CreateOrUpdateEntity(ConfigurationEntityModel entityConfiguration, int unitId,

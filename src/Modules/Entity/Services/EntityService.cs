@@ -152,8 +152,7 @@ public class EntityService : IEntityService
         
         // After the meta is saved, the running control instance, if there is one, receives the new
         // meta.
-        var entityModule = _unitControlService.GetEntityControl(id);
-        entityModule?.UpdateMeta(entity);
+        _unitControlService.GetEntityControl(id)?.UpdateMeta(entity);
 
         return entity;
     }
