@@ -40,14 +40,14 @@ public class AsnControlService : IAsnControlService
     private readonly ShiftManager _shiftManager;
     private readonly UserManagerService userManagerService;
     private readonly HubManager hubManager;
-    private readonly IUnitControlService unitService;
+    private readonly IUnitControlService unitControlService;
 
     public AsnControlService(
         UserManagerService userManagerService,
         ShiftManager shiftManager,
         IAsnService asnService,
         IAsnRepository asnRepository,
-        IUnitControlService unitService,
+        IUnitControlService unitControlService,
         IOperationService asnOperationService,
         ILimitService limitService,
         IEventService eventService,
@@ -61,7 +61,7 @@ public class AsnControlService : IAsnControlService
         _asnService = asnService;
         this.userManagerService = userManagerService;
         _shiftManager = shiftManager;
-        this.unitService = unitService;
+        this.unitControlService = unitControlService;
         this.asnOperationService = asnOperationService;
         this.limitService = limitService;
         this.eventService = eventService;
@@ -116,7 +116,7 @@ public class AsnControlService : IAsnControlService
             throw new WitnessShiftNotOpenException();
         }
 
-        var asnControl = unitService.GetAsnControl(asnId);
+        var asnControl = unitControlService.GetAsnControl(asnId);
         if (asnControl == null)
         {
             logger.LogError("АСН [{0}] контроллер не запущен", asnId);
@@ -129,7 +129,7 @@ public class AsnControlService : IAsnControlService
             asn.State != AsnState.Verification)
             limit = await limitService.ReserveVolume(
                 task.LimitId.Value,
-                (float)task.Dose.Value
+                task.Dose.Value
             );
 
         // Covers the algorithm change, operation creation, the device start, the hub emit and
@@ -161,7 +161,7 @@ public class AsnControlService : IAsnControlService
             // Releases by reserving the negative dose. For example, a reserved 500 is undone by
             // reserving -500.
             if (limit != null)
-                await limitService.ReserveVolume(limit.Id, -(float)task.Dose.Value);
+                await limitService.ReserveVolume(limit.Id, -task.Dose.Value);
             throw;
         }
     }
@@ -176,7 +176,7 @@ public class AsnControlService : IAsnControlService
         var asn = await asnRepository.GetAsync(asnId);
         if (asn == null) throw new ObjectNotFoundException(nameof(asn));
 
-        var asnControl = unitService.GetAsnControl(asn.Id);
+        var asnControl = unitControlService.GetAsnControl(asn.Id);
         if (asnControl == null)
         {
             logger.LogError("АСН [{0}] контроллер не запущен", asnId);
@@ -271,7 +271,7 @@ public class AsnControlService : IAsnControlService
             throw new AccessDeniedException();
         var asn = await asnRepository.GetAsync(asnId);
         if (asn == null) throw new ObjectNotFoundException(nameof(asn));
-        var asnControl = unitService.GetAsnControl(asnId);
+        var asnControl = unitControlService.GetAsnControl(asnId);
         if (asnControl == null) throw new UnitStoppedException();
         return new Tuple<AsnModel, IAsnEntity<object>>(asn, asnControl);
     }
