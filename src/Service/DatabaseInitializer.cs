@@ -214,7 +214,7 @@ public class DatabaseInitializer : IAsyncInitializer
         // as given. The leading indentation of the verbatim string becomes part of the stored
         // bytes. Inside each, the field names resolve against every item of Data, which must be a
         // sequence here.
-        var blank =
+        var htmlArchiveEntitySignal =
             @"    <!DOCTYPE html>
     <html lang=""ru"">
     <head>
@@ -275,7 +275,7 @@ public class DatabaseInitializer : IAsyncInitializer
         // be an object, not a list. Volume counters are multiplied by 1000 before Round: a counter
         // of 12.3456 becomes 12345.6 and is then rounded. Density and temperature are rounded with
         // an explicit precision of 1.
-        var blank1 =
+        var htmlArchiveOperation =
             @"    <!DOCTYPE html>
     <html lang=""ru"">
     <head>
@@ -351,7 +351,7 @@ public class DatabaseInitializer : IAsyncInitializer
         // braces, so Handlebars HTML-escapes it. Its column order differs from the operations
         // archive: density and temperature come before the counters. The counters are scaled by
         // 1000 the same way.
-        var blank2 =
+        var htmlShift =
             @"    <!DOCTYPE html>
     <html lang=""ru"">
     <head>
@@ -443,7 +443,7 @@ public class DatabaseInitializer : IAsyncInitializer
 
         // Triple braces output FormatPayload without HTML escaping, so any markup it returns is
         // rendered as HTML. The shift template, by contrast, escapes the same helper's output.
-        var blank3 =
+        var htmlArchiveEvent =
             @"    <!DOCTYPE html>
     <html lang=""ru"">
     <head>
@@ -496,7 +496,7 @@ public class DatabaseInitializer : IAsyncInitializer
     </html>";
         // Data is iterated directly. CreatedAt and ClosedAt both go through DateFormat, so
         // ClosedAt reaches the helper even for a document that is not yet closed.
-        var blank4 =
+        var htmlArchiveDocument =
             @"    <!DOCTYPE html>
     <html lang=""ru"">
     <head>
@@ -549,7 +549,7 @@ public class DatabaseInitializer : IAsyncInitializer
     </html>";
         // The header reads Data.Document and the rows come from Data.Operations. The row layout
         // matches the shift template, including the 1000 multiplier on volume counters.
-        var blank5 =
+        var htmlDocument =
             @"    <!DOCTYPE html>
     <html lang=""ru"">
     <head>
@@ -614,7 +614,7 @@ public class DatabaseInitializer : IAsyncInitializer
     </html>";
         // Each row needs UserName, StartTime and EndTime. EndTime reaches DateFormat even for a
         // shift that has not ended.
-        var blank6 =
+        var htmlArchiveShift =
             @"    <!DOCTYPE html>
     <html lang=""ru"">
     <head>
@@ -667,7 +667,7 @@ public class DatabaseInitializer : IAsyncInitializer
         // the number in parentheses, for example "Авария (1)" for the first seeded priority. The
         // time fields TimeOn, TimeOff and TimeAck all go through DateFormat, whether or not each
         // is set.
-        var blank7 =
+        var htmlArchiveAlarm =
             @"        <!DOCTYPE html>
         <html lang=""ru"">
         <head>
@@ -737,7 +737,7 @@ public class DatabaseInitializer : IAsyncInitializer
         // Data.1 and Data.2 are Handlebars path lookups of keys "1" and "2" in the current item's
         // Data. Only two measurements are printed; a third needs another header and cell added by
         // hand. The HTML comment inside the template is kept in the stored content.
-        var blank8 =
+        var htmlArchiveTrend =
             @"    <!DOCTYPE html>
     <html lang=""ru"">
     <head>
@@ -813,7 +813,7 @@ public class DatabaseInitializer : IAsyncInitializer
                 Created = DateTimeOffset.Now,
                 IsActual = true,
                 TemplateFilename = "ArchiveAlarm.html",
-                TemplateContent = Encoding.UTF8.GetBytes(blank)
+                TemplateContent = Encoding.UTF8.GetBytes(htmlArchiveEntitySignal)
             },
             //====================операции
             new()
@@ -832,7 +832,7 @@ public class DatabaseInitializer : IAsyncInitializer
                 Created = DateTimeOffset.Now,
                 IsActual = true,
                 TemplateFilename = "ArchiveOperation.html",
-                TemplateContent = Encoding.UTF8.GetBytes(blank1)
+                TemplateContent = Encoding.UTF8.GetBytes(htmlArchiveOperation)
             },
             //===========смена
             new()
@@ -842,7 +842,7 @@ public class DatabaseInitializer : IAsyncInitializer
                 Created = DateTimeOffset.Now,
                 IsActual = true,
                 TemplateFilename = "Shift.html",
-                TemplateContent = Encoding.UTF8.GetBytes(blank2)
+                TemplateContent = Encoding.UTF8.GetBytes(htmlShift)
             },
             //системный журнал
             new()
@@ -852,7 +852,7 @@ public class DatabaseInitializer : IAsyncInitializer
                 Created = DateTimeOffset.Now,
                 IsActual = true,
                 TemplateFilename = "ArchiveEvent.html",
-                TemplateContent = Encoding.UTF8.GetBytes(blank3)
+                TemplateContent = Encoding.UTF8.GetBytes(htmlArchiveEvent)
             },
             //документы
             new()
@@ -862,7 +862,7 @@ public class DatabaseInitializer : IAsyncInitializer
                 Created = DateTimeOffset.Now,
                 IsActual = true,
                 TemplateFilename = "ArchiveDocument.html",
-                TemplateContent = Encoding.UTF8.GetBytes(blank4)
+                TemplateContent = Encoding.UTF8.GetBytes(htmlArchiveDocument)
             },
             //документ
             new()
@@ -872,7 +872,7 @@ public class DatabaseInitializer : IAsyncInitializer
                 Created = DateTimeOffset.Now,
                 IsActual = true,
                 TemplateFilename = "Document.html",
-                TemplateContent = Encoding.UTF8.GetBytes(blank5)
+                TemplateContent = Encoding.UTF8.GetBytes(htmlDocument)
             },
             //смены
             new()
@@ -882,7 +882,7 @@ public class DatabaseInitializer : IAsyncInitializer
                 Created = DateTimeOffset.Now,
                 IsActual = true,
                 TemplateFilename = "ArchiveShift.html",
-                TemplateContent = Encoding.UTF8.GetBytes(blank6)
+                TemplateContent = Encoding.UTF8.GetBytes(htmlArchiveShift)
             },
             //события
             new()
@@ -892,7 +892,7 @@ public class DatabaseInitializer : IAsyncInitializer
                 Created = DateTimeOffset.Now,
                 IsActual = true,
                 TemplateFilename = "ArchiveAlarm.html",
-                TemplateContent = Encoding.UTF8.GetBytes(blank7)
+                TemplateContent = Encoding.UTF8.GetBytes(htmlArchiveAlarm)
             },
             //тренд
             new()
@@ -902,7 +902,7 @@ public class DatabaseInitializer : IAsyncInitializer
                 Created = DateTimeOffset.Now,
                 IsActual = true,
                 TemplateFilename = "ArchiveTrend.html",
-                TemplateContent = Encoding.UTF8.GetBytes(blank8)
+                TemplateContent = Encoding.UTF8.GetBytes(htmlArchiveTrend)
             },
             //присадки
             new()
