@@ -95,14 +95,14 @@ public class DatabaseCleanerInitializer : IAsyncInitializer
 
                 if (_options.Value.DatabaseSettings.DaysToStoreEntitySignals != 0)
                 {
-                    DateTime limitDateAlarm = DateTime.Now.AddDays(-_options.Value.DatabaseSettings.DaysToStoreEntitySignals);
+                    DateTime limitDateEntitySignals = DateTime.Now.AddDays(-_options.Value.DatabaseSettings.DaysToStoreEntitySignals);
 
-                    var alarmCountRow = await context.Database.ExecuteSqlRawAsync("DELETE FROM system.\"EntitySignalState\" WHERE \"TimeOff\" < @Time",
-                        new NpgsqlParameter("@Time", limitDateAlarm));
+                    var entitySignalsCountRow = await context.Database.ExecuteSqlRawAsync("DELETE FROM system.\"EntitySignalState\" WHERE \"TimeOff\" < @Time",
+                        new NpgsqlParameter("@Time", limitDateEntitySignals));
 
-                    if (alarmCountRow > 0)
+                    if (entitySignalsCountRow > 0)
                     {
-                        _eventManager.Add(EventAction.CleanerEntitySignals, new { DeletedRow = alarmCountRow });
+                        _eventManager.Add(EventAction.CleanerEntitySignals, new { DeletedRow = entitySignalsCountRow });
                     }
                 }
 
