@@ -26,9 +26,9 @@ namespace Sakura.Utils.Extensions
         {
             // Period and list operators must be rewritten first, because GetExpression only
             // handles the concrete comparisons they turn into.
-            var adapatedFilters = TransformFilters(filters);
+            var adaptedFilters = TransformFilters(filters);
 
-            foreach (var filter in adapatedFilters)
+            foreach (var filter in adaptedFilters)
             {
                 source = source.Where(GetExpression<T>(filter.Operator, filter.Field, filter.Value));
             }
@@ -372,8 +372,8 @@ namespace Sakura.Utils.Extensions
 
                         if (numbers.Length == 1)
                         {
-                            var newOpeator = filter.Operator == TableFilterOperator.In ? TableFilterOperator.Equal : TableFilterOperator.NotEqual;
-                            result.Add(filter.CopyWith(newOpeator, numbers[0]));
+                            var newOperator = filter.Operator == TableFilterOperator.In ? TableFilterOperator.Equal : TableFilterOperator.NotEqual;
+                            result.Add(filter.CopyWith(newOperator, numbers[0]));
                         }
                         else result.Add(filter.CopyWith(filter.Operator, numbers));
 
