@@ -66,9 +66,9 @@ namespace Sakura.Utils.Handlebars
                     return longFunc(x, y);
 
                 default:
-                    var ext = (double)Convert.ChangeType(a, TypeCode.Double);
-                    var exy = (double)Convert.ChangeType(b, TypeCode.Double);
-                    return doubleFunc(ext, exy);
+                    var doubleA = (double)Convert.ChangeType(a, TypeCode.Double);
+                    var doubleB = (double)Convert.ChangeType(b, TypeCode.Double);
+                    return doubleFunc(doubleA, doubleB);
             }
         }
     }
