@@ -26,7 +26,7 @@ namespace Sakura.Utils.Extensions
             var propertyType = property.Type;
             // Value-type keys are boxed to object so a single Func<T, object> lambda serves every
             // property type.
-            var converted = propertyType == typeof(object) ? (Expression)property : Expression.Convert(property, typeof(object));
+            var converted = propertyType == typeof(object) ? property : Expression.Convert(property, typeof(object));
             var orderByLambda = Expression.Lambda<Func<T, object>>(converted, parameter);
 
             // Any direction other than exactly "asc", including null, sorts descending.

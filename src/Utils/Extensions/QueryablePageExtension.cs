@@ -32,7 +32,7 @@ namespace Sakura.Utils.Extensions
                 PageNumber = page, // Номер загружаей страницы (от 0)
                 PageSize = size, // Количество записей запрошенных на отдельной странице
                 TotalRows = totalRows, // Всего записей в базе по заданным фильтрам
-                TotalPages = (int)Math.Ceiling((double)totalRows / (double)size), // Всего страниц по фильтру и с заданным количеством записей на странице
+                TotalPages = (int)Math.Ceiling((double)totalRows / size), // Всего страниц по фильтру и с заданным количеством записей на странице
                 Content = content
             };
         }
