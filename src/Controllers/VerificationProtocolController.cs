@@ -77,8 +77,7 @@ public class VerificationProtocolController : ControllerBase
     {
         try
         {
-            var updatedProtocol = await verificationProtocolService.Update(id, protocol);
-            return updatedProtocol;
+            return await verificationProtocolService.Update(id, protocol);
         }
         catch (ObjectNotFoundException)
         {
@@ -92,8 +91,7 @@ public class VerificationProtocolController : ControllerBase
     {
         try
         {
-            var protocol = await verificationProtocolService.Close(id);
-            return protocol;
+            return await verificationProtocolService.Close(id);
         }
         catch (ObjectNotFoundException)
         {
@@ -105,8 +103,7 @@ public class VerificationProtocolController : ControllerBase
     [Authorize(Roles = "Witness")]
     public async Task<ActionResult<VerificationProtocolModel>> AppendMeasurement(int id, int idOperation)
     {
-        var protocol = await verificationProtocolService.AppendOperation(id, idOperation);
-        return protocol;
+        return await verificationProtocolService.AppendOperation(id, idOperation);
     }
 
     [HttpPut("{id}/operation/{idOperation}")]
@@ -114,16 +111,14 @@ public class VerificationProtocolController : ControllerBase
     public async Task<ActionResult<OperationVerificationModel>> UpdateMeasurement(int id, int idOperation,
         [FromBody] OperationVerificationModel operation)
     {
-        var measurement = await operationVerificationService.Update(idOperation, operation);
-        return measurement;
+        return await operationVerificationService.Update(idOperation, operation);
     }
 
     [HttpDelete("{id}/operation/{idOperation}")]
     [Authorize(Roles = "Witness")]
     public async Task<ActionResult<VerificationProtocolModel>> RemoveMeasurement(int id, int idOperation)
     {
-        var protocol = await verificationProtocolService.RemoveOperation(id, idOperation);
-        return protocol;
+        return await verificationProtocolService.RemoveOperation(id, idOperation);
     }
 
     [HttpGet("{id}/document/{idTemplate}")]
