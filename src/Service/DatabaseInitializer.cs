@@ -793,7 +793,7 @@ public class DatabaseInitializer : IAsyncInitializer
         // ArchiveAlarm.html, so the file name alone does not identify a template. In the additive
         // template, the counters are rounded without the 1000 multiplier, and density is rounded
         // to 3 places.
-        var defaultTemplates = new List<TemplateReportModel>
+        return new List<TemplateReportModel>
         {
             new()
             {
@@ -985,7 +985,5 @@ public class DatabaseInitializer : IAsyncInitializer
         </html>")
             }
         };
-
-        return defaultTemplates;
     }
 }
