@@ -3,7 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Sakura.Modules.Glossary.User.Models;
 using Sakura.Modules.Shift.Interfaces;
 using Sakura.Modules.Shift.Managers;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 using Sakura.Modules.Shift.Repositories;
 using Sakura.Modules.Shift.Services;
 

@@ -1,5 +1,5 @@
 using Sakura.Modules.Operation.Models;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 
 namespace Sakura.Core.Domain.Models;
 

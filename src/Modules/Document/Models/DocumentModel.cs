@@ -1,6 +1,6 @@
 using Sakura.Modules.Glossary.DocumentType.Models;
 using Sakura.Modules.Operation.Models;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 
 namespace Sakura.Modules.Document.Models
 {

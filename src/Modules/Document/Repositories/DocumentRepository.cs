@@ -5,7 +5,7 @@ using Sakura.Core.Domain.Repositories;
 using Sakura.Modules.Document.Interfaces;
 using Sakura.Modules.Document.Models;
 using Sakura.Modules.Glossary.DocumentType.Models;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 
 namespace Sakura.Modules.Document.Repositories
 {

@@ -2,7 +2,7 @@ using Sakura.Core.Unit.Common.Models;
 using Sakura.Modules.Glossary.Car.Models;
 using Sakura.Modules.Glossary.Driver.Models;
 using Sakura.Modules.Glossary.FuelType.Models;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 
 namespace Sakura.Modules.Operation.Models;
 

@@ -9,7 +9,7 @@ using Sakura.Modules.Glossary.User.Models;
 using Sakura.Modules.Shift.Dto;
 using Sakura.Modules.Shift.Interfaces;
 using Sakura.Modules.Shift.Managers;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 using Sakura.Request;
 using Sakura.Utils.Extensions;
 

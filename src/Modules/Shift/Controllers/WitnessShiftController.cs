@@ -12,7 +12,7 @@ using Sakura.Modules.Glossary.User.Models;
 using Sakura.Modules.Shift.Dto;
 using Sakura.Modules.Shift.Interfaces;
 using Sakura.Modules.Shift.Managers;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 
 namespace Sakura.Modules.Shift.Controllers
 {

@@ -1,4 +1,4 @@
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 
 namespace Sakura.Modules.Shift.Dto;
 

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 
 namespace Sakura.Modules.Shift.Interfaces
 {

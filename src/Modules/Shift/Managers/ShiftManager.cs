@@ -1,7 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Sakura.Modules.Glossary.User.Models;
 using Sakura.Modules.Shift.Interfaces;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 using Sakura.Modules.Trend.Interfaces;
 using System;
 using System.Collections.Concurrent;

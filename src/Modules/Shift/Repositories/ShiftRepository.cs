@@ -1,7 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Sakura.Core;
 using Sakura.Modules.Shift.Interfaces;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 
 namespace Sakura.Modules.Shift.Repositories;
 

@@ -9,7 +9,7 @@ using Sakura.Modules.Glossary.User.Services;
 using Sakura.Modules.Operation.Interfaces;
 using Sakura.Modules.Shift.Interfaces;
 using Sakura.Modules.Shift.Managers;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -10,7 +10,7 @@ using Sakura.Modules.Glossary.User.Models;
 using Sakura.Modules.Glossary.User.Services;
 using Sakura.Modules.Shift.Interfaces;
 using Sakura.Modules.Shift.Managers;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

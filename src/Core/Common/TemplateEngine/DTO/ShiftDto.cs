@@ -1,4 +1,4 @@
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 
 namespace Sakura.Core.Common.TemplateEngine.DTO;
 

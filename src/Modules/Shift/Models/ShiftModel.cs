@@ -1,7 +1,7 @@
 using Sakura.Modules.Glossary.User.Models;
 using System;
 
-namespace Sakura.Modules.Shift.Modules;
+namespace Sakura.Modules.Shift.Models;
 
 public class ShiftModel : ICloneable
 {
