@@ -3,7 +3,7 @@ namespace Sakura.Modules.Trend.Models;
 /// <summary>
 /// One reading record with a nullable column per measured quantity.
 /// </summary>
-public class Trend1Model
+public class TrendReadingModel
 {
     public long Id { get; set; }
     public int AsnId { get; set; }
