@@ -44,15 +44,15 @@ namespace Sakura.Modules.Trend.Controllers
         }
         [HttpPost]
         [Authorize]
-        public async Task<TrendMetaModel> Post([FromBody] TrendMetaModel car)
+        public async Task<TrendMetaModel> Post([FromBody] TrendMetaModel data)
         {
-            return await _trendMetaService.CreateAsync(car);
+            return await _trendMetaService.CreateAsync(data);
         }
         [HttpPut("{id}")]
         [Authorize]
-        public async Task<TrendMetaModel> Put(int id, [FromBody] TrendMetaModel car)
+        public async Task<TrendMetaModel> Put(int id, [FromBody] TrendMetaModel data)
         {
-            return await _trendMetaService.UpdateAsync(id, car);
+            return await _trendMetaService.UpdateAsync(id, data);
         }
         [HttpDelete("{id}")]
         [Authorize]

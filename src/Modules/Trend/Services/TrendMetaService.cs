@@ -89,41 +89,41 @@ public class TrendMetaService: ITrendMetaService
             throw new ArgumentException(nameof(data.Color));
         }
         
-        var pair = await _trendMetaRepository.GetAsync(id);
-        if(pair == null)
+        var meta = await _trendMetaRepository.GetAsync(id);
+        if(meta == null)
         {
             throw new ObjectNotFoundException();
         }
         
         // Only these fields change; ExternalId, IntegrationId, Config and Created stay as stored.
-        pair.EntityId = data.EntityId;
-        pair.Tag = data.Tag;
-        pair.Name = data.Name;
-        pair.Format = data.Format;
-        pair.Color = data.Color;
-        pair.IsActual = data.IsActual;
-        pair.Updated = DateTimeOffset.Now;
+        meta.EntityId = data.EntityId;
+        meta.Tag = data.Tag;
+        meta.Name = data.Name;
+        meta.Format = data.Format;
+        meta.Color = data.Color;
+        meta.IsActual = data.IsActual;
+        meta.Updated = DateTimeOffset.Now;
         // Same rule as on create, checked against the stored ExternalId.
-        pair.Synchronized =  pair.ExternalId == null ? null : data.Synchronized;
-        pair = await _trendMetaRepository.UpdateAsync(pair);
-        await _eventService.AddAsync(EventAction.UpdateTrendMeta, pair.Id, pair);
-        return pair;
+        meta.Synchronized =  meta.ExternalId == null ? null : data.Synchronized;
+        meta = await _trendMetaRepository.UpdateAsync(meta);
+        await _eventService.AddAsync(EventAction.UpdateTrendMeta, meta.Id, meta);
+        return meta;
     }
 
     public async Task<TrendMetaModel> DeleteAsync(int id)
     {
-        var pair = await _trendMetaRepository.GetAsync(id);
-        if (pair == null)
+        var meta = await _trendMetaRepository.GetAsync(id);
+        if (meta == null)
         {
             throw new ObjectNotFoundException();
         }
 
         // Soft delete: the row stays and the query filter hides it from then on.
-        pair.Deleted = DateTimeOffset.Now;
+        meta.Deleted = DateTimeOffset.Now;
 
-        pair = await _trendMetaRepository.UpdateAsync(pair);
-        await _eventService.AddAsync(EventAction.DeleteTrendMeta, pair.Id, pair);
-        return pair;
+        meta = await _trendMetaRepository.UpdateAsync(meta);
+        await _eventService.AddAsync(EventAction.DeleteTrendMeta, meta.Id, meta);
+        return meta;
     }
     
     /// <summary>
