@@ -29,14 +29,14 @@ public class FillingDocumentController : ControllerBase
 
     public FillingDocumentController(
         IFillingDocumentService fillingDocumentService,
-        IOperationRepository fillingRepository,
+        IOperationRepository operationRepository,
         DocumentReportGenerator documentReportGenerator,
         IDocumentRepository documentRepository,
         ReportGenerator reportGenerator
     )
     {
         _fillingDocumentService = fillingDocumentService;
-        _operationRepository = fillingRepository;
+        _operationRepository = operationRepository;
         _documentReportGenerator = documentReportGenerator;
         _documentRepository = documentRepository;
         _reportGenerator = reportGenerator;

@@ -16,10 +16,10 @@ public class OperationController : ControllerBase
     private readonly IOperationRepository _operationRepository;
     private readonly ReportGenerator _reportGenerator;
     public OperationController(
-        IOperationRepository fillingRepository,
+        IOperationRepository operationRepository,
         ReportGenerator reportGenerator)
     {
-        _operationRepository = fillingRepository;
+        _operationRepository = operationRepository;
         _reportGenerator = reportGenerator;
     }
 
