@@ -54,7 +54,7 @@ namespace Sakura.Modules.Integration.Controllers
 
         [HttpPut("{id:int}")]
         [Authorize(Roles = "Administrator")]
-        public async Task<IntegrationModelView> Create(int id, [FromBody] IntegrationModelView data)
+        public async Task<IntegrationModelView> Update(int id, [FromBody] IntegrationModelView data)
         {
             var result = await _integrationService.UpdateAsync(id, data.ToModel());
             return new IntegrationModelView(result);
