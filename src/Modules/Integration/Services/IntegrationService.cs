@@ -50,13 +50,13 @@ public class IntegrationService : IIntegrationService
             
             var token = _authService.GenerateTokenByUser(user);
             
-            var data1 = new {
+            var config = new {
                 Token = token
             };
             // For REST integrations, Config is replaced with JSON holding only the generated
             // token, so any caller-supplied Config is discarded. The record is then saved a second
             // time.
-            result.Config = JsonConvert.SerializeObject(data1);
+            result.Config = JsonConvert.SerializeObject(config);
             result = await _integrationRepository.UpdateAsync(result);
         }
         
