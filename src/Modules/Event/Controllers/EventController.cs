@@ -35,7 +35,7 @@ public class EventController : ControllerBase
     {
         // Filters and ordering run on the projected shape, so their field names are this anonymous
         // type's. The (int?) cast lets events without a user give a null UserId.
-        var context = this.context.Events.Include(u => u.User)
+        var query = this.context.Events.Include(u => u.User)
                         .Select(u => new
                         {
                             u.Id,
@@ -50,7 +50,7 @@ public class EventController : ControllerBase
                         .Where(tableRequestParams.Filters)
                         .Order(tableRequestParams.OrderBy, tableRequestParams.Direction);
 
-        var page = await context.GetPageAsync(tableRequestParams.Page, tableRequestParams.Size);
+        var page = await query.GetPageAsync(tableRequestParams.Page, tableRequestParams.Size);
 
         return Ok(page);
     }
@@ -61,7 +61,7 @@ public class EventController : ControllerBase
     {
         // Unlike GetAsync, this loads every matching row with no paging. FormatAction adds the
         // action text for templates.
-        var context = await this.context.Events.Include(u => u.User)
+        var events = await this.context.Events.Include(u => u.User)
                         .Select(u => new
                         {
                             u.Id,
@@ -79,7 +79,7 @@ public class EventController : ControllerBase
                         .ToListAsync();
 
         // templateId picks the report template that is filled with these rows.
-        var report = await _reportGenerator.Generate(templateId, context);
+        var report = await _reportGenerator.Generate(templateId, events);
 
         // The download is named "Event", with no extension.
         return Results.File(report.Content, report.ContentType, "Event");
