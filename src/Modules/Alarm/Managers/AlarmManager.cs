@@ -211,7 +211,7 @@ public class AlarmManager
             instructionId = instId;
         }
         
-        var model = new AlarmModel
+        return new AlarmModel
         {
             PriorityId = alarmPriorityId,
             InstructionId = instructionId,
@@ -222,8 +222,6 @@ public class AlarmManager
             ValueLimit = $"{data.Operator} {data.LimitValue}",
             Tag = data.Tag
         };
-
-        return model;
     }
 
     /// <summary>

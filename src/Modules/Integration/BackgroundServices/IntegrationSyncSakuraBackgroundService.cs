@@ -653,8 +653,7 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
                 LastExternalNumberOperation = 0,
                 Synchronized = externalEntity.Updated ?? externalEntity.Created
             };
-            var createdAsn = await asnService.CreateAsync(unit.Id, newAsnData);
-            return createdAsn;
+            return await asnService.CreateAsync(unit.Id, newAsnData);
         }
         
         var newEntityData = new EntityModel
@@ -667,8 +666,7 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
             Meta = externalEntity.Meta,
             Synchronized = externalEntity.Updated ?? externalEntity.Created
         };
-        var createdEntity = await entityService.CreateAsync(unit.Id, newEntityData);
-        return createdEntity;
+        return await entityService.CreateAsync(unit.Id, newEntityData);
     }
 
     /// <summary>

@@ -22,16 +22,14 @@ namespace Sakura.Modules.Integration.Controllers
         [Authorize(Roles = "Administrator")]
         public async Task<List<string>> TestConnection([FromQuery] IntegrationDatabaseConnectionModel connection)
         {
-            var result = await _integrationDatabaseService.GetDatabaseListAsync(connection);
-            return result;
+            return await _integrationDatabaseService.GetDatabaseListAsync(connection);
         }
 
         [HttpGet("info")]
         [Authorize(Roles = "Administrator")]
         public async Task<List<IntegrationDatabaseInfoModel>> GetDatabaseInfo([FromQuery] IntegrationDatabaseConnectionModel connection)
         {
-            var result = await _integrationDatabaseService.GetDatabaseInfoAsync(connection);
-            return result;
+            return await _integrationDatabaseService.GetDatabaseInfoAsync(connection);
         }
     }
 }

@@ -52,11 +52,10 @@ public class TaskOutRepository : EFAsyncRepository<TaskOutModel, ApplicationCont
     /// </summary>
     public async Task<TaskOutModel> GetLastOperation(int asnId)
     {
-        var lastTask = await context.Set<TaskOutModel>()
+        return await context.Set<TaskOutModel>()
             .Include(u => u.Car)
             .Include(u => u.Driver)
             .OrderBy(u => u.Id)
             .LastOrDefaultAsync(u => u.Operation.AsnId == asnId);
-        return lastTask;
     }
 }

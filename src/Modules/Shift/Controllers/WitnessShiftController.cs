@@ -68,8 +68,7 @@ namespace Sakura.Modules.Shift.Controllers
         [Authorize(Roles = "Witness")]
         public async Task<IEnumerable<OperationVerificationModel>?> OperationWrittenOff()
         {
-            var shift = await witnessShiftService.OperationWrittenOff();
-            return shift;
+            return await witnessShiftService.OperationWrittenOff();
         }
 
         [HttpGet("operation-written-off/{idTemplate}")]

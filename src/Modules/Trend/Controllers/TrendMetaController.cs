@@ -32,15 +32,13 @@ namespace Sakura.Modules.Trend.Controllers
         {
             // Actual definitions come first, because true sorts above false in descending order.
             // Ties are ordered by EntityId.
-            var result = await _trendMetaRepository.GetAsQueryable().OrderByDescending(u=>u.IsActual).ThenBy(u=>u.EntityId).ToListAsync();
-            return result;
+            return await _trendMetaRepository.GetAsQueryable().OrderByDescending(u=>u.IsActual).ThenBy(u=>u.EntityId).ToListAsync();
         }
         [HttpGet("{id}")]
         [Authorize]
         public async Task<TrendMetaModel> Get(int id)
         {
-            var result = await _trendMetaRepository.GetAsync(id);
-            return result;
+            return await _trendMetaRepository.GetAsync(id);
         }
         [HttpPost]
         [Authorize]
