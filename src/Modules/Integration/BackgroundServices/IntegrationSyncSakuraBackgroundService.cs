@@ -106,9 +106,9 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
                         continue;
                     }
 
-                    using var request = new HttpClient();
+                    using var httpClient = new HttpClient();
                     // Every request for this link sends the configured token as a Bearer header.
-                    request.DefaultRequestHeaders.Authorization = new("Bearer", integrationConfig.Token);
+                    httpClient.DefaultRequestHeaders.Authorization = new("Bearer", integrationConfig.Token);
                     // Groups run in configured order. ProcessingOperations only sees ASNs that
                     // already carry this link's ExternalId, so an ASN created by a GlossaryUnit
                     // group gets its operations in the same pass only if that group comes first.
@@ -118,19 +118,19 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
                         switch (group.Resource)
                         {
                             case ResourceType.GlossaryUnit:
-                                await ProcessingUnits(request, scope, integration, integrationConfig, group.SynchronizationType);
+                                await ProcessingUnits(httpClient, scope, integration, integrationConfig, group.SynchronizationType);
                                 break;
                             case ResourceType.ArchiveOperation:
-                                await ProcessingOperations(request, scope, integration, integrationConfig);
+                                await ProcessingOperations(httpClient, scope, integration, integrationConfig);
                                 break;
                             case ResourceType.GlossaryUser:
-                                await ProcessingGlossaryUser(request, scope, integration, integrationConfig, group.SynchronizationType);
+                                await ProcessingGlossaryUser(httpClient, scope, integration, integrationConfig, group.SynchronizationType);
                                 break;
                             case ResourceType.GlossaryCar:
-                                await ProcessingGlossaryCar(request, scope, integration, integrationConfig, group.SynchronizationType);
+                                await ProcessingGlossaryCar(httpClient, scope, integration, integrationConfig, group.SynchronizationType);
                                 break;
                             case ResourceType.GlossaryFuelType:
-                                await ProcessingGlossaryFuelType(request, scope, integration, integrationConfig, group.SynchronizationType);
+                                await ProcessingGlossaryFuelType(httpClient, scope, integration, integrationConfig, group.SynchronizationType);
                                 break;
                         }
                     }
@@ -166,12 +166,12 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
         }, integrationId: integration.Id);
     }
     
-    private async Task ProcessingGlossaryUser(HttpClient request, IServiceScope scope, IntegrationModel integration, IntegrationSyncSakuraModel config, IntegrationSyncSakuraSynchronizedType[] availableTypes)
+    private async Task ProcessingGlossaryUser(HttpClient httpClient, IServiceScope scope, IntegrationModel integration, IntegrationSyncSakuraModel config, IntegrationSyncSakuraSynchronizedType[] availableTypes)
     {
         var requestUri = GetRequestUri(config, "user");
         // GetStringAsync throws on a non-success status. That aborts this link's remaining groups
         // for this pass.
-        var data = await request.GetStringAsync(requestUri);
+        var data = await httpClient.GetStringAsync(requestUri);
         var externalItems = JsonConvert.DeserializeObject<List<UserModel>>(data);
 
         if (!externalItems.Any())
@@ -232,10 +232,10 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
         }
     }
     
-    private async Task ProcessingGlossaryCar(HttpClient request, IServiceScope scope, IntegrationModel integration, IntegrationSyncSakuraModel config, IntegrationSyncSakuraSynchronizedType[] availableTypes)
+    private async Task ProcessingGlossaryCar(HttpClient httpClient, IServiceScope scope, IntegrationModel integration, IntegrationSyncSakuraModel config, IntegrationSyncSakuraSynchronizedType[] availableTypes)
     {
         var requestUri = GetRequestUri(config, "car");
-        var data = await request.GetStringAsync(requestUri);
+        var data = await httpClient.GetStringAsync(requestUri);
         var externalItems = JsonConvert.DeserializeObject<List<CarModel>>(data);
 
         if (!externalItems.Any())
@@ -279,10 +279,10 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
         }
     }
     
-    private async Task ProcessingGlossaryFuelType(HttpClient request, IServiceScope scope, IntegrationModel integration, IntegrationSyncSakuraModel config, IntegrationSyncSakuraSynchronizedType[] availableTypes)
+    private async Task ProcessingGlossaryFuelType(HttpClient httpClient, IServiceScope scope, IntegrationModel integration, IntegrationSyncSakuraModel config, IntegrationSyncSakuraSynchronizedType[] availableTypes)
     {
         var requestUri = GetRequestUri(config, "fueltype");
-        var data = await request.GetStringAsync(requestUri);
+        var data = await httpClient.GetStringAsync(requestUri);
         // The remote answers with views, whose Config is parsed JSON.
         var externalItems = JsonConvert.DeserializeObject<List<FuelTypeModelView>>(data).Select(u => u.ToModel()).ToList();
 
@@ -325,7 +325,7 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
         }
     }
     
-    private async Task ProcessingOperations(HttpClient request, IServiceScope scope, IntegrationModel integration, IntegrationSyncSakuraModel config)
+    private async Task ProcessingOperations(HttpClient httpClient, IServiceScope scope, IntegrationModel integration, IntegrationSyncSakuraModel config)
     {
         var asnRepository = scope.ServiceProvider.GetService<IAsnRepository>();
         var asn = await asnRepository
@@ -364,7 +364,7 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
 
             var queryString = string.Join('&', requestParams.Select(u => u.Key + '=' + u.Value));
             var requestUri = GetRequestUri(config, "operation?" + queryString);
-            var data = await request.GetStringAsync(requestUri);
+            var data = await httpClient.GetStringAsync(requestUri);
             
             var operationResult = JsonConvert.DeserializeObject<PageViewModel<FullOperationModel>>(data);
             if (!operationResult.Content.Any())
@@ -384,10 +384,10 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
         }
     }
     
-    private async Task ProcessingUnits(HttpClient request, IServiceScope scope, IntegrationModel integration, IntegrationSyncSakuraModel config, IntegrationSyncSakuraSynchronizedType[] availableTypes)
+    private async Task ProcessingUnits(HttpClient httpClient, IServiceScope scope, IntegrationModel integration, IntegrationSyncSakuraModel config, IntegrationSyncSakuraSynchronizedType[] availableTypes)
     {
         var requestUri = GetRequestUri(config, "unit");
-        var data = await request.GetStringAsync(requestUri);
+        var data = await httpClient.GetStringAsync(requestUri);
         // The converter makes every nested entity an AsnModel, so the (AsnModel) casts for Tzk
         // entities below succeed.
         var externalUnits = JsonConvert.DeserializeObject<List<UnitModel>>(data, new EntityConverter());
@@ -398,7 +398,7 @@ public class IntegrationSyncSakuraBackgroundService : BackgroundService
         }
         
         requestUri = GetRequestUri(config, "entity/hierarchy");
-        data = await request.GetStringAsync(requestUri);
+        data = await httpClient.GetStringAsync(requestUri);
         var externalEntityHierarchy = JsonConvert.DeserializeObject<List<EntityHierarchyModel>>(data);
         
         var unitRepository = scope.ServiceProvider.GetService<IUnitRepository>();

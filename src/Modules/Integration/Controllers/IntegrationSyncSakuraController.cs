@@ -15,14 +15,14 @@ namespace Sakura.Modules.Integration.Controllers
         [Authorize(Roles = "Administrator")]
         public async Task<ActionResult> TestConnection([FromQuery] IntegrationSyncSakuraModel config)
         {
-            using var request = new HttpClient();
+            using var httpClient = new HttpClient();
             
             var uri = config.Server + "/api/auth/current";
-            request.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", config.Token);
+            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", config.Token);
 
             try
             {
-                await request.GetStringAsync(uri);
+                await httpClient.GetStringAsync(uri);
             }
             catch (System.Exception ex)
             {
