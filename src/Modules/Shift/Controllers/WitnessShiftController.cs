@@ -12,7 +12,7 @@ using Sakura.Modules.Glossary.User.Models;
 using Sakura.Modules.Shift.Dto;
 using Sakura.Modules.Shift.Interfaces;
 using Sakura.Modules.Shift.Managers;
-using Sakura.Modules.Shift.Modules;
+using Sakura.Modules.Shift.Models;
 
 namespace Sakura.Modules.Shift.Controllers
 {
@@ -68,8 +68,7 @@ namespace Sakura.Modules.Shift.Controllers
         [Authorize(Roles = "Witness")]
         public async Task<IEnumerable<OperationVerificationModel>?> OperationWrittenOff()
         {
-            var shift = await witnessShiftService.OperationWrittenOff();
-            return shift;
+            return await witnessShiftService.OperationWrittenOff();
         }
 
         [HttpGet("operation-written-off/{idTemplate}")]

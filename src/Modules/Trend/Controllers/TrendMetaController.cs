@@ -32,27 +32,25 @@ namespace Sakura.Modules.Trend.Controllers
         {
             // Actual definitions come first, because true sorts above false in descending order.
             // Ties are ordered by EntityId.
-            var result = await _trendMetaRepository.GetAsQueryable().OrderByDescending(u=>u.IsActual).ThenBy(u=>u.EntityId).ToListAsync();
-            return result;
+            return await _trendMetaRepository.GetAsQueryable().OrderByDescending(u=>u.IsActual).ThenBy(u=>u.EntityId).ToListAsync();
         }
         [HttpGet("{id}")]
         [Authorize]
         public async Task<TrendMetaModel> Get(int id)
         {
-            var result = await _trendMetaRepository.GetAsync(id);
-            return result;
+            return await _trendMetaRepository.GetAsync(id);
         }
         [HttpPost]
         [Authorize]
-        public async Task<TrendMetaModel> Post([FromBody] TrendMetaModel car)
+        public async Task<TrendMetaModel> Post([FromBody] TrendMetaModel data)
         {
-            return await _trendMetaService.CreateAsync(car);
+            return await _trendMetaService.CreateAsync(data);
         }
         [HttpPut("{id}")]
         [Authorize]
-        public async Task<TrendMetaModel> Put(int id, [FromBody] TrendMetaModel car)
+        public async Task<TrendMetaModel> Put(int id, [FromBody] TrendMetaModel data)
         {
-            return await _trendMetaService.UpdateAsync(id, car);
+            return await _trendMetaService.UpdateAsync(id, data);
         }
         [HttpDelete("{id}")]
         [Authorize]
