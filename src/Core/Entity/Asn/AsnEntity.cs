@@ -44,7 +44,7 @@ namespace Sakura.Core.Entity.Asn
         private AsnControlMappingTable _controlMappingTable;
         private bool _isSyncCompleted;
         private uint? _requestOperationNumber;
-        private ushort _currentCountAttermptsToReadOperation;
+        private ushort _currentCountAttemptsToReadOperation;
         private readonly object _commandsLock = new();
         /// <summary>
         /// The depth of the unit's archive. Sync never starts further back than LastOperationNumber
@@ -689,7 +689,7 @@ namespace Sakura.Core.Entity.Asn
                     // Переходим к следующей операции для синхронизации
                     _requestOperationNumber = _requestOperationNumber + 1;
 
-                    _currentCountAttermptsToReadOperation = 0;
+                    _currentCountAttemptsToReadOperation = 0;
                     
                     ((AsnModel)EntityModel).LastExternalNumberOperation = operation.NumberOperation;
                 }
@@ -697,14 +697,14 @@ namespace Sakura.Core.Entity.Asn
                 {
                     // The counter starts at 0 and is raised on each mismatch, so the request moves
                     // on after the fifth mismatched read in a row (counts 0, 1, 2, 3, then 4 > 3).
-                    if (_currentCountAttermptsToReadOperation > 3) // Если количество попыток превысило 3, то переходим к следующей операции - защита от "залипания" синхронизации
+                    if (_currentCountAttemptsToReadOperation > 3) // Если количество попыток превысило 3, то переходим к следующей операции - защита от "залипания" синхронизации
                     {
                         _requestOperationNumber = _requestOperationNumber + 1;
-                        _currentCountAttermptsToReadOperation = 0;
+                        _currentCountAttemptsToReadOperation = 0;
                     }
                     else // В противном случае инкрементим количество попыток чтения данных
                     {
-                        _currentCountAttermptsToReadOperation++;
+                        _currentCountAttemptsToReadOperation++;
                     }
                 }
 
