@@ -36,7 +36,7 @@ namespace Sakura.Core.Unit.Common.Transport.Modbus
         /// Convert.ToInt32. For example, 200 ms × 1.5 gives 300 ms. Groups are rebuilt on every
         /// append.
         /// </summary>
-        public void AppendBlock(object token, string blockName, ushort addr, ushort numberOfPoints, float rationPollingRate = 1, ModbusReadFunction? readFunction = null)
+        public void AppendBlock(object token, string blockName, ushort addr, ushort numberOfPoints, float ratioPollingRate = 1, ModbusReadFunction? readFunction = null)
         {
             lock (_syncObject)
             {
@@ -47,7 +47,7 @@ namespace Sakura.Core.Unit.Common.Transport.Modbus
                     Address = addr,
                     NumberOfPoints = numberOfPoints,
                     Buffer = new ushort[numberOfPoints],
-                    PollingRate = Convert.ToInt32(_pollingRate * rationPollingRate),
+                    PollingRate = Convert.ToInt32(_pollingRate * ratioPollingRate),
                     ReadFunction = readFunction
                 };
 
