@@ -162,13 +162,13 @@ namespace Sakura.Core.Entity.Additive
             else
             {
                 // This keeps only bit 0: CurrentState 0x0003 gives 1, and 0x0002 gives 0.
-                int currentPayload = _additiveData.Info.CurrentState & 1;
+                int isFilling = _additiveData.Info.CurrentState & 1;
                 // The event fires once, on a 1 to 0 edge between two consecutive polls.
-                if ((_prevWasFilling != 0) && (currentPayload == 0))
+                if ((_prevWasFilling != 0) && (isFilling == 0))
                 {
                     HubManager.Emit(new AdditiveEndFillingDto(EntityModel, _additiveData.OperationInfo));
                 }
-                _prevWasFilling = currentPayload;
+                _prevWasFilling = isFilling;
             }
 
             // This is updated on every poll in both branches, so ProcessState only sees changes
@@ -284,33 +284,33 @@ namespace Sakura.Core.Entity.Additive
         {
             // If a read throws, the blocks before it hold this poll's data and the later ones hold
             // the last poll's.
-            ushort[] b1 = _transport.ReadBlock(this, "Info");
+            ushort[] infoBuffer = _transport.ReadBlock(this, "Info");
             _additiveData.Info = _meta
                 .MappingTable
                 .Info
-                .Parse(b1);
+                .Parse(infoBuffer);
 
-            ushort[] b2 = _transport.ReadBlock(this, "AdditionalInfo");
+            ushort[] additionalBuffer = _transport.ReadBlock(this, "AdditionalInfo");
             _additiveData.AdditionalInfo = _meta
                 .MappingTable
                 .AdditionalInfo
-                .Parse(b2);
+                .Parse(additionalBuffer);
 
-            ushort[] b3 = _transport.ReadBlock(this, "OperationInfo");
+            ushort[] operationBuffer = _transport.ReadBlock(this, "OperationInfo");
             _additiveData.OperationInfo = _meta
                 .MappingTable
                 .OperationInfo
-                .Parse(b3);
+                .Parse(operationBuffer);
 
-            ushort[] b4 = _transport.ReadBlock(this, "SourceControlInfo");
+            ushort[] sourceBuffer = _transport.ReadBlock(this, "SourceControlInfo");
             _additiveData.SourceControlInfo = _meta
                .MappingTable
                .SourceControlInfo
-               .Parse(b4);
+               .Parse(sourceBuffer);
 
             // The raw array holds Info, AdditionalInfo and OperationInfo only. SourceControlInfo
             // is parsed but left out.
-            return b1.Concat(b2).Concat(b3).ToArray();
+            return infoBuffer.Concat(additionalBuffer).Concat(operationBuffer).ToArray();
         }
 
         /// <summary>
@@ -363,13 +363,13 @@ namespace Sakura.Core.Entity.Additive
             // A null Dose or Speed is sent as 0.
             float dose = task.Dose.GetValueOrDefault();
             float speed = task.Speed.GetValueOrDefault();
-            ushort[] doseBytes = ModbusRegisterHelper.GetRegistersFromBytes(BitConverter.GetBytes(dose));
-            ushort[] speedBytes = ModbusRegisterHelper.GetRegistersFromBytes(BitConverter.GetBytes(speed));
+            ushort[] doseBuffer = ModbusRegisterHelper.GetRegistersFromBytes(BitConverter.GetBytes(dose));
+            ushort[] speedBuffer = ModbusRegisterHelper.GetRegistersFromBytes(BitConverter.GetBytes(speed));
 
             // One write of six registers starts at Mode: mode, command 0x01, dose, then speed. The
             // values land at Mode+1, Mode+2..3 and Mode+4..5, whatever the Command, Dose and Speed
             // fields hold.
-            _transport.WriteRegisters((ushort)(_controlMappingTable.Offset + _controlMappingTable.Mode), new ushort[] { (ushort)task.Mode, 0x01, doseBytes[0], doseBytes[1], speedBytes[0], speedBytes[1] });
+            _transport.WriteRegisters((ushort)(_controlMappingTable.Offset + _controlMappingTable.Mode), new ushort[] { (ushort)task.Mode, 0x01, doseBuffer[0], doseBuffer[1], speedBuffer[0], speedBuffer[1] });
             // The state is captured before the device reacts. The wait ends when a later poll
             // reports any other state.
             await this.WaitCommandWrite(_additiveData.Info.State);
