@@ -269,7 +269,7 @@ namespace Sakura.Core.Entity.Additive
                 case AdditiveStateEnum.Finish:
                     HubManager.Emit(new AdditiveEndFillingDto(EntityModel, _additiveData.OperationInfo));
                     // Code 5 is written once per entry into Finish, after the end-of-dose event.
-                    _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), 5);
+                    _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AdditiveCommandEnum.Confirm);
                     return;
                 default:
                     return;
@@ -369,7 +369,7 @@ namespace Sakura.Core.Entity.Additive
             // One write of six registers starts at Mode: mode, command 0x01, dose, then speed. The
             // values land at Mode+1, Mode+2..3 and Mode+4..5, whatever the Command, Dose and Speed
             // fields hold.
-            _transport.WriteRegisters((ushort)(_controlMappingTable.Offset + _controlMappingTable.Mode), new ushort[] { (ushort)task.Mode, 0x01, doseBuffer[0], doseBuffer[1], speedBuffer[0], speedBuffer[1] });
+            _transport.WriteRegisters((ushort)(_controlMappingTable.Offset + _controlMappingTable.Mode), new ushort[] { (ushort)task.Mode, (ushort)AdditiveCommandEnum.Set, doseBuffer[0], doseBuffer[1], speedBuffer[0], speedBuffer[1] });
             // The state is captured before the device reacts. The wait ends when a later poll
             // reports any other state.
             await this.WaitCommandWrite(_additiveData.Info.State);
@@ -382,7 +382,7 @@ namespace Sakura.Core.Entity.Additive
                 throw new AsnIsUnderExternalControlException();
             }
 
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), 0x02);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AdditiveCommandEnum.Start);
             await this.WaitCommandWrite(_additiveData.Info.State);
         }
 
@@ -393,7 +393,7 @@ namespace Sakura.Core.Entity.Additive
                 throw new AsnIsUnderExternalControlException();
             }
 
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), 0x00);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AdditiveCommandEnum.Stop);
             await this.WaitCommandWrite(_additiveData.Info.State);
         }
 
@@ -404,7 +404,7 @@ namespace Sakura.Core.Entity.Additive
                 throw new AsnIsUnderExternalControlException();
             }
 
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), 0x03);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AdditiveCommandEnum.Pause);
             await this.WaitCommandWrite(_additiveData.Info.State);
         }
 
@@ -415,7 +415,7 @@ namespace Sakura.Core.Entity.Additive
                 throw new AsnIsUnderExternalControlException();
             }
 
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), 0x04);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AdditiveCommandEnum.Resume);
             await this.WaitCommandWrite(_additiveData.Info.State);
         }
 
@@ -489,7 +489,7 @@ namespace Sakura.Core.Entity.Additive
                 throw new AsnIsNotInAllowedStateException();
             }
 
-            this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x01);
+            this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.Require);
             ChangeInterceptionState(AsnInterceptionState.InterceptionControl);
             // This returns once ProcessInterceptionControl moves the state, e.g. on Confirm. After
             // ten seconds it throws, and the request stays until the one-minute reset.
@@ -513,7 +513,7 @@ namespace Sakura.Core.Entity.Additive
             if (this._additiveData.InterceptionState == AsnInterceptionState.ExternalRequestInterceptionControl)
             {
                 // This accepts the pending external request.
-                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x02);
+                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.Confirm);
                 ChangeInterceptionState(AsnInterceptionState.ConfirmExternalRequestInterceptionControl);
                 await WaitChangedInterceptionState(this._additiveData.InterceptionState);
                 return;
@@ -523,7 +523,7 @@ namespace Sakura.Core.Entity.Additive
             {
                 // With no request pending this hands control away. Any other interception state
                 // makes the call a no-op.
-                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x04);
+                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.Release);
                 ChangeInterceptionState(AsnInterceptionState.ReleaseControl);
                 await WaitChangedInterceptionState(this._additiveData.InterceptionState);
             }
@@ -539,7 +539,7 @@ namespace Sakura.Core.Entity.Additive
             if (this._additiveData.InterceptionState == AsnInterceptionState.ExternalRequestInterceptionControl)
             {
                 // This refuses the request. In any other state the call does nothing.
-                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x03);
+                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.Decline);
                 ChangeInterceptionState(AsnInterceptionState.DeclineExternalRequestInterceptionControl);
                 await WaitChangedInterceptionState(this._additiveData.InterceptionState);
             }
@@ -553,7 +553,7 @@ namespace Sakura.Core.Entity.Additive
                 && (this._additiveData.ChangedInterceptionState.HasValue == true
                 && DateTime.Now.Subtract(this._additiveData.ChangedInterceptionState.Value) > TimeSpan.FromMinutes(1)))
             {
-                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x00);
+                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.NoCommand);
                 ChangeInterceptionState(AsnInterceptionState.Empty);
             }
 
@@ -562,7 +562,7 @@ namespace Sakura.Core.Entity.Additive
                 if (this._additiveData.InterceptionState == AsnInterceptionState.DeclineExternalRequestInterceptionControl)
                 {
                     // The refusal code is cleared once the device is back in Work.
-                    this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x00);
+                    this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.NoCommand);
                 }
 
                 // Pending own requests are kept, so they can still be confirmed or time out.
@@ -584,7 +584,7 @@ namespace Sakura.Core.Entity.Additive
             else if (this._additiveData.SourceControlInfo.State == SourceControlState.Confirm)
             {
                 // On Confirm the command register returns to 0 and the state to Empty.
-                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x00);
+                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.NoCommand);
                 ChangeInterceptionState(AsnInterceptionState.Empty);
             }
         }
