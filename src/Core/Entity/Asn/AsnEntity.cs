@@ -73,7 +73,7 @@ namespace Sakura.Core.Entity.Asn
         public bool IsNotFilling()
         {
             // True for state 0, Stop, EmBlock, EmBlockCanReset or ServiceMode.
-            return !((ushort)_asnData.Info.State != 0 
+            return !(_asnData.Info.State != AsnState.Disabled 
                      && _asnData.Info.State != AsnState.Stop 
                      && _asnData.Info.State != AsnState.EmBlock 
                      && _asnData.Info.State != AsnState.EmBlockCanReset
@@ -532,7 +532,7 @@ namespace Sakura.Core.Entity.Asn
 
             // Handover is allowed only when the state is 0, Stop, EmBlock or EmBlockCanReset, the
             // same set that IsNotFilling treats as idle.
-            if ((ushort)_asnData.Info.State != 0 && _asnData.Info.State != AsnState.Stop 
+            if (_asnData.Info.State != AsnState.Disabled && _asnData.Info.State != AsnState.Stop 
                                                  && _asnData.Info.State != AsnState.EmBlock 
                                                  && _asnData.Info.State != AsnState.EmBlockCanReset)
             {
@@ -551,7 +551,7 @@ namespace Sakura.Core.Entity.Asn
                 throw new AsnIsUnderExternalControlException();
             }
             
-            if ((ushort)_asnData.Info.State != 0 && _asnData.Info.State != AsnState.Stop 
+            if (_asnData.Info.State != AsnState.Disabled && _asnData.Info.State != AsnState.Stop 
                                                  && _asnData.Info.State != AsnState.EmBlock 
                                                  && _asnData.Info.State != AsnState.EmBlockCanReset)
             {
