@@ -765,7 +765,7 @@ namespace Sakura.Core.Entity.Asn
         private BaseFillingModel ReadOperation()
         {
             // The archive record is read directly rather than through a registered block.
-            var operationArchiveBuffer = _transport.ReadRegisters((ushort)_meta.MappingTable.ArchiveOperationInfo.Offset, (ushort)_meta.MappingTable.ArchiveOperationInfo.Size);
+            var operationArchiveBuffer = _transport.ReadRegisters(_meta.MappingTable.ArchiveOperationInfo.Offset, _meta.MappingTable.ArchiveOperationInfo.Size);
             return _meta.MappingTable.ArchiveOperationInfo.Parse(operationArchiveBuffer, _meta);
         }
         

@@ -30,7 +30,7 @@ public class AckAlarmCommand : EntityCommand
         {
             _transport.WriteRegister(
                 (ushort)(_controlMappingTable["offset"] + _controlMappingTable["command"]),
-                (ushort)1);
+                1);
 
             return false;
         }
@@ -50,7 +50,7 @@ public class AckAlarmCommand : EntityCommand
                 
             _transport.WriteRegister(
                 (ushort)(_controlMappingTable["offset"] + _controlMappingTable["command"]),
-                (ushort)0);
+                0);
             
             Result = true;
             Completed = DateTimeOffset.Now;

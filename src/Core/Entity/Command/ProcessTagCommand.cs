@@ -345,7 +345,7 @@ public class ProcessTagCommand : EntityCommand
         try
         {
             var intValue = Convert.ToInt32(value);
-            var model = data.FirstOrDefault(u => (long)(ulong)u.Key == intValue);
+            var model = data.FirstOrDefault(u => u.Key == intValue);
 
             return model == null ? value : $"{model.Label} ({intValue})";
         }

@@ -155,7 +155,7 @@ namespace Sakura.Core.Entity.ModbusRegister
                     (
                         this, pair.Key,
                         _meta.MappingTable[pair.Key]["offset"],
-                        (ushort)_meta.MappingTable[pair.Key]["size"], 2,
+                        _meta.MappingTable[pair.Key]["size"], 2,
                         readFunction == 0
                             ? ModbusReadFunction.Function0x03
                             : ModbusReadFunction.Function0x04
