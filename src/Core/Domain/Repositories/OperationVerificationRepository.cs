@@ -33,9 +33,7 @@ public class OperationVerificationRepository : EFAsyncRepository<OperationVerifi
     public async Task<OperationVerificationModel> GetAsync(long id)
     {
         // Returns null when no verification has this id.
-        var task = await GetAsQueryable().FirstOrDefaultAsync(u => u.Id == id);
-
-        return task;
+        return await GetAsQueryable().FirstOrDefaultAsync(u => u.Id == id);
     }
 
     public async Task<List<OperationVerificationModel>> GetForShift(int shiftId)

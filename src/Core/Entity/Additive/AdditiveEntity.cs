@@ -320,13 +320,11 @@ namespace Sakura.Core.Entity.Additive
         private Dictionary<string, Dictionary<string, object>> GetDictionaryData()
         {
             // Commands see only these two groups.
-            Dictionary<string, Dictionary<string, object>> dictData = new()
+            return new()
             {
                 { "info", TransformObjectToDictionary(_additiveData.Info) },
                 { "additionalInfo", TransformObjectToDictionary(_additiveData.AdditionalInfo) }
             };
-
-            return dictData;
         }
 
         /// <summary>

@@ -299,12 +299,11 @@ namespace Sakura.Core.Entity.Asn
         private Dictionary<string, Dictionary<string, object>> GetDictionaryData()
         {
             // Commands look values up under these two keys.
-            var dictData = new Dictionary<string, Dictionary<string, object>>()
+            return new Dictionary<string, Dictionary<string, object>>()
             {
                 { "info", TransformObjectToDictionary(_asnData.Info) },
                 { "additionalInfo", TransformObjectToDictionary(_asnData.AdditionalInfo) }
             };
-            return dictData;
         }
 
         /// <summary>
@@ -319,11 +318,9 @@ namespace Sakura.Core.Entity.Asn
             // The first letter of each key is lowered, so "LastOperationNumber" becomes
             // "lastOperationNumber". Two properties that differ only in the case of the first
             // letter would make ToDictionary throw.
-            var dictionary =  type.GetProperties().ToDictionary(
+            return type.GetProperties().ToDictionary(
                 (property) => $"{Char.ToLower(property.Name[0])}{property.Name.Substring(1)}",
                 (property) => property.GetValue(data));
-
-            return dictionary;
         }
         
         public async Task Start(FillingTask fillingTask)

@@ -16,7 +16,7 @@ namespace Sakura.Core.Entity.Common
         /// </summary>
         public static IEntity<object> GetInstance(EntityModel entity, IServiceProvider serviceProvider)
         {
-            IEntity<object> instance = entity.Type switch
+            return entity.Type switch
             {
                 EntityType.Tzk => new AsnEntity(entity, serviceProvider),
                 EntityType.Additive => new AdditiveEntity(entity, serviceProvider),
@@ -47,7 +47,6 @@ namespace Sakura.Core.Entity.Common
                 EntityType.Deadman => new SimpleEntityControl(entity, serviceProvider),
                 _ => null
             };
-            return instance;
         }
     }
 }

@@ -251,14 +251,13 @@ public class PazEntity : BaseEntity, IPazEntity<PazModel>
     {
         // The outer keys are fixed group names. Each inner dictionary maps camel-cased property
         // names to current values.
-        var data = new Dictionary<string, Dictionary<string, dynamic>>()
+        return new Dictionary<string, Dictionary<string, dynamic>>()
         {
             { "info", TransformObjectToDictionary(_pazData.Info) },
             { "valveInfo", TransformObjectToDictionary(_pazData.ValveInfo) },
             { "blockInfo", TransformObjectToDictionary(_pazData.BlockInfo) },
             { "sourceControlInfo", TransformObjectToDictionary(_pazData.SourceControlInfo) },
         };
-        return data;
     }
 
     /// <summary>

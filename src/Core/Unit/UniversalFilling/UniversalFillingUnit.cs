@@ -287,10 +287,9 @@ public class UniversalFillingUnit : SourceUnit
         if(_config.Meta.MappingTable.SyncDateByTimestamp != null)
         {
             // BitConverter gives the four bytes in the machine's byte order.
-            var timestampOfCurrentUtcServerByte = BitConverter.GetBytes(currentTimestamp);
             _modbusTransport.WriteRegisters(
                 _config.Meta.MappingTable.SyncDateByTimestamp.Offset,
-                timestampOfCurrentUtcServerByte
+                BitConverter.GetBytes(currentTimestamp)
                 );
         }
         else 

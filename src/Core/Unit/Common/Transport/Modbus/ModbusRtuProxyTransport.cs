@@ -81,8 +81,7 @@ namespace Sakura.Core.Unit.Common.Transport.Modbus
         {
             // Routed through the ushort[] overload, so the write and its diagnostic event go
             // through the shared transport's locking.
-            var registers = ModbusRegisterHelper.GetRegistersFromBytes(data);
-            WriteRegisters(addr, registers);
+            WriteRegisters(addr, ModbusRegisterHelper.GetRegistersFromBytes(data));
         }
         #endregion
     }
