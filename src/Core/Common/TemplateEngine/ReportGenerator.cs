@@ -161,10 +161,10 @@ public class ReportGenerator
                 result.Add(property.Name, enumerable);
 
                 var idx = 0;
-                foreach (var v2 in enumerable)
+                foreach (var item in enumerable)
                 {
                     // A dictionary item (a row of the free report) gives its entries, one level deep.
-                    var innerFlat = v2 is IDictionary<string, object> row ? row : TransformDataToFlatDictionary(v2);
+                    var innerFlat = item is IDictionary<string, object> row ? row : TransformDataToFlatDictionary(item);
                     foreach (var (name, value) in innerFlat)
                     {
                         // Indexes are zero-based. Dictionary.Add throws if two paths produce the

@@ -237,16 +237,16 @@ public class UpdateSettingCommand : EntityCommand
             result[i] = 0;
         }
 
-        foreach (var parseResult in block.Attributes)
+        foreach (var attribute in block.Attributes)
         {
-            if (blockData[parseResult.Name] == null)
+            if (blockData[attribute.Name] == null)
             {
-                throw new ArgumentException("BlockData with attribute = [" + parseResult.Name + "] is NULL");
+                throw new ArgumentException("BlockData with attribute = [" + attribute.Name + "] is NULL");
             }
 
-            var bytes = GetBytes(parseResult.Type, blockData[parseResult.Name]);
+            var bytes = GetBytes(attribute.Type, blockData[attribute.Name]);
 
-            bytes?.CopyTo(result, parseResult.Offset * 2);
+            bytes?.CopyTo(result, attribute.Offset * 2);
         }
 
         return result;
