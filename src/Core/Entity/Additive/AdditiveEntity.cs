@@ -162,13 +162,13 @@ namespace Sakura.Core.Entity.Additive
             else
             {
                 // This keeps only bit 0: CurrentState 0x0003 gives 1, and 0x0002 gives 0.
-                int currentPayload = _additiveData.Info.CurrentState & 1;
+                int isFilling = _additiveData.Info.CurrentState & 1;
                 // The event fires once, on a 1 to 0 edge between two consecutive polls.
-                if ((_prevWasFilling != 0) && (currentPayload == 0))
+                if ((_prevWasFilling != 0) && (isFilling == 0))
                 {
                     HubManager.Emit(new AdditiveEndFillingDto(EntityModel, _additiveData.OperationInfo));
                 }
-                _prevWasFilling = currentPayload;
+                _prevWasFilling = isFilling;
             }
 
             // This is updated on every poll in both branches, so ProcessState only sees changes
@@ -269,7 +269,7 @@ namespace Sakura.Core.Entity.Additive
                 case AdditiveStateEnum.Finish:
                     HubManager.Emit(new AdditiveEndFillingDto(EntityModel, _additiveData.OperationInfo));
                     // Code 5 is written once per entry into Finish, after the end-of-dose event.
-                    _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), 5);
+                    _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AdditiveCommandEnum.Confirm);
                     return;
                 default:
                     return;
@@ -284,33 +284,33 @@ namespace Sakura.Core.Entity.Additive
         {
             // If a read throws, the blocks before it hold this poll's data and the later ones hold
             // the last poll's.
-            ushort[] b1 = _transport.ReadBlock(this, "Info");
+            ushort[] infoBuffer = _transport.ReadBlock(this, "Info");
             _additiveData.Info = _meta
                 .MappingTable
                 .Info
-                .Parse(b1);
+                .Parse(infoBuffer);
 
-            ushort[] b2 = _transport.ReadBlock(this, "AdditionalInfo");
+            ushort[] additionalBuffer = _transport.ReadBlock(this, "AdditionalInfo");
             _additiveData.AdditionalInfo = _meta
                 .MappingTable
                 .AdditionalInfo
-                .Parse(b2);
+                .Parse(additionalBuffer);
 
-            ushort[] b3 = _transport.ReadBlock(this, "OperationInfo");
+            ushort[] operationBuffer = _transport.ReadBlock(this, "OperationInfo");
             _additiveData.OperationInfo = _meta
                 .MappingTable
                 .OperationInfo
-                .Parse(b3);
+                .Parse(operationBuffer);
 
-            ushort[] b4 = _transport.ReadBlock(this, "SourceControlInfo");
+            ushort[] sourceBuffer = _transport.ReadBlock(this, "SourceControlInfo");
             _additiveData.SourceControlInfo = _meta
                .MappingTable
                .SourceControlInfo
-               .Parse(b4);
+               .Parse(sourceBuffer);
 
             // The raw array holds Info, AdditionalInfo and OperationInfo only. SourceControlInfo
             // is parsed but left out.
-            return b1.Concat(b2).Concat(b3).ToArray();
+            return infoBuffer.Concat(additionalBuffer).Concat(operationBuffer).ToArray();
         }
 
         /// <summary>
@@ -320,13 +320,11 @@ namespace Sakura.Core.Entity.Additive
         private Dictionary<string, Dictionary<string, object>> GetDictionaryData()
         {
             // Commands see only these two groups.
-            Dictionary<string, Dictionary<string, object>> dictData = new()
+            return new()
             {
                 { "info", TransformObjectToDictionary(_additiveData.Info) },
                 { "additionalInfo", TransformObjectToDictionary(_additiveData.AdditionalInfo) }
             };
-
-            return dictData;
         }
 
         /// <summary>
@@ -363,13 +361,13 @@ namespace Sakura.Core.Entity.Additive
             // A null Dose or Speed is sent as 0.
             float dose = task.Dose.GetValueOrDefault();
             float speed = task.Speed.GetValueOrDefault();
-            ushort[] doseBytes = ModbusRegisterHelper.GetRegistersFromBytes(BitConverter.GetBytes(dose));
-            ushort[] speedBytes = ModbusRegisterHelper.GetRegistersFromBytes(BitConverter.GetBytes(speed));
+            ushort[] doseBuffer = ModbusRegisterHelper.GetRegistersFromBytes(BitConverter.GetBytes(dose));
+            ushort[] speedBuffer = ModbusRegisterHelper.GetRegistersFromBytes(BitConverter.GetBytes(speed));
 
             // One write of six registers starts at Mode: mode, command 0x01, dose, then speed. The
             // values land at Mode+1, Mode+2..3 and Mode+4..5, whatever the Command, Dose and Speed
             // fields hold.
-            _transport.WriteRegisters((ushort)(_controlMappingTable.Offset + _controlMappingTable.Mode), new ushort[] { (ushort)task.Mode, 0x01, doseBytes[0], doseBytes[1], speedBytes[0], speedBytes[1] });
+            _transport.WriteRegisters((ushort)(_controlMappingTable.Offset + _controlMappingTable.Mode), new ushort[] { (ushort)task.Mode, (ushort)AdditiveCommandEnum.Set, doseBuffer[0], doseBuffer[1], speedBuffer[0], speedBuffer[1] });
             // The state is captured before the device reacts. The wait ends when a later poll
             // reports any other state.
             await this.WaitCommandWrite(_additiveData.Info.State);
@@ -382,7 +380,7 @@ namespace Sakura.Core.Entity.Additive
                 throw new AsnIsUnderExternalControlException();
             }
 
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), 0x02);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AdditiveCommandEnum.Start);
             await this.WaitCommandWrite(_additiveData.Info.State);
         }
 
@@ -393,7 +391,7 @@ namespace Sakura.Core.Entity.Additive
                 throw new AsnIsUnderExternalControlException();
             }
 
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), 0x00);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AdditiveCommandEnum.Stop);
             await this.WaitCommandWrite(_additiveData.Info.State);
         }
 
@@ -404,7 +402,7 @@ namespace Sakura.Core.Entity.Additive
                 throw new AsnIsUnderExternalControlException();
             }
 
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), 0x03);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AdditiveCommandEnum.Pause);
             await this.WaitCommandWrite(_additiveData.Info.State);
         }
 
@@ -415,7 +413,7 @@ namespace Sakura.Core.Entity.Additive
                 throw new AsnIsUnderExternalControlException();
             }
 
-            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), 0x04);
+            _transport.WriteRegister((ushort)(_controlMappingTable.Offset + _controlMappingTable.Command), (ushort)AdditiveCommandEnum.Resume);
             await this.WaitCommandWrite(_additiveData.Info.State);
         }
 
@@ -489,7 +487,7 @@ namespace Sakura.Core.Entity.Additive
                 throw new AsnIsNotInAllowedStateException();
             }
 
-            this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x01);
+            this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.Require);
             ChangeInterceptionState(AsnInterceptionState.InterceptionControl);
             // This returns once ProcessInterceptionControl moves the state, e.g. on Confirm. After
             // ten seconds it throws, and the request stays until the one-minute reset.
@@ -513,7 +511,7 @@ namespace Sakura.Core.Entity.Additive
             if (this._additiveData.InterceptionState == AsnInterceptionState.ExternalRequestInterceptionControl)
             {
                 // This accepts the pending external request.
-                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x02);
+                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.Confirm);
                 ChangeInterceptionState(AsnInterceptionState.ConfirmExternalRequestInterceptionControl);
                 await WaitChangedInterceptionState(this._additiveData.InterceptionState);
                 return;
@@ -523,7 +521,7 @@ namespace Sakura.Core.Entity.Additive
             {
                 // With no request pending this hands control away. Any other interception state
                 // makes the call a no-op.
-                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x04);
+                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.Release);
                 ChangeInterceptionState(AsnInterceptionState.ReleaseControl);
                 await WaitChangedInterceptionState(this._additiveData.InterceptionState);
             }
@@ -539,7 +537,7 @@ namespace Sakura.Core.Entity.Additive
             if (this._additiveData.InterceptionState == AsnInterceptionState.ExternalRequestInterceptionControl)
             {
                 // This refuses the request. In any other state the call does nothing.
-                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x03);
+                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.Decline);
                 ChangeInterceptionState(AsnInterceptionState.DeclineExternalRequestInterceptionControl);
                 await WaitChangedInterceptionState(this._additiveData.InterceptionState);
             }
@@ -553,7 +551,7 @@ namespace Sakura.Core.Entity.Additive
                 && (this._additiveData.ChangedInterceptionState.HasValue == true
                 && DateTime.Now.Subtract(this._additiveData.ChangedInterceptionState.Value) > TimeSpan.FromMinutes(1)))
             {
-                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x00);
+                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.NoCommand);
                 ChangeInterceptionState(AsnInterceptionState.Empty);
             }
 
@@ -562,7 +560,7 @@ namespace Sakura.Core.Entity.Additive
                 if (this._additiveData.InterceptionState == AsnInterceptionState.DeclineExternalRequestInterceptionControl)
                 {
                     // The refusal code is cleared once the device is back in Work.
-                    this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x00);
+                    this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.NoCommand);
                 }
 
                 // Pending own requests are kept, so they can still be confirmed or time out.
@@ -584,7 +582,7 @@ namespace Sakura.Core.Entity.Additive
             else if (this._additiveData.SourceControlInfo.State == SourceControlState.Confirm)
             {
                 // On Confirm the command register returns to 0 and the state to Empty.
-                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), 0x00);
+                this._transport.WriteRegister((ushort)(this._controlMappingTable.Offset + this._controlMappingTable.SourceCommand), (ushort)SourceControlCommand.NoCommand);
                 ChangeInterceptionState(AsnInterceptionState.Empty);
             }
         }

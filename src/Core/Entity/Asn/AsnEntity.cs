@@ -44,7 +44,7 @@ namespace Sakura.Core.Entity.Asn
         private AsnControlMappingTable _controlMappingTable;
         private bool _isSyncCompleted;
         private uint? _requestOperationNumber;
-        private ushort _currentCountAttermptsToReadOperation;
+        private ushort _currentCountAttemptsToReadOperation;
         private readonly object _commandsLock = new();
         /// <summary>
         /// The depth of the unit's archive. Sync never starts further back than LastOperationNumber
@@ -73,7 +73,7 @@ namespace Sakura.Core.Entity.Asn
         public bool IsNotFilling()
         {
             // True for state 0, Stop, EmBlock, EmBlockCanReset or ServiceMode.
-            return !((ushort)_asnData.Info.State != 0 
+            return !(_asnData.Info.State != AsnState.Disabled 
                      && _asnData.Info.State != AsnState.Stop 
                      && _asnData.Info.State != AsnState.EmBlock 
                      && _asnData.Info.State != AsnState.EmBlockCanReset
@@ -299,12 +299,11 @@ namespace Sakura.Core.Entity.Asn
         private Dictionary<string, Dictionary<string, object>> GetDictionaryData()
         {
             // Commands look values up under these two keys.
-            var dictData = new Dictionary<string, Dictionary<string, object>>()
+            return new Dictionary<string, Dictionary<string, object>>()
             {
                 { "info", TransformObjectToDictionary(_asnData.Info) },
                 { "additionalInfo", TransformObjectToDictionary(_asnData.AdditionalInfo) }
             };
-            return dictData;
         }
 
         /// <summary>
@@ -319,11 +318,9 @@ namespace Sakura.Core.Entity.Asn
             // The first letter of each key is lowered, so "LastOperationNumber" becomes
             // "lastOperationNumber". Two properties that differ only in the case of the first
             // letter would make ToDictionary throw.
-            var dictionary =  type.GetProperties().ToDictionary(
+            return type.GetProperties().ToDictionary(
                 (property) => $"{Char.ToLower(property.Name[0])}{property.Name.Substring(1)}",
                 (property) => property.GetValue(data));
-
-            return dictionary;
         }
         
         public async Task Start(FillingTask fillingTask)
@@ -532,7 +529,7 @@ namespace Sakura.Core.Entity.Asn
 
             // Handover is allowed only when the state is 0, Stop, EmBlock or EmBlockCanReset, the
             // same set that IsNotFilling treats as idle.
-            if ((ushort)_asnData.Info.State != 0 && _asnData.Info.State != AsnState.Stop 
+            if (_asnData.Info.State != AsnState.Disabled && _asnData.Info.State != AsnState.Stop 
                                                  && _asnData.Info.State != AsnState.EmBlock 
                                                  && _asnData.Info.State != AsnState.EmBlockCanReset)
             {
@@ -551,7 +548,7 @@ namespace Sakura.Core.Entity.Asn
                 throw new AsnIsUnderExternalControlException();
             }
             
-            if ((ushort)_asnData.Info.State != 0 && _asnData.Info.State != AsnState.Stop 
+            if (_asnData.Info.State != AsnState.Disabled && _asnData.Info.State != AsnState.Stop 
                                                  && _asnData.Info.State != AsnState.EmBlock 
                                                  && _asnData.Info.State != AsnState.EmBlockCanReset)
             {
@@ -689,7 +686,7 @@ namespace Sakura.Core.Entity.Asn
                     // Переходим к следующей операции для синхронизации
                     _requestOperationNumber = _requestOperationNumber + 1;
 
-                    _currentCountAttermptsToReadOperation = 0;
+                    _currentCountAttemptsToReadOperation = 0;
                     
                     ((AsnModel)EntityModel).LastExternalNumberOperation = operation.NumberOperation;
                 }
@@ -697,14 +694,14 @@ namespace Sakura.Core.Entity.Asn
                 {
                     // The counter starts at 0 and is raised on each mismatch, so the request moves
                     // on after the fifth mismatched read in a row (counts 0, 1, 2, 3, then 4 > 3).
-                    if (_currentCountAttermptsToReadOperation > 3) // Если количество попыток превысило 3, то переходим к следующей операции - защита от "залипания" синхронизации
+                    if (_currentCountAttemptsToReadOperation > 3) // Если количество попыток превысило 3, то переходим к следующей операции - защита от "залипания" синхронизации
                     {
                         _requestOperationNumber = _requestOperationNumber + 1;
-                        _currentCountAttermptsToReadOperation = 0;
+                        _currentCountAttemptsToReadOperation = 0;
                     }
                     else // В противном случае инкрементим количество попыток чтения данных
                     {
-                        _currentCountAttermptsToReadOperation++;
+                        _currentCountAttemptsToReadOperation++;
                     }
                 }
 
@@ -765,7 +762,7 @@ namespace Sakura.Core.Entity.Asn
         private BaseFillingModel ReadOperation()
         {
             // The archive record is read directly rather than through a registered block.
-            var operationArchiveBuffer = _transport.ReadRegisters((ushort)_meta.MappingTable.ArchiveOperationInfo.Offset, (ushort)_meta.MappingTable.ArchiveOperationInfo.Size);
+            var operationArchiveBuffer = _transport.ReadRegisters(_meta.MappingTable.ArchiveOperationInfo.Offset, _meta.MappingTable.ArchiveOperationInfo.Size);
             return _meta.MappingTable.ArchiveOperationInfo.Parse(operationArchiveBuffer, _meta);
         }
         
