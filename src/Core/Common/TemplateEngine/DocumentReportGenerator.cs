@@ -17,11 +17,11 @@ public class DocumentReportGenerator
     private readonly UserManagerService userManagerService;
 
     public DocumentReportGenerator(ReportGenerator reportGenerator, IDocumentRepository documentRepository,
-        IOperationRepository fillingRepository, UserManagerService userManagerService)
+        IOperationRepository operationRepository, UserManagerService userManagerService)
     {
         _reportGenerator = reportGenerator;
         _documentRepository = documentRepository;
-        _operationRepository = fillingRepository;
+        _operationRepository = operationRepository;
         this.userManagerService = userManagerService;
     }
 
