@@ -3,7 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Sakura.Modules.Glossary.GlossaryByMeta.Interfaces;
 using Sakura.Modules.Glossary.GlossaryByMeta.Models;
 using Sakura.Modules.Glossary.GlossaryByMeta.Repositories;
-using Sakura.Modules.Glossary.GlossaryByMeta.services;
+using Sakura.Modules.Glossary.GlossaryByMeta.Services;
 
 namespace Sakura.Modules.Glossary.GlossaryByMeta;
 

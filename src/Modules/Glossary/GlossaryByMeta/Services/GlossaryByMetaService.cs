@@ -6,7 +6,7 @@ using Sakura.Modules.Event.Interfaces;
 using Sakura.Modules.Glossary.GlossaryByMeta.Interfaces;
 using Sakura.Modules.Glossary.GlossaryByMeta.Models;
 
-namespace Sakura.Modules.Glossary.GlossaryByMeta.services;
+namespace Sakura.Modules.Glossary.GlossaryByMeta.Services;
 /// <summary>
 /// Unlike instructions, entries here have no code and no uniqueness check.
 /// </summary>
