@@ -10,13 +10,13 @@ namespace Sakura.Modules.Glossary.Symbol.Controllers;
 [ApiController]
 public class SymbolController : ControllerBase
 {
-    private readonly ISymbolRepository slr;
-    private readonly ISymbolService sls;
+    private readonly ISymbolRepository symbolRepository;
+    private readonly ISymbolService symbolService;
     
     public SymbolController(ISymbolRepository symbolRepository, ISymbolService symbolService)
     {
-        this.slr = symbolRepository;
-        this.sls = symbolService;
+        this.symbolRepository = symbolRepository;
+        this.symbolService = symbolService;
     }
 
     [HttpGet, Authorize]
@@ -24,7 +24,7 @@ public class SymbolController : ControllerBase
     {
         // Booleans sort false before true, so descending puts IsActual rows first, and Id then
         // fixes the order within each group. The whole table is loaded with no paging.
-        return await this.slr
+        return await this.symbolRepository
             .GetAsQueryable()
             .OrderByDescending(u => u.IsActual)
             .ThenBy(u => u.Id)
@@ -34,7 +34,7 @@ public class SymbolController : ControllerBase
     [HttpGet("{id}"), Authorize]
     public async Task<SymbolModel> Get(int id)
     {
-        return await this.slr.GetAsync(id);
+        return await this.symbolRepository.GetAsync(id);
     }
     
     /// <summary>
@@ -43,25 +43,25 @@ public class SymbolController : ControllerBase
     [HttpPost, Authorize]
     public async Task<SymbolModel> Post([FromBody] SymbolModel data)
     {
-        return await this.sls.CreateAsync(data);
+        return await this.symbolService.CreateAsync(data);
     }
 
     [HttpPost("import"), Authorize]
     public async Task<List<SymbolModel>> Import([FromBody] List<SymbolModel> items)
     {
-        return await this.sls.ImportAsync(items);
+        return await this.symbolService.ImportAsync(items);
     }
     
     [HttpPost("{id}/copy"), Authorize]
     public async Task<SymbolModel> Copy(int id)
     {
-        return await this.sls.CopyAsync(id);
+        return await this.symbolService.CopyAsync(id);
     }
 
     [HttpPut("{id}"), Authorize]
     public async Task<SymbolModel> Put(int id, [FromBody] SymbolModel data)
     {
-        return await this.sls.UpdateAsync(id, data);
+        return await this.symbolService.UpdateAsync(id, data);
     }
 
 
@@ -69,6 +69,6 @@ public class SymbolController : ControllerBase
     public async Task<SymbolModel> Delete(int id)
     {
         // Every delete from this endpoint passes false as the second argument.
-        return await this.sls.DeleteAsync(id, false);
+        return await this.symbolService.DeleteAsync(id, false);
     }
 }
