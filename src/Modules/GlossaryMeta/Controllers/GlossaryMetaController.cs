@@ -57,13 +57,13 @@ namespace Sakura.Modules.GlossaryMeta.Controllers
     /// Writes pass straight to the service, which validates input and logs events.
     /// </summary>
     [HttpPost, Authorize]
-    public async Task<GlossaryMetaModel> Post([FromBody] GlossaryMetaModel car) => await _glossaryMetaService.CreateAsync(car);
+    public async Task<GlossaryMetaModel> Post([FromBody] GlossaryMetaModel glossaryMeta) => await _glossaryMetaService.CreateAsync(glossaryMeta);
 
     [HttpPost("import"), Authorize]
     public async Task<List<GlossaryMetaModel>> Import([FromBody] List<GlossaryMetaModel> items) => await _glossaryMetaService.ImportAsync(items);
 
     [HttpPut("{id}"), Authorize]
-    public async Task<GlossaryMetaModel> Put(int id, [FromBody] GlossaryMetaModel car) => await _glossaryMetaService.UpdateAsync(id, car);
+    public async Task<GlossaryMetaModel> Put(int id, [FromBody] GlossaryMetaModel glossaryMeta) => await _glossaryMetaService.UpdateAsync(id, glossaryMeta);
 
     [HttpDelete("{id}"), Authorize]
     public async Task<GlossaryMetaModel> Delete(int id) => await _glossaryMetaService.DeleteAsync(id);

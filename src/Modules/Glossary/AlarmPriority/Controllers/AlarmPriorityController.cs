@@ -45,9 +45,9 @@ namespace Sakura.Modules.Glossary.AlarmPriority.Controllers
 
         [HttpPost]
         [Authorize]
-        public async Task<AlarmPriorityModel> Post([FromBody]AlarmPriorityModel car)
+        public async Task<AlarmPriorityModel> Post([FromBody]AlarmPriorityModel alarmPriority)
         {
-            return await _alarmPriorityService.CreateAsync(car);
+            return await _alarmPriorityService.CreateAsync(alarmPriority);
         }
         
         [HttpPost("import")]
@@ -59,11 +59,11 @@ namespace Sakura.Modules.Glossary.AlarmPriority.Controllers
 
         [HttpPut("{id}")]
         [Authorize]
-        public async Task<AlarmPriorityModel> Put(int id, [FromBody] AlarmPriorityModel car)
+        public async Task<AlarmPriorityModel> Put(int id, [FromBody] AlarmPriorityModel alarmPriority)
         {
             // Both the route id and the body are passed on, and the service decides which
             // identifies the entry.
-            return await _alarmPriorityService.UpdateAsync(id, car);
+            return await _alarmPriorityService.UpdateAsync(id, alarmPriority);
         }
 
         [HttpDelete("{id}")]

@@ -39,9 +39,9 @@ public class InstructionController : ControllerBase
 
   [HttpPost]
   [Authorize]
-  public async Task<InstructionModel> Post([FromBody] InstructionModel car)
+  public async Task<InstructionModel> Post([FromBody] InstructionModel instruction)
   {
-    return await _instructionService.CreateAsync(car);
+    return await _instructionService.CreateAsync(instruction);
   }
 
   [HttpPost("import")]
@@ -54,9 +54,9 @@ public class InstructionController : ControllerBase
 
   [HttpPut("{id}")]
   [Authorize]
-  public async Task<InstructionModel> Put(int id, [FromBody] InstructionModel car)
+  public async Task<InstructionModel> Put(int id, [FromBody] InstructionModel instruction)
   {
-    return await _instructionService.UpdateAsync(id, car);
+    return await _instructionService.UpdateAsync(id, instruction);
   }
 
   [HttpDelete("{id}")]
