@@ -17,7 +17,6 @@ public class GlossaryByMetaRepository : EFAsyncRepository<GlossaryByMetaModel, A
   /// </summary>
   public async Task<GlossaryByMetaModel> GetAsync(long id)
   {
-    var set = context.Set<GlossaryByMetaModel>();
-    return await set.FindAsync(id);
+    return await context.Set<GlossaryByMetaModel>().FindAsync(id);
   }
 }

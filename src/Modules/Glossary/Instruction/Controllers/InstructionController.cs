@@ -33,8 +33,7 @@ public class InstructionController : ControllerBase
   public async Task<InstructionModel> Get(int id)
   {
     // A missing id yields null, which ASP.NET Core sends as 204 No Content.
-    var data = await _instructionRepository.GetAsync(id);
-    return data;
+    return await _instructionRepository.GetAsync(id);
   }
 
   [HttpPost]
