@@ -57,7 +57,7 @@ namespace Sakura.Modules.Glossary.Driver.Services
         /// </summary>
         public async Task<List<DriverModel>> ImportAsync(List<DriverModel> items)
         {
-            List<DriverModel> result = new();;
+            List<DriverModel> result = new();
             foreach(var item in items)
             {
                 DriverModel createdItem = await CreateAsync(item);

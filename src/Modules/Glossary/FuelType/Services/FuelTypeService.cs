@@ -57,7 +57,7 @@ namespace Sakura.Modules.Glossary.FuelType.Services
         /// </summary>
         public async Task<List<FuelTypeModel>> ImportAsync(List<FuelTypeModel> items)
         {
-            List<FuelTypeModel> result = new();;
+            List<FuelTypeModel> result = new();
             foreach(var item in items)
             {
                 FuelTypeModel createdItem = await CreateAsync(item);

@@ -91,7 +91,7 @@ public class InstructionService : IInstructionService, IGlossaryService<Instruct
     }
 
     if (string.IsNullOrEmpty(data.Code)) throw new ArgumentException(nameof(data.Code));
-    if (string.IsNullOrEmpty(data.Name)) throw new ArgumentException(nameof(data.Name));;
+    if (string.IsNullOrEmpty(data.Name)) throw new ArgumentException(nameof(data.Name));
 
     var item = await _instructionRepository.GetAsync(id);
     if (item == null)
