@@ -5,11 +5,7 @@ public class SymbolModel : GlossaryModel
     public string Key { get; set; }
     
     public string Name { get; set; }
-    /// <summary>
-    /// Declared with new, so code holding the object as GlossaryModel reads the base member, not
-    /// this property.
-    /// </summary>
-    public new string Description { get; set; }
+    public string Description { get; set; }
     
     public List<SymbolAttribute> Attributes { get; set; }
 
