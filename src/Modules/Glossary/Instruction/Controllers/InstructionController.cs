@@ -33,15 +33,14 @@ public class InstructionController : ControllerBase
   public async Task<InstructionModel> Get(int id)
   {
     // A missing id yields null, which ASP.NET Core sends as 204 No Content.
-    var data = await _instructionRepository.GetAsync(id);
-    return data;
+    return await _instructionRepository.GetAsync(id);
   }
 
   [HttpPost]
   [Authorize]
-  public async Task<InstructionModel> Post([FromBody] InstructionModel car)
+  public async Task<InstructionModel> Post([FromBody] InstructionModel instruction)
   {
-    return await _instructionService.CreateAsync(car);
+    return await _instructionService.CreateAsync(instruction);
   }
 
   [HttpPost("import")]
@@ -54,9 +53,9 @@ public class InstructionController : ControllerBase
 
   [HttpPut("{id}")]
   [Authorize]
-  public async Task<InstructionModel> Put(int id, [FromBody] InstructionModel car)
+  public async Task<InstructionModel> Put(int id, [FromBody] InstructionModel instruction)
   {
-    return await _instructionService.UpdateAsync(id, car);
+    return await _instructionService.UpdateAsync(id, instruction);
   }
 
   [HttpDelete("{id}")]
