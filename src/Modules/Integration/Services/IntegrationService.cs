@@ -94,7 +94,7 @@ public class IntegrationService : IIntegrationService
 
         if (result.Type == IntegrationType.RestApi && currentIsActualState != data.IsActual)
         {
-            await _userManagerService.UpdateIntegrationASync(result);
+            await _userManagerService.UpdateIntegrationAsync(result);
         }
 
         await _eventService.AddAsync(EventAction.UpdateIntegration, result.Id, result);

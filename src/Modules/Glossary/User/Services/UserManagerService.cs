@@ -200,7 +200,7 @@ public class UserManagerService
         return result;
     }
     
-    public async Task<UserModel> UpdateIntegrationASync(IntegrationModel integration)
+    public async Task<UserModel> UpdateIntegrationAsync(IntegrationModel integration)
     {
         if (integration == null)
         {
