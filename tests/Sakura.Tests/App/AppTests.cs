@@ -14,6 +14,7 @@ using Sakura.Modules.Glossary.User.Models;
 using Sakura.Modules.Maintenance.Interfaces;
 using Sakura.Modules.Maintenance.Models;
 using Sakura.Modules.Ws.Service;
+using Sakura.Tests.Field;
 using Sakura.Tests.Infrastructure;
 
 namespace Sakura.Tests.App;
@@ -141,20 +142,11 @@ public class AppTests : IClassFixture<NormalModeFixture>
         using var socket = new ClientWebSocket();
         await socket.ConnectAsync(new Uri(address.Replace("http", "ws") + "/ws"), default);
         await socket.SendAsync(Encoding.UTF8.GetBytes("{\"subscribe\":\"e\"}"), WebSocketMessageType.Text, true, default);
-        await WaitAsync(() => connections.Count == 1);
+        await FieldFixture.WaitAsync(() => Task.FromResult(connections.Count == 1), 10);
 
         socket.Abort();
 
-        await WaitAsync(() => connections.IsEmpty);
+        await FieldFixture.WaitAsync(() => Task.FromResult(connections.IsEmpty), 10);
         Assert.Empty(connections);
-
-        static async Task WaitAsync(Func<bool> done)
-        {
-            var until = DateTime.Now.AddSeconds(10);
-            while (!done() && DateTime.Now < until)
-            {
-                await Task.Delay(100);
-            }
-        }
     }
 }
